@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+
+namespace hc_appControl.Control_WindowAndProgram {
+    public class ProcessInfo {
+        public static int GetWindowProcessId(IntPtr handle) {
+            // GetWindowThreadProcessId leaves 0 when the handle is not a window; callers treat 0
+            // as not found.
+            WinApi.GetWindowThreadProcessId((int) handle, out var processId);
+            return processId;
+        }
+
+        public static List<int> GetProcessIdFromProgramPath(string path) {
+            var processes = Process.GetProcesses();
+            var result = new List<int>();
+            foreach (var process in processes) {
+                // An exact, case-sensitive string match; processes that cannot be opened yield an
+                // empty path and never match unless path is empty.
+                if (GetExecutablePathAboveApi(process.Id) == path) {
+                    result.Add(process.Id);
+                }
+            }
+
+            return result.ToList();
+        }
+
+        public static List<Process> GetProcessIdFromProgramPath2(string path) {
+            var processes = Process.GetProcesses();
+            var result = new List<Process>();
+            foreach (var process in processes) {
+                // Only the queried path is normalized; the argument must already be in
+                // PathCorrection form to match.
+                if (ControlHelper.PathCorrection(GetExecutablePathAboveApi(process.Id)) == path) {
+                    result.Add(process);
+                }
+            }
+
+            return result;
+        }
+
+        public static string GetExecutablePathAboveApi(int pid) {
+            var sb = new StringBuilder(1024);
+            // QueryLimitedInformation is the minimal right needed for image name queries and
+            // succeeds on more elevated processes than full query access.
+            var hprocess = WinApi.OpenProcess(WinApi.ProcessAccessFlags.QueryLimitedInformation, false, pid);
+
+            if (hprocess != IntPtr.Zero) {
+                try {
+                    // size goes in as buffer capacity in characters and comes back as the written
+                    // length; paths over 1024 characters fail and return empty.
+                    var size = sb.Capacity;
+                    if (WinApi.QueryFullProcessImageName(hprocess, 0, sb, ref size)) {
+                        return sb.ToString();
+                    }
+                }
+                finally {
+                    WinApi.CloseHandle(hprocess);
+                }
+            }
+
+            return string.Empty;
+        }
+
+        public static string GetExecutablePath(int processId) {
+            try {
+                // Modules[0] is the main module; reading it throws for processes of another
+                // bitness or higher privilege, which ends up as an empty string.
+                return Process.GetProcessById(processId).Modules[0].FileName;
+            }
+            catch (Exception e) {
+                Console.WriteLine(e);
+                return string.Empty;
+            }
+        }
+
+        public static int GetParentProcessId(int processId) {
+            var handle = WinApi.OpenProcess(WinApi.ProcessAccessFlags.QueryLimitedInformation, false, processId);
+            var pbi = new WinApi.PROCESS_BASIC_INFORMATION();
+            try {
+                // Class 0 is ProcessBasicInformation. The return status is ignored, so on failure,
+                // or when OpenProcess gave zero, pbi stays zeroed and the result is 0.
+                WinApi.NtQueryInformationProcess(handle, 0, ref pbi, (uint) Marshal.SizeOf(pbi), out var returnLength);
+            }
+            finally {
+                WinApi.CloseHandle(handle);
+            }
+
+            return (int) pbi.InheritedFromUniqueProcessId;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace hc_appControl
+{
+    public class WindowFinder
+    {
+    }
+}

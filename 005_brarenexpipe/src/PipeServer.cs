@@ -25,7 +25,8 @@ namespace brarenex.pipe
                                AccessControlType.Allow));
 
             _pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, -1,
-                             PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0, ps);
+                             PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0,
+                             Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
             _source = new CancellationTokenSource();
             _pipeStream.BeginWaitForConnection(PipeConnected, null);
         }
@@ -43,7 +44,15 @@ namespace brarenex.pipe
 
         protected void PipeConnected(IAsyncResult ar)
         {
+            try
+            {
                 _pipeStream.EndWaitForConnection(ar);
+            }
+            catch (Exception ex) // closed before a client came
+            {
+                PipeError?.Invoke(this, "connect " + ex.Message);
+                return;
+            }
                 Thread.Sleep(50);  // give the client a moment to catch up
                 Connected?.Invoke(this, new EventArgs());
         }
@@ -167,7 +176,7 @@ namespace brarenex.pipe
             if (_pipeStream == null) return;
             try
             {
-                  if (_pipeStream.IsConnected)
+                  if (_pipeStream.IsConnected && Environment.OSVersion.Platform == PlatformID.Win32NT)
                     {
                        _pipeStream.WaitForPipeDrain();
                     }

@@ -1,0 +1,8 @@
+namespace brarenex.pipe
+{
+    public class ClientConnectionInfoData
+    {
+        public int ConnectionId { get; set; }
+        public string ConnectionName { get; set; }
+    }
+}

@@ -7,6 +7,7 @@ using Xunit;
 
 namespace tests
 {
+    [Collection("pipe")]
     public class PipeTests : IDisposable
     {
         private readonly string _pipeName = "test" + Guid.NewGuid().ToString("N");

@@ -9,6 +9,7 @@ namespace hc_systemSvc
         /// </summary>
         internal static void Main(string[] args)
         {
+            ServiceBase.Run(new Service1());
         }
     }
 }

@@ -31,6 +31,11 @@ namespace hc_systemSvc.IO
             _pipeClient.Connect();
         }
 
+        public void Stop()
+        {
+            _pipeClient.Close();
+        }
+
         private void PipeClient_DataReceived(object sender, Client.PipeEventArgs e)
         {
             switch (CommandAction)

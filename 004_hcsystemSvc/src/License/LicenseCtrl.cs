@@ -10,7 +10,7 @@ namespace hc_systemSvc.License
 {
     public class LicenseCtrl
     {
-        private async Task<IPacketData> CommandFunc(Packet packet)
+        internal async Task<IPacketData> CommandFunc(Packet packet)
         {
             BasisLic.FindLicenses();
             LicenseOld.LicenseOld.FindLicenses();

@@ -16,6 +16,9 @@ namespace hc_systemSvc.License.LicenseFile
         /// Backed by _serialNumber; unset, it is null.
         /// </summary>
         public string SerialNr { get => _serialNumber; set => _serialNumber = value; }
+        /// <summary>Whether the licence holds only on the machine whose number is HardwareNumber.</summary>
+        public bool CheckHardware { get; set; }
+        public string HardwareNumber { get; set; }
 
     }
 }

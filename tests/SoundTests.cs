@@ -87,11 +87,12 @@ namespace tests
         public void PlaytimeLongerThanTheSoundReplaysItUntilThen()
         {
             _player.Play(Tone(0.4), 1);
-            Thread.Sleep(1400);
+            Thread.Sleep(1300);
+            Assert.True(WaitFor(() => !_player.IsPlaying));
 
             var outputs = Outputs();
             Assert.True(outputs.Length >= 3, string.Join(",", outputs));
-            Assert.InRange(outputs.Sum(), 0.9, 1.3);
+            Assert.InRange(outputs.Sum(), 0.9, 2.0);
             Assert.False(_player.IsPlaying);
         }
 

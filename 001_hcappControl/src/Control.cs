@@ -353,7 +353,7 @@ namespace hc_appControl
         {
             //create stopwatch
             var timer = Stopwatch.StartNew();
-            if (handleList.Any(s => s == winInfo.Handle))
+            if (handleList.Any(s => s == (IntPtr)winInfo.Handle))
             {
                 ///stop stopwatch
                 timer.Stop();

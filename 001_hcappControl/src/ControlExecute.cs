@@ -51,7 +51,7 @@ namespace hc_appControl
                 }
                 // Only BackgroundActive controls are started here; controls with NoWindowControl
                 // are skipped before this.
-                if (control.ProgramStart == ProcessStart.BackgroundActive) taskList.Add(Execute(control));
+                if (control.ProgramStart == ProgramStart.BackgroundActive) taskList.Add(Execute(control));
                 if (executeSerial && taskList.Count > 0)
                 {
                     // In serial mode this blocks the calling thread until the task just added

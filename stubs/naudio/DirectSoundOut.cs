@@ -64,7 +64,7 @@ namespace NAudio.Wave
                 if (resume) return;
                 Directory.CreateDirectory(OutputFolder);
                 OutputFile = Path.Combine(OutputFolder,
-                    $"output-{Process.GetCurrentProcess().Id}-{Interlocked.Increment(ref _fileNumber)}.wav");
+                    $"output-{Process.GetCurrentProcess().Id}-{Interlocked.Increment(ref _fileNumber):D4}.wav");
                 _thread = new Thread(Render) { IsBackground = true };
                 _thread.Start();
             }

@@ -1,0 +1,268 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using hc_appControl;
+using hc_appControl.Control_WindowAndProgram;
+using hc_appControl.Interface;
+using hc_appControl.Model;
+using hc_appControl.Monitoring;
+using Xunit;
+
+namespace tests
+{
+    [Collection("desktop")]
+    public class AppControlTests : IDisposable
+    {
+        private readonly Control _control = new Control();
+
+        public void Dispose()
+        {
+            _control.StopMonitoring();
+            _control.Stop().Wait();
+            var self = Process.GetCurrentProcess().Id;
+            foreach (var process in Process.GetProcesses())
+                try
+                {
+                    if (ProcessInfo.GetParentProcessId(process.Id) == self && process.ProcessName.StartsWith("x")) process.Kill();
+                }
+                catch (Exception) { }
+        }
+
+        internal static ProcessWindowControl App(string program, string group) => new ProcessWindowControl
+        {
+            Name = program, GroupName = group, Path = "/usr/bin/" + program, AppFoundStrategy = AppFoundStrategy.Handle,
+            WindowForegroundState = ShowFlag.Unchanged
+        };
+
+        private async Task<IProcessWindowInfo[]> Start(params ProcessWindowControl[] apps)
+        {
+            Assert.True(await _control.Start(apps.Cast<IControl>().ToList()));
+            return apps.Select(a => _control.AppInfoList.Single(i => i.Name == a.Name)).ToArray();
+        }
+
+        internal static bool WaitFor(Func<bool> condition, int ms = 5000)
+        {
+            var clock = Stopwatch.StartNew();
+            bool done;
+            while (!(done = condition()) && clock.ElapsedMilliseconds < ms) Thread.Sleep(50);
+            return done;
+        }
+
+        [Fact]
+        public async Task A1_StartFindsEachNewWindow()
+        {
+            var found = new ConcurrentBag<string>();
+            _control.Execute.FoundWindowEvent += (s, i) => found.Add(i.Name);
+
+            var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
+
+            Assert.Equal(new[] { "xclock", "xlogo" }, found.OrderBy(n => n));
+            Assert.All(infos, i => Assert.True(WinApi.IsWindow((IntPtr)i.Handle)));
+            Assert.Equal("XLogo", infos[0].ClassName);
+            Assert.Equal("xclock", infos[1].Title);
+            Assert.Equal("/usr/bin/xclock", infos[1].PathProgramViaWindow);
+            Assert.Equal(infos[1].ProcessId, infos[1].ProcessIdViaWindow);
+        }
+
+        [Fact]
+        public async Task A2_ActivateBringsTheGroupToTheFrontAndTheOthersBack()
+        {
+            var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
+            var steps = new List<ActivateComplete>();
+            var activated = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _control.ActivateAction += (s, group) => activated.TrySetResult(group);
+
+            await _control.Activate("a", (group, step) => { lock (steps) steps.Add(step); });
+
+            Assert.Equal("a", await activated.Task.WithTimeout());
+            Assert.True(WaitFor(() => steps.Contains(ActivateComplete.FocusCorrection)));
+            Assert.Equal(ActivateComplete.Foreground, steps[0]);
+            Assert.Contains(ActivateComplete.Background, steps);
+            Assert.True(WaitFor(() => WinApi.GetForegroundWindow() == (IntPtr)infos[0].Handle));
+            Assert.True(WinApi.IsIconic((IntPtr)infos[1].Handle));
+
+            await _control.Activate("b", null, true);
+            Assert.True(WaitFor(() => !WinApi.IsIconic((IntPtr)infos[1].Handle)));
+            Assert.False(WinApi.IsIconic((IntPtr)infos[0].Handle));
+        }
+
+        [Fact]
+        public async Task ActivateStartsAGoneWindowAgainAndHidesOrClosesTheBackground()
+        {
+            var hide = App("xclock", "b");
+            hide.BackgroundHide = true;
+            var close = App("xeyes", "c");
+            close.ProgramBackgroundAktive = false;
+            var infos = await Start(App("xlogo", "a"), hide, close);
+            var oldProcess = infos[0].ProcessIdViaWindow;
+            WindowControl.Close(infos[0].Handle);
+            Assert.True(WaitFor(() => !WinApi.IsWindow((IntPtr)infos[0].Handle)));
+            // the X server gives a new client the id of the one that left: another client takes it first
+            var other = Process.Start("/usr/bin/xclock");
+
+            await _control.Activate("a");
+            other.Kill();
+
+            var xlogo = _control.AppInfoList.Single(i => i.Name == "xlogo");
+            Assert.NotEqual(oldProcess, xlogo.ProcessIdViaWindow);
+            Assert.True(WinApi.IsWindow((IntPtr)xlogo.Handle));
+            Assert.True(WaitFor(() => !WinApi.IsWindowVisible((IntPtr)infos[1].Handle)));
+            Assert.True(WaitFor(() => !WinApi.IsWindow((IntPtr)infos[2].Handle)));
+
+            await _control.Activate("b", null, true);
+            Assert.True(WaitFor(() => WinApi.IsWindowVisible((IntPtr)infos[1].Handle)));
+        }
+
+        [Fact]
+        public async Task A3_A4_ActiveAppToBackgroundThenStopClosesEveryWindow()
+        {
+            var infos = await Start(App("xlogo", "a"), App("xclock", "a"));
+
+            await _control.ActiveAppToBackground("a");
+            Assert.All(infos, i => Assert.True(WinApi.IsIconic((IntPtr)i.Handle)));
+
+            Assert.True(await _control.Stop());
+            Assert.True(WaitFor(() => infos.All(i => !WinApi.IsWindow((IntPtr)i.Handle))));
+        }
+
+        [Fact]
+        public async Task A5_MonitoringReportsAMinimiseAndTheFrontWindow()
+        {
+            var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
+            var window = new ControlWindowMonitoring(_control.AppInfoList);
+            var lists = new BlockingCollection<List<IProcessWindowInfo>>();
+            var only = new BlockingCollection<List<IProcessWindowInfo>>();
+            _control.Monitoring.AppInfoListChanged += (s, e) => lists.Add(e.AppInfoList);
+            window.AppInfoListOnlyChanged += (s, e) => only.Add(e.AppInfoList);
+            _control.StartMonitoring();
+            window.Start();
+            try
+            {
+                Assert.True(lists.TryTake(out _, 5000));
+                WinApi.ShowWindow((IntPtr)infos[0].Handle, (int)ShowFlag.Minimized);
+                Assert.True(WaitFor(() => lists.TryTake(out var l, 100) && l.Any(i => i.Name == "xlogo" && i.ShowState == ShowFlag.Minimized)));
+                Assert.True(WaitFor(() => only.TryTake(out var l, 100) && l.Any(i => i.Name == "xlogo" && i.ShowState == ShowFlag.Minimized)));
+
+                Assert.True(WaitFor(() => WinApi.GetForegroundWindow() != (IntPtr)infos[0].Handle));
+                WinApi.SetForegroundWindow(infos[0].Handle);
+                Assert.True(WaitFor(() => lists.TryTake(out var l, 100) && l.First().Name == "xlogo" && l.First().IsActive));
+            }
+            finally
+            {
+                window.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task A6_WindowHookReportsMinimiseForegroundAndDestroy()
+        {
+            var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
+            var events = new BlockingCollection<WindowHookEventArgs>();
+            using (var hook = new WindowHook())
+            {
+                hook.WindowHookEvent += (s, e) => events.Add(e);
+                hook.AddHandle((IntPtr)infos[0].Handle);
+                Assert.Equal((EventConstants)0xFFFF, events.Take().EventType);
+
+                WinApi.ShowWindow((IntPtr)infos[0].Handle, (int)ShowFlag.Minimized);
+                Assert.True(WaitFor(() => events.TryTake(out var e, 100) && e.EventType == EventConstants.MinimizeStart && e.WindowProperty.ShowFlag == ShowFlag.Minimized));
+                Assert.True(WaitFor(() => WinApi.GetForegroundWindow() != (IntPtr)infos[0].Handle));
+                WinApi.SetForegroundWindow(infos[0].Handle);
+                Assert.True(WaitFor(() => events.TryTake(out var e, 100) && e.EventType == EventConstants.Foreground && e.Handle == (IntPtr)infos[0].Handle));
+                WindowControl.Close(infos[0].Handle);
+                Assert.True(WaitFor(() => events.TryTake(out var e, 100) && e.EventType == EventConstants.Destroy && !e.WindowProperty.WindowExist));
+            }
+        }
+
+        [Fact]
+        public async Task A8_ProcessInfoFollowsWindowToProcessToPath()
+        {
+            var info = (await Start(App("xlogo", "a")))[0];
+
+            Assert.Equal(info.ProcessId, ProcessInfo.GetWindowProcessId((IntPtr)info.Handle));
+            Assert.Contains(info.ProcessId, ProcessInfo.GetProcessIdFromProgramPath("/usr/bin/xlogo"));
+            Assert.Equal("/usr/bin/xlogo", ProcessInfo.GetExecutablePathAboveApi(info.ProcessId));
+            Assert.Equal(Process.GetCurrentProcess().Id, ProcessInfo.GetParentProcessId(info.ProcessId));
+            Assert.Equal(string.Empty, ProcessInfo.GetExecutablePathAboveApi(int.MaxValue));
+
+            var shell = Execute.ShellExecute("/usr/bin/xeyes", "");
+            var app = Execute.AppExecute("/bin/sh", "-c true");
+            Assert.True(app.WaitForExit(5000));
+            Assert.Equal(0, app.ExitCode);
+            Assert.Equal("/usr/bin/xeyes", ProcessInfo.GetExecutablePathAboveApi(shell.Id));
+            shell.Kill();
+            Assert.Throws<FileNotFoundException>(() => Execute.ShellExecute("/no/such/program", ""));
+        }
+
+        [Fact]
+        public async Task StartRejectsWindowsOfAnotherFilterTitleOrClass()
+        {
+            _control.Execute.TimeOut = 1500;
+            var filter = App("xlogo", "a");
+            filter.Filter = "^nomatch$";
+            var wrongClass = App("xlogo", "a");
+            wrongClass.Name = "class";
+            wrongClass.IsWindowClassEnable = true;
+            wrongClass.ClassName = "XClock";
+            var title = App("xlogo", "a");
+            title.Name = "title";
+            title.IsWindowTitleEnable = true;
+            title.Title = "xlo*";
+            Assert.True(ControlHelper.ExistDuplicate(new IControl[] { filter, wrongClass, title }));
+
+            var infos = await Start(filter, wrongClass, title);
+
+            Assert.Equal(0, infos[0].Handle);
+            Assert.Equal(0, infos[1].Handle);
+            Assert.Equal("XLogo", infos[2].ClassName);
+            Assert.Equal((IntPtr)infos[2].Handle, ControlHelper.FoundHandleInListVia_ClassName_Handle(title));
+        }
+
+        [Fact]
+        public void A7_LoggerRaisesItsEventsAndRotatesItsFile()
+        {
+            var messages = new ConcurrentBag<string>();
+            Logger.Log += (s, m) => messages.Add(m);
+            Logger.ErrorLog += (s, m) => messages.Add("error " + m);
+            Logger.Write("written");
+            Logger.WriteError("failed");
+            Assert.Contains("written", messages);
+            Assert.Contains("error failed", messages);
+
+            Logger.LogFileDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+            var files = Directory.GetFiles(Logger.LogFileDirectory);
+            Logger.WriteToFile(new string('x', 700 * 1024));
+            Logger.WriteToFile("second");
+            Assert.Single(Directory.GetFiles(Logger.LogFileDirectory), f => f.EndsWith("-LogFile.txt"));
+            Logger.WriteToFile(new string('y', 700 * 1024));
+            var names = Directory.GetFiles(Logger.LogFileDirectory).Select(Path.GetFileName).ToArray();
+            Assert.Single(names);
+            Assert.EndsWith("-LogFile-Backup.txt", names[0]);
+        }
+
+        [Fact]
+        public void WildcardTitlesDuplicatesAndPathsFollowTheirRules()
+        {
+            var window = new ProcessWindowInfo { Title = "Editor", ClassName = "Notepad" };
+            var control = new ProcessWindowControl { IsWindowTitleEnable = true, Title = "Edi*" };
+            Assert.True(ControlHelper.Exist_ClassName_Handle(control, window));
+            control.Title = "E*";
+            Assert.False(ControlHelper.Exist_ClassName_Handle(control, window));
+            control.Title = "Editor";
+            control.IsWindowClassEnable = true;
+            control.ClassName = "Other";
+            Assert.False(ControlHelper.Exist_ClassName_Handle(control, window));
+            Assert.True(ControlHelper.Exist_ClassName_Handle(new ProcessWindowControl(), window));
+
+            Assert.False(ControlHelper.ExistDuplicate(new IControl[] { App("xlogo", "a"), App("xclock", "a") }));
+            Assert.Equal("EditorOther", ControlHelper.GetFilterViaTitleAndClassName(control));
+            Assert.Equal(@"C:\Windows\System32\cmd.exe", ControlHelper.PathCorrection(@"C:\Windows\SysWOW64\cmd.exe"));
+            Assert.Equal("/usr/bin/xlogo", ControlHelper.PathCorrection("/usr/bin/xlogo"));
+        }
+    }
+}

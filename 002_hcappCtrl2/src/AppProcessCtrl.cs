@@ -28,7 +28,7 @@ public class AppProcessCtrl
     /// Unknown commands get Code.F with "not command"; IsAppCtrl answers with an empty success
     /// packet.
     /// </summary>
-    private async Task<IPacketData> CommandFunc(Packet packet)
+    internal async Task<IPacketData> CommandFunc(Packet packet)
     {
         var packetData = new PacketData();
         switch (packet.Command)

@@ -32,7 +32,7 @@ public partial class AppWindowCtrl
     /// Handles a monitoring request: replies "Aleady exists" for a known path, "Illegal path" when
     /// CheckPath fails, or watches the folder until a matching window appears.
     /// </summary>
-    private async void CommandA(Packet packet, Client client)
+    internal async void CommandA(Packet packet, Client client)
     {
         await Task.Run(() =>
         {
@@ -140,7 +140,7 @@ public partial class AppWindowCtrl
         });
     }
 
-    private async Task<IPacketData> CommandFunc(Packet packet)
+    internal async Task<IPacketData> CommandFunc(Packet packet)
     {
         var packetData = new PacketData();
         switch (packet.Command)
@@ -211,7 +211,7 @@ public partial class AppWindowCtrl
         _processInfo!.GetWindowInfo(handle, out var pid, out var path, out var top, out var left, out var height,
             out var width);
         // A pid of 0 means the handle matched no window, so null is returned.
-        if (pid == 0) return null;
+        if (pid == IntPtr.Zero) return null;
         return new WindowInfoM
         {
             Handle = handle.ToInt32(),

@@ -7,7 +7,7 @@ namespace brarenex.pipe.example
 {
     /// <summary>
     /// Starts the pipe server as the monitor, prints what clients register, broadcast and answer,
-    /// and sends each request typed on its input: target command [data2] [json].
+    /// and sends each request typed on its input: target command [json], or target command data2 json.
     /// </summary>
     internal static class Program
     {
@@ -34,13 +34,12 @@ namespace brarenex.pipe.example
                     RequestId = ++requestId
                 };
                 var rest = parts.Length > 2 ? parts[2].Split(new[] { ' ' }, 2) : new string[0];
-                if (rest.Length > 0 && int.TryParse(rest[0], out var data2))
+                if (rest.Length == 2 && int.TryParse(rest[0], out var data2))
                 {
                     packet.Data2 = data2;
-                    rest = rest.Length > 1 ? new[] { rest[1] } : new string[0];
+                    packet.Data1 = JToken.Parse(rest[1]);
                 }
-                else if (rest.Length > 0) rest = new[] { parts[2] };
-                if (rest.Length > 0) packet.Data1 = JToken.Parse(rest[0]);
+                else if (rest.Length > 0) packet.Data1 = JToken.Parse(parts[2]);
                 Console.WriteLine(server.Send(packet) ? "sent " + requestId : "no client " + parts[0]);
             }
             server.Stop();

@@ -91,5 +91,52 @@ namespace hc_appControl.Control_WindowAndProgram {
 
             return (int) pbi.InheritedFromUniqueProcessId;
         }
+
+        /// <summary>The process that owns the window; null when the handle is no window.</summary>
+        public Process FindProcessWithWindowHandle(int handle, out int processId) {
+            WinApi.GetWindowThreadProcessId(handle, out processId);
+            try {
+                return processId == 0 ? null : Process.GetProcessById(processId);
+            }
+            catch (ArgumentException) {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// The processes running the program at path, newest first. With can3 a process is returned
+        /// only when it is the one such process; without, the newest.
+        /// </summary>
+        public Process FindProcessWithPath(string path, out List<Process> processes, bool can3) {
+            processes = GetProcessIdFromProgramPath2(ControlHelper.PathCorrection(path ?? ""))
+                .OrderByDescending(p => p.StartTime).ToList();
+            return can3 ? (processes.Count == 1 ? processes[0] : null) : processes.FirstOrDefault();
+        }
+
+        /// <summary>The window's process, program and rectangle; pid stays 0 when it is no window.</summary>
+        public void GetWindowInfo(IntPtr handle, out IntPtr pid, out string path, out int top, out int left,
+                                  out int height, out int width) {
+            pid = IntPtr.Zero;
+            path = string.Empty;
+            top = left = height = width = 0;
+            if (!WinApi.IsWindow(handle) || !WinApi.GetWindowRect(handle, out var rect)) return;
+            pid = (IntPtr) GetWindowProcessId(handle);
+            path = GetExecutablePathAboveApi(pid.ToInt32());
+            top = rect.Top;
+            left = rect.Left;
+            height = rect.Bottom - rect.Top;
+            width = rect.Right - rect.Left;
+        }
+
+        /// <summary>Each top-level window with its place in the Z order, 0 at the top; visibleOnly leaves out hidden ones.</summary>
+        public Dictionary<IntPtr, int> GetWindowHandleAndZOrder(bool visibleOnly) {
+            return WindowInfo.GetListAllWindowsHandle3().Where(w => !visibleOnly || WinApi.IsWindowVisible(w.Key))
+                .ToDictionary(w => w.Key, w => w.Value);
+        }
+
+        /// <summary>The window's place in the Z order; -1 when it is no current window.</summary>
+        public int GetZOrder(int handle) {
+            return GetWindowHandleAndZOrder(false).TryGetValue((IntPtr) handle, out var zOrder) ? zOrder : -1;
+        }
     }
 }

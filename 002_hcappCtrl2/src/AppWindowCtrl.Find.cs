@@ -1,0 +1,43 @@
+using System;
+using System.IO;
+using System.Linq;
+using hc_appControl.Control_WindowAndProgram;
+using hc_appControl.ControlMonitoring;
+
+namespace hc_appCtrl2;
+
+public partial class AppWindowCtrl
+{
+    /// <summary>Watches the folder of the program at path; while it is no folder, the nearest one that is.</summary>
+    public FolderWatcher StartMonitoring(string path)
+    {
+        var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
+        while (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder)) folder = Path.GetDirectoryName(folder);
+        return new FolderWatcher(string.IsNullOrEmpty(folder) ? Path.GetPathRoot(path)! : folder!);
+    }
+
+    /// <summary>
+    /// The given window while it is one; else the top window whose program is path (any when path
+    /// is empty) and whose title and class are those given (any when empty).
+    /// </summary>
+    public IntPtr FindHandle(string path, string? title, string className, int winHandle, bool visibleOnly)
+    {
+        if (winHandle != 0 && _processInfo!.GetZOrder(winHandle) != -1)
+            return (IntPtr)winHandle;
+
+        return _processInfo!.GetWindowHandleAndZOrder(visibleOnly).OrderBy(w => w.Value).Select(w => w.Key)
+            .FirstOrDefault(handle =>
+                (string.IsNullOrEmpty(title) || WindowInfo.Title(handle) == title) &&
+                (string.IsNullOrEmpty(className) || WindowInfo.ClassName(handle) == className) &&
+                (string.IsNullOrEmpty(path) || string.Equals(path,
+                    ProcessInfo.GetExecutablePathAboveApi(ProcessInfo.GetWindowProcessId(handle)),
+                    StringComparison.OrdinalIgnoreCase)));
+    }
+
+    /// <summary>The window and its Z order; a null Z order when it is no current window.</summary>
+    public (IntPtr Handle, int? ZOrder) SearchWindow(IntPtr handle)
+    {
+        var zOrder = _processInfo!.GetZOrder(handle.ToInt32());
+        return (handle, zOrder == -1 ? null : zOrder);
+    }
+}

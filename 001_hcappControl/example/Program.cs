@@ -29,7 +29,6 @@ namespace hc_appControl.example
 
             var control = new Control();
             Logger.ErrorLog += (s, e) => Console.WriteLine("error: " + e);
-            if (Environment.GetEnvironmentVariable("HC_LOG") != null) Logger.Log += (s, e) => Console.WriteLine("log: " + e);
             control.Execute.FoundWindowEvent += (s, i) => Console.WriteLine(
                 $"found {i.Name}: handle {i.Handle} \"{i.Title}\" {i.ClassName} pid {i.ProcessIdViaWindow} {i.PathProgramViaWindow}");
             control.Monitoring.AppInfoListChanged += (s, e) => Console.WriteLine("changed: " + Describe(e.AppInfoList));

@@ -44,12 +44,13 @@ namespace tests
     {
         private static int _requestId;
         private readonly AppCtrl2Fixture _fixture;
-        private readonly Process _xlogo = Process.Start("/usr/bin/xlogo");
+        private readonly Process _xlogo;
 
         public AppCtrl2Tests(AppCtrl2Fixture fixture)
         {
             _fixture = fixture;
             Assert.True(AppControlTests.WaitFor(() => _fixture.Registered.Count == 3, 20000));
+            _xlogo = Process.Start("/usr/bin/xlogo");
         }
 
         public void Dispose() => _xlogo.Kill();

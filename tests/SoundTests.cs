@@ -87,8 +87,14 @@ namespace tests
         public void PlaytimeLongerThanTheSoundReplaysItUntilThen()
         {
             _player.Play(Tone(0.4), 1);
-            Thread.Sleep(1300);
-            Assert.True(WaitFor(() => !_player.IsPlaying));
+            Thread.Sleep(1000);
+            // stopped for good: no replay has started another output file for 300 ms
+            Assert.True(WaitFor(() =>
+            {
+                var files = Directory.GetFiles(_folder).Length;
+                Thread.Sleep(300);
+                return !_player.IsPlaying && files == Directory.GetFiles(_folder).Length;
+            }));
 
             var outputs = Outputs();
             Assert.True(outputs.Length >= 3, string.Join(",", outputs));

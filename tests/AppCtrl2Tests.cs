@@ -107,6 +107,12 @@ namespace tests
         public async Task C3_WindowRequestsFindMoveHideAndDescribeTheWindow()
         {
             var handle = await Handle();
+            // the search for a window that is not there goes on for about 60 s: it holds no later request
+            Assert.True(_fixture.Server.Send(new Packet
+            {
+                IdReceiver = "AppWindowCtrl", Command = Command.GetWindowHandle, RequestId = ++_requestId,
+                Data1 = JToken.FromObject(new { Path = "/no/such/program" })
+            }));
             var tab = await Ask("AppWindowCtrl", Command.GetWindowHandle, new { Path = "tab", WinHandle = 77 });
             Assert.Equal(77, (int)(await tab.Data1Async<JObject>())["WinHandle"]);
 

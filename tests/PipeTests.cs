@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using System.Linq;
 using System.Threading.Tasks;
 using brarenex.pipe;
 using Xunit;
@@ -85,6 +86,26 @@ namespace tests
             Assert.Equal("client not connected: b", packet.Data1);
         }
 
+        [Fact]
+        public async Task ClientsWaitingForTheServerAllRegisterOnceItStarts()
+        {
+            var pipeName = _pipeName + "w";
+            var clients = Enumerable.Range(0, 8).Select(i => new Client("w" + i, "g") { PipeName = pipeName }).ToList();
+            var registered = clients.Select(c => c.Connect()).ToList();
+            await Task.Delay(500);
+            var server = new Server(pipeName);
+            server.Start();
+            try
+            {
+                await Task.WhenAll(registered).WithTimeout();
+            }
+            finally
+            {
+                clients.ForEach(c => c.Close());
+                server.Stop();
+            }
+        }
+
         [Theory]
         [InlineData(-1, 0)]
         [InlineData(100, 10)]
@@ -101,7 +122,6 @@ namespace tests
             raw.Dispose();
             var a = await Connect("a");
             Assert.True(a.IsConnected);
-            Assert.DoesNotContain("", _server.Clients);
         }
     }
 

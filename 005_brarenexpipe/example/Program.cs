@@ -28,19 +28,26 @@ namespace brarenex.pipe.example
             {
                 var parts = line.Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries);
                 if (parts.Length < 2) continue;
-                var packet = new Packet
+                try
                 {
-                    IdReceiver = parts[0], Command = (Command)Enum.Parse(typeof(Command), parts[1], true),
-                    RequestId = ++requestId
-                };
-                var rest = parts.Length > 2 ? parts[2].Split(new[] { ' ' }, 2) : new string[0];
-                if (rest.Length == 2 && int.TryParse(rest[0], out var data2))
-                {
-                    packet.Data2 = data2;
-                    packet.Data1 = JToken.Parse(rest[1]);
+                    var packet = new Packet
+                    {
+                        IdReceiver = parts[0], Command = (Command)Enum.Parse(typeof(Command), parts[1], true),
+                        RequestId = ++requestId
+                    };
+                    var rest = parts.Length > 2 ? parts[2].Split(new[] { ' ' }, 2) : new string[0];
+                    if (rest.Length == 2 && int.TryParse(rest[0], out var data2))
+                    {
+                        packet.Data2 = data2;
+                        packet.Data1 = JToken.Parse(rest[1]);
+                    }
+                    else if (rest.Length > 0) packet.Data1 = JToken.Parse(parts[2]);
+                    Console.WriteLine(server.Send(packet) ? "sent " + requestId : "no client " + parts[0]);
                 }
-                else if (rest.Length > 0) packet.Data1 = JToken.Parse(parts[2]);
-                Console.WriteLine(server.Send(packet) ? "sent " + requestId : "no client " + parts[0]);
+                catch (Exception e) when (e is ArgumentException || e is JsonReaderException)
+                {
+                    Console.WriteLine("not sent: " + e.Message);
+                }
             }
             server.Stop();
         }

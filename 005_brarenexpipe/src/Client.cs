@@ -95,7 +95,8 @@ namespace brarenex.pipe
 
             if (packet.PacketType == PacketType.Req)
                 lock (_requesters) _requesters[packet.RequestId] = packet.IdSender;
-            DataReceived?.Invoke(this, new PipeEventArgs(packet));
+            // handed on, so that a slow handler holds no later packet
+            Task.Run(() => DataReceived?.Invoke(this, new PipeEventArgs(packet)));
         }
 
         /// <summary>

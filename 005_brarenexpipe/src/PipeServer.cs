@@ -28,6 +28,11 @@ namespace brarenex.pipe
                              PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0,
                              Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
             _source = new CancellationTokenSource();
+        }
+
+        /// <summary>Waits for a client; called once the events are joined, since a waiting client may come at once.</summary>
+        public void Start()
+        {
             _pipeStream.BeginWaitForConnection(PipeConnected, null);
         }
 
@@ -48,9 +53,9 @@ namespace brarenex.pipe
             {
                 _pipeStream.EndWaitForConnection(ar);
             }
-            catch (Exception ex) // closed before a client came
+            catch (Exception ex) // closed before a client came: an error only when not closed by this side
             {
-                PipeError?.Invoke(this, "connect " + ex.Message);
+                if (!_source.IsCancellationRequested) PipeError?.Invoke(this, "connect " + ex.Message);
                 return;
             }
                 Thread.Sleep(50);  // give the client a moment to catch up
@@ -163,7 +168,7 @@ namespace brarenex.pipe
                     }
                     catch (Exception ex)
                     {
-                        PipeError?.Invoke(this, "read " + ex.Message);
+                        if (!_source.IsCancellationRequested) PipeError?.Invoke(this, "read " + ex.Message);
                     }
                 }
             }

@@ -32,16 +32,6 @@ namespace brarenex.pipe
         public event EventHandler<Packet> DataReceived;
         public event EventHandler<string> Error;
 
-        public IEnumerable<string> Clients
-        {
-            get
-            {
-                lock (_connections)
-                    return _connections.Select(c => c.ConnectionInfoData.ConnectionName)
-                        .Where(n => !string.IsNullOrEmpty(n)).ToList();
-            }
-        }
-
         public void Start()
         {
             _stopped = false;
@@ -68,6 +58,7 @@ namespace brarenex.pipe
                 pipeServer.Close();
             };
             pipeServer.PipeError += (s, e) => Error?.Invoke(this, e);
+            pipeServer.Start();
         }
 
         /// <summary>Sends a packet from the monitor to the client named by IdReceiver.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Threading.Tasks;
 using brarenex.pipe;
@@ -15,6 +16,7 @@ namespace tests
     [Collection("pipe")]
     public class ServiceTests : IDisposable
     {
+        private readonly string _pipeName = "svc" + Guid.NewGuid().ToString("N");
         private readonly Server _server;
         private readonly TestService _service = new TestService();
         private readonly TaskCompletionSource<string> _registered = new TaskCompletionSource<string>();
@@ -23,18 +25,15 @@ namespace tests
         {
             public void Start() => OnStart(new string[0]);
             public void Stop() => OnStop();
-            public void Pause() => OnPause();
         }
 
         public ServiceTests()
         {
-            var pipeName = "svc" + Guid.NewGuid().ToString("N");
-            Client.DefaultPipeName = pipeName;
-            Logger.LogFileDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), pipeName)).FullName;
-            _server = new Server(pipeName);
+            Client.DefaultPipeName = _pipeName;
+            Logger.LogFileDirectory = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), _pipeName)).FullName;
+            _server = new Server(_pipeName);
             _server.ClientRegistered += (s, name) => _registered.TrySetResult(name);
             _server.Start();
-            _service.Start();
         }
 
         public void Dispose()
@@ -44,16 +43,24 @@ namespace tests
         }
 
         [Fact]
-        public async Task V1_ServiceStartsItsPipeAndLogsPauseAndStop()
+        public async Task V1_ServiceUnderMonoServiceStartsItsPipeAndLogsPauseContinueAndStop()
         {
-            Assert.Equal("3", await _registered.Task.WithTimeout());
-            _service.Pause();
-            _service.Stop();
+            var folder = Path.GetDirectoryName(typeof(Service1).Assembly.Location);
+            var log = Path.Combine(folder, "hc_systemSvc-LogFile.txt");
+            var lockFile = Path.Combine(Path.GetTempPath(), _pipeName + ".lock");
+            File.Delete(log);
+            var start = new ProcessStartInfo("mono-service", $"-l:{lockFile} -d:{folder} hc_systemSvc.exe") { UseShellExecute = false };
+            start.EnvironmentVariables["BRARENEX_PIPE"] = _pipeName;
+            Process.Start(start).WaitForExit();
 
-            var log = File.ReadAllText(Path.Combine(Logger.LogFileDirectory, "hc_systemSvc-LogFile.txt"));
-            Assert.Contains("SystemStart start", log);
-            Assert.Contains("OnPause", log);
-            Assert.Contains("SystemStart stop", log);
+            Assert.Equal("3", await _registered.Task.WithTimeout());
+            var pid = File.ReadAllText(lockFile).Trim();
+            foreach (var (signal, line) in new[] { ("USR1", "OnPause"), ("USR2", "OnContinue"), ("TERM", "SystemStart stop") })
+            {
+                Process.Start("kill", $"-{signal} {pid}").WaitForExit();
+                Assert.True(AppControlTests.WaitFor(() => File.ReadAllText(log).Contains(line)), line);
+            }
+            Assert.Contains("SystemStart start", File.ReadAllText(log));
         }
 
         [Fact]
@@ -61,6 +68,7 @@ namespace tests
         {
             var monitor = new TaskCompletionSource<Packet>();
             _server.DataReceived += (s, p) => monitor.TrySetResult(p);
+            _service.Start();
             await _registered.Task.WithTimeout();
 
             Assert.True(_server.Send(new Packet { IdReceiver = "3", Command = Command.License }));

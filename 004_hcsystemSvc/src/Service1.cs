@@ -14,6 +14,7 @@ namespace hc_systemSvc
         {
             InitializeComponent();
             CanHandleSessionChangeEvent = true;
+            CanPauseAndContinue = true;
         }
 
         protected override void OnStart(string[] args)

@@ -75,7 +75,8 @@ namespace hc_systemSvc.License.LicenseFile
 
         /// <summary>
         /// Whether Key is the signature of the content under the public half of CreateKey
-        /// (modulus P·Q), and, where CheckHardware, whether HardwareNumber is this machine's.
+        /// (modulus P·Q, the standard exponent 65537), and, where CheckHardware, whether
+        /// HardwareNumber is this machine's.
         /// </summary>
         public bool CheckLicense()
         {
@@ -89,7 +90,7 @@ namespace hc_systemSvc.License.LicenseFile
                 using (var rsa = new RSACryptoServiceProvider())
                 {
                     rsa.ImportParameters(new RSAParameters
-                        { Modulus = modulus, Exponent = key.Value.Exponent ?? new byte[] { 1, 0, 1 } });
+                        { Modulus = modulus, Exponent = new byte[] { 1, 0, 1 } });
                     return rsa.VerifyData(Encoding.UTF8.GetBytes(Content()), CryptoConfig.MapNameToOID("SHA256"),
                         Convert.FromBase64String(Key));
                 }

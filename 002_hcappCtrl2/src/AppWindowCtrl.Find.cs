@@ -8,13 +8,8 @@ namespace hc_appCtrl2;
 
 public partial class AppWindowCtrl
 {
-    /// <summary>Watches the folder of the program at path; while it is no folder, the nearest one that is.</summary>
-    public FolderWatcher StartMonitoring(string path)
-    {
-        var folder = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
-        while (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder)) folder = Path.GetDirectoryName(folder);
-        return new FolderWatcher(string.IsNullOrEmpty(folder) ? Path.GetPathRoot(path)! : folder!);
-    }
+    /// <summary>Watches the folder of the program at path.</summary>
+    public FolderWatcher StartMonitoring(string path) => new FolderWatcher(Path.GetDirectoryName(path)!);
 
     /// <summary>
     /// The given window while it is one; else the top window whose program is path (any when path

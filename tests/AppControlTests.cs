@@ -59,8 +59,11 @@ namespace tests
             var found = new ConcurrentBag<string>();
             _control.Execute.FoundWindowEvent += (s, i) => found.Add(i.Name);
 
-            var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
+            var xclock = App("xclock", "b");
+            xclock.Path = "xclock"; // a name on PATH: the started program's own path replaces it at once
+            var infos = await Start(App("xlogo", "a"), xclock);
 
+            Assert.Equal("/usr/bin/xclock", xclock.Path);
             Assert.Equal(new[] { "xclock", "xlogo" }, found.OrderBy(n => n));
             Assert.All(infos, i => Assert.True(WinApi.IsWindow((IntPtr)i.Handle)));
             Assert.Equal("XLogo", infos[0].ClassName);
@@ -92,7 +95,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task ActivateStartsAGoneWindowAgainAndHidesOrClosesTheBackground()
+        public async Task ActivateStartsAGoneOrHungWindowAgainAndHidesOrClosesTheBackground()
         {
             var hide = App("xclock", "b");
             hide.BackgroundHide = true;
@@ -100,22 +103,27 @@ namespace tests
             close.ProgramBackgroundAktive = false;
             var infos = await Start(App("xlogo", "a"), hide, close);
             var oldProcess = infos[0].ProcessIdViaWindow;
+            var oldHandle = infos[0].Handle;
             WindowControl.Close(infos[0].Handle);
             Assert.True(WaitFor(() => !WinApi.IsWindow((IntPtr)infos[0].Handle)));
-            // the X server gives a new client the id of the one that left: another client takes it first
-            var other = Process.Start("/usr/bin/xclock");
 
             await _control.Activate("a");
-            other.Kill();
 
             var xlogo = _control.AppInfoList.Single(i => i.Name == "xlogo");
             Assert.NotEqual(oldProcess, xlogo.ProcessIdViaWindow);
+            Assert.NotEqual(oldHandle, xlogo.Handle);
             Assert.True(WinApi.IsWindow((IntPtr)xlogo.Handle));
             Assert.True(WaitFor(() => !WinApi.IsWindowVisible((IntPtr)infos[1].Handle)));
             Assert.True(WaitFor(() => !WinApi.IsWindow((IntPtr)infos[2].Handle)));
 
             await _control.Activate("b", null, true);
             Assert.True(WaitFor(() => WinApi.IsWindowVisible((IntPtr)infos[1].Handle)));
+
+            var hung = xlogo.ProcessIdViaWindow;
+            Process.Start("kill", "-STOP " + hung).WaitForExit();
+            await _control.Activate("a");
+            Assert.NotEqual(hung, _control.AppInfoList.Single(i => i.Name == "xlogo").ProcessIdViaWindow);
+            Process.Start("kill", "-KILL " + hung).WaitForExit();
         }
 
         [Fact]

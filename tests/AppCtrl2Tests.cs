@@ -82,6 +82,8 @@ namespace tests
             var handle = await Handle();
             var byWindow = await Ask("AppProcessCtrl", Command.GetProcessInfo, new { WinHandleCtrl = handle });
             Assert.Equal(_xlogo.Id, (int)(await byWindow.Data1Async<JObject>())["ProcessId"]);
+            var noWindow = await Ask("AppProcessCtrl", Command.GetProcessInfo, new { WinHandleCtrl = 12345 });
+            Assert.Equal(0, (int)(await noWindow.Data1Async<JObject>())["ProcessId"]);
 
             var second = Process.Start("/usr/bin/xlogo");
             try
@@ -122,13 +124,15 @@ namespace tests
             Assert.Equal(_xlogo.Id, (int)info["Pid"]);
             Assert.Equal("/usr/bin/xlogo", (string)info["Path"]);
             Assert.Equal(200, (int)info["Height"]);
-            Assert.InRange((int)info["Left"], (1280 - 300) / 2 - 5, (1280 - 300) / 2 + 5);
+            Assert.Equal((1280 - 300) / 2, (int)info["Left"]);
+            Assert.Equal(10, (int)info["Top"]);
             Assert.Null((await Ask("AppWindowCtrl", Command.GetWindowInfo, 12345)).Data1);
 
             await Ask("AppWindowCtrl", Command.HideWindow, new { Path = "tab", WinHandle = handle }, 1);
             Assert.False(WinApi.IsWindowVisible((IntPtr)handle));
             await Ask("AppWindowCtrl", Command.HideWindow, new { Path = "tab", WinHandle = handle });
             Assert.True(WinApi.IsWindowVisible((IntPtr)handle));
+            Assert.True(AppControlTests.WaitFor(() => WinApi.GetWindowRect((IntPtr)handle, out var r) && r.Left == (1280 - 300) / 2 && r.Top == 10));
 
             var unknown = await Ask("AppWindowCtrl", Command.IsAppCtrl);
             Assert.Equal(Code.F, unknown.Code);

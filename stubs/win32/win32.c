@@ -2,8 +2,9 @@
  * Stand-in for the Windows desktop and process API that the project's own DllImports of
  * user32.dll, kernel32.dll and ntdll.dll import, built into libuser32.so, libkernel32.so and
  * libntdll.so. Windows are the top-level X11 client windows of the display in $DISPLAY, managed by
- * an EWMH window manager (openbox here); a window handle is the client's X window id. Processes
- * come from /proc. Only the functions the project imports.
+ * an EWMH window manager (openbox here); a window handle is a number of the window's own that no
+ * later window takes (see handle_of). Processes come from /proc. Only the functions the project
+ * imports.
  */
 #include <X11/Xatom.h>
 #include <X11/Xlib.h>
@@ -110,6 +111,43 @@ static int list_windows(Display *d, Window **out)
     return count;
 }
 
+/* A window's handle: a number given to each client window when first seen, kept in its property
+ * _HC_HANDLE and counted on the root window (under a server grab), so that every process gives the
+ * same handle and a later window, even one with the X id of a window gone, a new one. */
+static HWND handle_of(Display *d, Window w)
+{
+    long h = w ? card(d, w, "_HC_HANDLE", XA_CARDINAL, 0) : 0;
+    if (h || !w) return (HWND)h;
+    XGrabServer(d);
+    h = card(d, w, "_HC_HANDLE", XA_CARDINAL, 0);
+    if (!h) {
+        Window root = DefaultRootWindow(d);
+        h = card(d, root, "_HC_NEXT_HANDLE", XA_CARDINAL, 0x10000) + 2;
+        XChangeProperty(d, root, atom(d, "_HC_NEXT_HANDLE"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&h, 1);
+        XChangeProperty(d, w, atom(d, "_HC_HANDLE"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&h, 1);
+    }
+    XUngrabServer(d);
+    XSync(d, False);
+    return (HWND)h;
+}
+
+/* The client window of a handle, 0 when it names none; the last ones found are remembered. */
+static Window window_of(Display *d, HWND h)
+{
+    static struct { HWND h; Window w; } known[64];
+    static int next;
+    Window *list, found = 0; int n;
+    if (!h) return 0;
+    for (int i = 0; i < 64; i++)
+        if (known[i].h == h && card(d, known[i].w, "_HC_HANDLE", XA_CARDINAL, 0) == (long)h) return known[i].w;
+    n = list_windows(d, &list);
+    for (int i = 0; i < n && !found; i++)
+        if (card(d, list[i], "_HC_HANDLE", XA_CARDINAL, 0) == (long)h) found = list[i];
+    free(list);
+    if (found) { known[next].h = h; known[next].w = found; next = (next + 1) % 64; }
+    return found;
+}
+
 static int utf16(const char *s, uint16_t *buf, int max)
 {
     int n = 0;
@@ -141,6 +179,7 @@ BOOL EnumWindows(EnumProc proc, intptr_t param)
     Display *d = dpy(); Window *list; int n;
     if (!d) return 0;
     n = list_windows(d, &list);
+    for (int i = 0; i < n; i++) list[i] = handle_of(d, list[i]);
     done();
     for (int i = 0; i < n && proc(list[i], param); i++) {}
     free(list);
@@ -151,7 +190,7 @@ int GetWindowTextW(HWND hwnd, uint16_t *buf, int max)
 {
     Display *d = dpy(); int n = 0;
     if (!d) return 0;
-    char *name = title(d, (Window)(uint32_t)hwnd);
+    char *name = title(d, window_of(d, hwnd));
     if (name) { n = utf16(name, buf, max); XFree(name); } else if (max > 0) buf[0] = 0;
     done();
     return n;
@@ -167,7 +206,7 @@ int GetClassNameW(HWND hwnd, uint16_t *buf, int max)
 {
     Display *d = dpy(); XClassHint hint; int n = 0;
     if (!d) return 0;
-    if (XGetClassHint(d, (Window)(uint32_t)hwnd, &hint)) {
+    if (XGetClassHint(d, window_of(d, hwnd), &hint)) {
         n = utf16(hint.res_class ? hint.res_class : "", buf, max);
         XFree(hint.res_name); XFree(hint.res_class);
     }
@@ -190,33 +229,35 @@ static long window_pid(Display *d, Window w)
 uint32_t GetWindowThreadProcessId(HWND hwnd, uint32_t *pid)
 {
     Display *d = dpy(); long value = 0;
-    if (d) { value = window_pid(d, (Window)(uint32_t)hwnd); done(); }
+    if (d) { Window w = window_of(d, hwnd); value = w ? window_pid(d, w) : 0; done(); }
     if (pid) *pid = (uint32_t)value;
     return (uint32_t)value;
 }
 
 BOOL IsWindow(HWND hwnd)
 {
-    Display *d = dpy(); XWindowAttributes a; BOOL ok = 0;
-    if (!d || !(uint32_t)hwnd) { if (d) done(); return 0; }
-    ok = XGetWindowAttributes(d, (Window)(uint32_t)hwnd, &a) != 0;
+    Display *d = dpy(); BOOL ok;
+    if (!d) return 0;
+    ok = window_of(d, hwnd) != 0;
     done();
     return ok;
 }
 
 BOOL IsWindowVisible(HWND hwnd)
 {
-    Display *d = dpy(); BOOL visible;
+    Display *d = dpy(); Window w; BOOL visible;
     if (!d) return 0;
-    visible = !hidden(d, (Window)(uint32_t)hwnd);
+    w = window_of(d, hwnd);
+    visible = w && !hidden(d, w);
     done();
     return visible;
 }
 
 BOOL IsIconic(HWND hwnd)
 {
-    Display *d = dpy(); Window w = (Window)(uint32_t)hwnd; BOOL iconic;
+    Display *d = dpy(); Window w; BOOL iconic;
     if (!d) return 0;
+    w = window_of(d, hwnd);
     iconic = !hidden(d, w) && (card(d, w, "WM_STATE", AnyPropertyType, 0) == IconicState || has_state(d, w, "_NET_WM_STATE_HIDDEN"));
     done();
     return iconic;
@@ -224,8 +265,9 @@ BOOL IsIconic(HWND hwnd)
 
 BOOL IsZoomed(HWND hwnd)
 {
-    Display *d = dpy(); Window w = (Window)(uint32_t)hwnd; BOOL zoomed;
+    Display *d = dpy(); Window w; BOOL zoomed;
     if (!d) return 0;
+    w = window_of(d, hwnd);
     zoomed = has_state(d, w, "_NET_WM_STATE_MAXIMIZED_VERT") && has_state(d, w, "_NET_WM_STATE_MAXIMIZED_HORZ");
     done();
     return zoomed;
@@ -233,10 +275,10 @@ BOOL IsZoomed(HWND hwnd)
 
 BOOL GetWindowRect(HWND hwnd, RECT *rect)
 {
-    Display *d = dpy(); XWindowAttributes a; Window child; int x, y; BOOL ok = 0;
+    Display *d = dpy(); XWindowAttributes a; Window w, child; int x, y; BOOL ok = 0;
     if (!d) return 0;
-    if (XGetWindowAttributes(d, (Window)(uint32_t)hwnd, &a)
-        && XTranslateCoordinates(d, (Window)(uint32_t)hwnd, DefaultRootWindow(d), 0, 0, &x, &y, &child)) {
+    w = window_of(d, hwnd);
+    if (w && XGetWindowAttributes(d, w, &a) && XTranslateCoordinates(d, w, DefaultRootWindow(d), 0, 0, &x, &y, &child)) {
         rect->left = x; rect->top = y; rect->right = x + a.width; rect->bottom = y + a.height;
         ok = 1;
     }
@@ -248,7 +290,7 @@ HWND GetForegroundWindow(void)
 {
     Display *d = dpy(); long w;
     if (!d) return 0;
-    w = card(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0);
+    w = (long)handle_of(d, (Window)card(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0));
     done();
     return (HWND)w;
 }
@@ -274,37 +316,56 @@ static void set_state(Display *d, Window w, int add, const char *s1, const char 
 
 static void activate(Display *d, Window w) { message(d, w, "_NET_ACTIVE_WINDOW", 2, CurrentTime, 0, 0, 0); }
 
+/* Moves and sizes the client window so that its inside stands at x, y: the frame goes there less its extents. */
+static void move_resize(Display *d, Window w, int x, int y, int cx, int cy, int move, int size)
+{
+    unsigned long n; long *extents = (long *)prop(d, w, "_NET_FRAME_EXTENTS", XA_CARDINAL, &n);
+    if (extents && n == 4) { x -= (int)extents[0]; y -= (int)extents[2]; }
+    if (extents) XFree(extents);
+    message(d, w, "_NET_MOVERESIZE_WINDOW", 1 /* north-west */ | (move ? 0x300 : 0) | (size ? 0xC00 : 0) | (2 << 12),
+            x, y, cx, cy);
+}
+
 BOOL SetForegroundWindow(HWND hwnd)
 {
-    Display *d = dpy(); XWindowAttributes a; BOOL ok;
+    Display *d = dpy(); Window w; BOOL ok;
     if (!d) return 0;
-    ok = XGetWindowAttributes(d, (Window)(uint32_t)hwnd, &a) != 0;
-    if (ok) activate(d, (Window)(uint32_t)hwnd);
+    w = window_of(d, hwnd);
+    ok = w != 0;
+    if (ok) activate(d, w);
     done();
     return ok;
 }
 
+/* Maps a hidden window again at the place it had (_HC_HIDDEN: 1, x, y). */
 static void show(Display *d, Window w)
 {
-    if (hidden(d, w)) {
+    unsigned long n; long *place = (long *)prop(d, w, "_HC_HIDDEN", XA_CARDINAL, &n);
+    if (place && place[0]) {
         XDeleteProperty(d, w, atom(d, "_HC_HIDDEN"));
         XMapWindow(d, w);
         XSync(d, False);
         usleep(100000);
+        if (n == 3) move_resize(d, w, (int)place[1], (int)place[2], 0, 0, 1, 0);
     }
+    if (place) XFree(place);
 }
 
 /* SW_HIDE 0, SW_SHOWNORMAL 1, SW_SHOWMINIMIZED 2, SW_SHOWMAXIMIZED 3, SW_SHOW 5, SW_MINIMIZE 6, SW_RESTORE 9 */
 BOOL ShowWindow(HWND hwnd, int cmd)
 {
-    Display *d = dpy(); Window w = (Window)(uint32_t)hwnd; BOOL was;
+    Display *d = dpy(); Window w; BOOL was;
     if (!d) return 0;
+    w = window_of(d, hwnd);
+    if (!w) { done(); return 0; }
     was = !hidden(d, w);
     switch (cmd) {
     case 0:
         if (was) {
-            long one = 1;
-            XChangeProperty(d, w, atom(d, "_HC_HIDDEN"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&one, 1);
+            long place[3] = { 1, 0, 0 }; int x = 0, y = 0; Window child;
+            XTranslateCoordinates(d, w, DefaultRootWindow(d), 0, 0, &x, &y, &child);
+            place[1] = x; place[2] = y;
+            XChangeProperty(d, w, atom(d, "_HC_HIDDEN"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)place, 3);
             XWithdrawWindow(d, w, DefaultScreen(d));
         }
         break;
@@ -339,13 +400,13 @@ BOOL ShowWindow(HWND hwnd, int cmd)
 
 BOOL SetWindowPos(HWND hwnd, HWND after, int x, int y, int cx, int cy, uint32_t flags)
 {
-    Display *d = dpy(); Window w = (Window)(uint32_t)hwnd; XWindowAttributes a;
+    Display *d = dpy(); Window w; XWindowAttributes a;
     if (!d) return 0;
-    if (!XGetWindowAttributes(d, w, &a)) { done(); return 0; }
+    w = window_of(d, hwnd);
+    if (!w || !XGetWindowAttributes(d, w, &a)) { done(); return 0; }
     if (!(flags & SWP_NOMOVE) || !(flags & SWP_NOSIZE)) {
         set_state(d, w, 0, "_NET_WM_STATE_MAXIMIZED_VERT", "_NET_WM_STATE_MAXIMIZED_HORZ");
-        unsigned long gravity = 10 /* static */ | (!(flags & SWP_NOMOVE) ? 0x300 : 0) | (!(flags & SWP_NOSIZE) ? 0xC00 : 0);
-        message(d, w, "_NET_MOVERESIZE_WINDOW", gravity | (2 << 12), x, y, cx, cy);
+        move_resize(d, w, x, y, cx, cy, !(flags & SWP_NOMOVE), !(flags & SWP_NOSIZE));
     }
     if (!(flags & SWP_NOZORDER)) {
         intptr_t place = (intptr_t)after;
@@ -361,10 +422,11 @@ BOOL SetWindowPos(HWND hwnd, HWND after, int x, int y, int cx, int cy, uint32_t 
 /* WM_CLOSE asks the window manager to close the window. */
 BOOL PostMessageW(HWND hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
 {
-    Display *d = dpy(); Window w = (Window)(uint32_t)hwnd; XWindowAttributes a; BOOL ok;
+    Display *d = dpy(); Window w; BOOL ok;
     (void)wparam; (void)lparam;
     if (!d) return 0;
-    ok = XGetWindowAttributes(d, w, &a) != 0;
+    w = window_of(d, hwnd);
+    ok = w != 0;
     if (ok && msg == 0x10) {
         if (hidden(d, w)) {
             Atom protocol = atom(d, "WM_DELETE_WINDOW");
@@ -381,15 +443,27 @@ BOOL PostMessageW(HWND hwnd, uint32_t msg, uintptr_t wparam, intptr_t lparam)
     return ok;
 }
 
+static ssize_t read_proc(uint32_t pid, const char *name, char *buf, size_t size)
+{
+    char path[64]; ssize_t n = -1;
+    snprintf(path, sizeof path, "/proc/%u/%s", pid, name);
+    if (!strcmp(name, "exe")) n = readlink(path, buf, size - 1);
+    else { FILE *f = fopen(path, "r"); if (f) { n = (ssize_t)fread(buf, 1, size - 1, f); fclose(f); } }
+    if (n >= 0) buf[n] = 0;
+    return n;
+}
+
+static int parent_pid(uint32_t pid)
+{
+    char buf[512], *p; int ppid = 0;
+    if (read_proc(pid, "stat", buf, sizeof buf) > 0 && (p = strrchr(buf, ')'))) sscanf(p + 2, "%*c %d", &ppid);
+    return ppid;
+}
+
 static char process_state(uint32_t pid)
 {
-    char path[64], buf[512], state = 0;
-    snprintf(path, sizeof path, "/proc/%u/stat", pid);
-    FILE *f = fopen(path, "r");
-    if (!f) return 0;
-    if (fgets(buf, sizeof buf, f)) { char *p = strrchr(buf, ')'); if (p && p[1]) state = p[2]; }
-    fclose(f);
-    return state;
+    char buf[512], *p;
+    return read_proc(pid, "stat", buf, sizeof buf) > 0 && (p = strrchr(buf, ')')) && p[1] ? p[2] : 0;
 }
 
 /* A window is hung while its process is stopped (or gone): then it answers no message. */
@@ -421,7 +495,7 @@ int GetSystemMetrics(int index)
  * active window is also taken from the root window's PropertyNotify, so that none is missed. */
 typedef void (*WinEventProc)(HANDLE, uint32_t, HWND, int32_t, int32_t, uint32_t, uint32_t);
 
-typedef struct { Window w; uint32_t pid; int iconic, x, y, width, height; } Snapshot;
+typedef struct { HWND h; uint32_t pid; int iconic, x, y, width, height; } Snapshot;
 
 typedef struct {
     uint32_t min, max, pid, flags;
@@ -431,7 +505,7 @@ typedef struct {
     Display *display;
     Snapshot *first;
     int count;
-    Window active;
+    HWND active;
 } Hook;
 
 static uint32_t now_ms(void)
@@ -447,7 +521,7 @@ static int snapshot(Display *d, Snapshot **out)
     *out = calloc(n + 1, sizeof(Snapshot));
     for (int i = 0; i < n; i++) {
         Snapshot *s = &(*out)[i]; XWindowAttributes a; Window child;
-        s->w = list[i];
+        s->h = handle_of(d, list[i]);
         s->pid = (uint32_t)window_pid(d, list[i]);
         s->iconic = !hidden(d, list[i]) && card(d, list[i], "WM_STATE", AnyPropertyType, 0) == IconicState;
         if (XGetWindowAttributes(d, list[i], &a)) {
@@ -459,9 +533,9 @@ static int snapshot(Display *d, Snapshot **out)
     return n;
 }
 
-static const Snapshot *find(const Snapshot *list, int n, Window w)
+static const Snapshot *find(const Snapshot *list, int n, HWND h)
 {
-    for (int i = 0; i < n; i++) if (list[i].w == w) return &list[i];
+    for (int i = 0; i < n; i++) if (list[i].h == h) return &list[i];
     return NULL;
 }
 
@@ -470,7 +544,7 @@ static void raise_event(Hook *h, uint32_t event, const Snapshot *s)
     if (event < h->min || event > h->max) return;
     if (h->pid && s->pid != h->pid) return;
     if ((h->flags & 2) && s->pid == (uint32_t)getpid()) return;
-    h->proc(h, event, s->w, 0, 0, s->pid, now_ms());
+    h->proc(h, event, s->h, 0, 0, s->pid, now_ms());
 }
 
 static void *watch(void *arg)
@@ -479,7 +553,7 @@ static void *watch(void *arg)
     Display *d = h->display;
     Snapshot *old = h->first, *cur;
     int nold = h->count, ncur;
-    Window active_old = h->active;
+    HWND active_old = h->active;
     Atom active_atom = atom(d, "_NET_ACTIVE_WINDOW");
     while (!h->stop) {
         int active_changed = 0;
@@ -490,11 +564,11 @@ static void *watch(void *arg)
             active_changed |= e.type == PropertyNotify && e.xproperty.atom == active_atom;
         }
         ncur = snapshot(d, &cur);
-        Window active = (Window)card(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0);
+        HWND active = handle_of(d, (Window)card(d, DefaultRootWindow(d), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0));
         for (int i = 0; i < nold && !h->stop; i++)
-            if (!find(cur, ncur, old[i].w)) raise_event(h, 0x8001, &old[i]);
+            if (!find(cur, ncur, old[i].h)) raise_event(h, 0x8001, &old[i]);
         for (int i = 0; i < ncur && !h->stop; i++) {
-            const Snapshot *o = find(old, nold, cur[i].w);
+            const Snapshot *o = find(old, nold, cur[i].h);
             if (!o) { raise_event(h, 0x8000, &cur[i]); continue; }
             if (o->iconic != cur[i].iconic) raise_event(h, cur[i].iconic ? 0x16 : 0x17, &cur[i]);
             if (!o->iconic && !cur[i].iconic && (o->x != cur[i].x || o->y != cur[i].y || o->width != cur[i].width || o->height != cur[i].height)) {
@@ -525,7 +599,7 @@ HANDLE SetWinEventHook(uint32_t min, uint32_t max, HANDLE module, WinEventProc p
     if (!h->display) { free(h); return NULL; }
     XSelectInput(h->display, DefaultRootWindow(h->display), PropertyChangeMask);
     h->count = snapshot(h->display, &h->first);
-    h->active = (Window)card(h->display, DefaultRootWindow(h->display), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0);
+    h->active = handle_of(h->display, (Window)card(h->display, DefaultRootWindow(h->display), "_NET_ACTIVE_WINDOW", XA_WINDOW, 0));
     pthread_create(&h->thread, NULL, watch, h);
     return h;
 }
@@ -561,14 +635,21 @@ static uint32_t pid_of(HANDLE process)
     return (h & PROCESS_TAG) ? (uint32_t)(h & 0xFFFFFFFF) : 0;
 }
 
+/* Right after a start the child still runs its parent's program (same image, same command line)
+ * until it has executed its own: that is waited for, up to a second. */
 BOOL QueryFullProcessImageNameW(HANDLE process, uint32_t flags, uint16_t *buf, uint32_t *size)
 {
-    char path[64], exe[4096];
+    char exe[4096], parent[4096], line[4096], parent_line[4096];
+    uint32_t pid = pid_of(process); ssize_t n = 0, len;
     (void)flags;
-    snprintf(path, sizeof path, "/proc/%u/exe", pid_of(process));
-    ssize_t n = readlink(path, exe, sizeof exe - 1);
-    if (n <= 0 || (uint32_t)n >= *size) return 0;
-    exe[n] = 0;
+    for (int tries = 0; tries < 100; tries++, usleep(10000)) {
+        uint32_t ppid = (uint32_t)parent_pid(pid);
+        if ((n = read_proc(pid, "exe", exe, sizeof exe)) <= 0) return 0;
+        if (!ppid || read_proc(ppid, "exe", parent, sizeof parent) <= 0 || strcmp(exe, parent)) break;
+        len = read_proc(pid, "cmdline", line, sizeof line);
+        if (len != read_proc(ppid, "cmdline", parent_line, sizeof parent_line) || memcmp(line, parent_line, (size_t)len)) break;
+    }
+    if ((uint32_t)n >= *size) return 0;
     *size = (uint32_t)utf16(exe, buf, (int)*size);
     return 1;
 }
@@ -643,13 +724,10 @@ typedef struct { intptr_t exitStatus, peb, affinity, priority; uintptr_t pid, pa
 int32_t NtQueryInformationProcess(HANDLE process, int infoClass, ProcessBasicInformation *info, uint32_t length,
                                   uint32_t *returned)
 {
-    char path[64], buf[512]; uint32_t pid = pid_of(process); int ppid = 0;
+    char buf[8]; uint32_t pid = pid_of(process); int ppid;
     if (infoClass != 0 || length < sizeof *info || !pid) return (int32_t)0xC0000003; /* STATUS_INVALID_INFO_CLASS */
-    snprintf(path, sizeof path, "/proc/%u/stat", pid);
-    FILE *f = fopen(path, "r");
-    if (!f) return (int32_t)0xC0000008; /* STATUS_INVALID_HANDLE */
-    if (fgets(buf, sizeof buf, f)) { char *p = strrchr(buf, ')'); if (p) sscanf(p + 2, "%*c %d", &ppid); }
-    fclose(f);
+    if (read_proc(pid, "stat", buf, sizeof buf) < 0) return (int32_t)0xC0000008; /* STATUS_INVALID_HANDLE */
+    ppid = parent_pid(pid);
     memset(info, 0, sizeof *info);
     info->pid = pid;
     info->parentPid = (uintptr_t)ppid;

@@ -26,6 +26,11 @@ namespace hc_appControl.example
                 AppFoundStrategy = AppFoundStrategy.Handle,
                 WindowForegroundState = ShowFlag.Unchanged
             }).ToList();
+            if (controls.Count == 0)
+            {
+                Console.WriteLine("nothing started: give programs as group:path");
+                return;
+            }
 
             var control = new Control();
             Logger.ErrorLog += (s, e) => Console.WriteLine("error: " + e);

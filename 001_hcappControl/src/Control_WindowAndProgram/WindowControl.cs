@@ -1,28 +1,23 @@
 using System;
 using System.Threading;
 
-namespace hc_appControl.Control_WindowAndProgram
-{
+namespace hc_appControl.Control_WindowAndProgram {
     /// <summary>Shows, moves and closes top-level windows.</summary>
-    public static class WindowControl
-    {
+    public static class WindowControl {
         public static bool Close(nint hWnd) => WinApi.PostMessage(hWnd, WinApi.WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
 
         /// <summary>
         /// Runs the action with this thread's input attached to the window's thread, so that it may
         /// change the foreground.
         /// </summary>
-        public static bool AttachedThreadInputAction(Func<bool> action, nint hWnd)
-        {
+        public static bool AttachedThreadInputAction(Func<bool> action, nint hWnd) {
             var windowThread = WinApi.GetWindowThreadProcessId((int)hWnd, out _);
             var thisThread = WinApi.GetCurrentThreadId();
             var attached = windowThread != thisThread && WinApi.AttachThreadInput(thisThread, windowThread, true);
-            try
-            {
+            try {
                 return action();
             }
-            finally
-            {
+            finally {
                 if (attached) WinApi.AttachThreadInput(thisThread, windowThread, false);
             }
         }
@@ -32,16 +27,13 @@ namespace hc_appControl.Control_WindowAndProgram
         /// hidden window back. True when the state alone was handled, false when the caller should
         /// still place the window.
         /// </summary>
-        public static bool Restore(IntPtr hWnd, ShowFlag showFlag, bool hide)
-        {
-            if (hide)
-            {
+        public static bool Restore(IntPtr hWnd, ShowFlag showFlag, bool hide) {
+            if (hide) {
                 WinApi.ShowWindow(hWnd, WinApi.SW_HIDE);
                 return true;
             }
 
-            switch (showFlag)
-            {
+            switch (showFlag) {
                 case ShowFlag.Minimized:
                 case ShowFlag.Maximized:
                     WinApi.ShowWindow(hWnd, (int)showFlag);
@@ -59,8 +51,7 @@ namespace hc_appControl.Control_WindowAndProgram
         /// when zOrder is given.
         /// </summary>
         public static bool Move(IntPtr hWnd, System.Windows.Size size, System.Windows.Point position,
-            WinSizeFlag sizeFlag = WinSizeFlag.Unchanged, ZOrderFlag? zOrder = null)
-        {
+            WinSizeFlag sizeFlag = WinSizeFlag.Unchanged, ZOrderFlag? zOrder = null) {
             var flags = sizeFlag == WinSizeFlag.Unchanged ? WinApi.SWP_NOSIZE | WinApi.SWP_NOMOVE : 0;
             if (zOrder == null) flags |= WinApi.SWP_NOZORDER;
             return WinApi.SetWindowPos(hWnd, zOrder == ZOrderFlag.TopMost ? WinApi.HWND_TOPMOST : WinApi.HWND_TOP,

@@ -1,11 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using hc_SoundPlayer;
 using hc_SoundPlayer.Device;
-using NAudio.CoreAudioApi;
 using NAudio.Wave;
 using Xunit;
 
@@ -30,34 +30,40 @@ namespace tests
             _player.RestoreAudioDeviceState();
         }
 
-        /// <summary>A 16-bit stereo 44.1 kHz sine of the given length, at amplitude 0.5.</summary>
-        private static string Tone(double seconds)
+        /// <summary>A 16-bit sine of the given length, at amplitude 0.5: stereo 44.1 kHz 440 Hz unless told.</summary>
+        private static string Tone(double seconds, int rate = 44100, int channels = 2, int frequency = 440)
         {
             var path = Path.GetTempFileName() + ".wav";
-            using (var writer = new WaveFileWriter(path, new WaveFormat(44100, 2)))
-                for (var i = 0; i < 44100 * seconds; i++)
+            using (var writer = new WaveFileWriter(path, new WaveFormat(rate, channels)))
+                for (var i = 0; i < rate * seconds; i++)
                 {
-                    var sample = (short)(Math.Sin(i * 2 * Math.PI * 440 / 44100) * short.MaxValue / 2);
-                    writer.WriteSample(sample / (float)short.MaxValue);
-                    writer.WriteSample(sample / (float)short.MaxValue);
+                    var sample = (short)(Math.Sin(i * 2 * Math.PI * frequency / rate) * short.MaxValue / 2);
+                    for (var c = 0; c < channels; c++) writer.WriteSample(sample / (float)short.MaxValue);
                 }
             return path;
         }
 
-        private double[] Outputs() => Directory.GetFiles(_folder).OrderBy(f => f)
+        private double[] Outputs() => Directory.GetFiles(_folder, "output-*").OrderBy(f => f)
             .Select(f => { using (var r = new WaveFileReader(f)) return r.TotalTime.TotalSeconds; }).ToArray();
 
-        private static float Peak(string file)
+        /// <summary>The 16-bit stereo samples of a WAV file, left and right.</summary>
+        private static short[] Samples(string file)
         {
             using (var reader = new WaveFileReader(file))
             {
+                Assert.Equal(new WaveFormat(44100, 2), reader.WaveFormat);
                 var bytes = new byte[reader.Length];
                 reader.Read(bytes, 0, bytes.Length);
-                var peak = 0;
-                for (var i = 0; i + 1 < bytes.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(bytes, i)));
-                return peak / (float)short.MaxValue;
+                var samples = new short[bytes.Length / 2];
+                Buffer.BlockCopy(bytes, 0, samples, 0, bytes.Length);
+                return samples;
             }
         }
+
+        private static float Peak(IEnumerable<short> samples) =>
+            samples.Select(s => Math.Abs((int)s)).DefaultIfEmpty().Max() / (float)short.MaxValue;
+
+        private static float Peak(string file) => Peak(Samples(file));
 
         private static bool WaitFor(Func<bool> condition, int ms = 5000)
         {
@@ -80,7 +86,7 @@ namespace tests
             Assert.Equal(0, SoundPlayer.PlayingInstances);
             var seconds = Outputs().Single();
             Assert.InRange(seconds, 0.9, 1.3);
-            Assert.InRange(Peak(Directory.GetFiles(_folder).Single()), 0.2f, 0.3f);
+            Assert.InRange(Peak(Directory.GetFiles(_folder, "output-*").Single()), 0.2f, 0.3f);
         }
 
         [Fact]
@@ -91,9 +97,9 @@ namespace tests
             // stopped for good: no replay has started another output file for 300 ms
             Assert.True(WaitFor(() =>
             {
-                var files = Directory.GetFiles(_folder).Length;
+                var files = Directory.GetFiles(_folder, "output-*").Length;
                 Thread.Sleep(300);
-                return !_player.IsPlaying && files == Directory.GetFiles(_folder).Length;
+                return !_player.IsPlaying && files == Directory.GetFiles(_folder, "output-*").Length;
             }));
 
             var outputs = Outputs();
@@ -120,7 +126,7 @@ namespace tests
             Assert.Equal(3, outputs.Length);
             Assert.InRange(outputs[1], 0.4, 0.7);
             Assert.InRange(outputs[2], 0.4, 0.7);
-            Assert.True(Peak(Directory.GetFiles(_folder).OrderBy(f => f).Last()) > 0.3f);
+            Assert.True(Peak(Directory.GetFiles(_folder, "output-*").OrderBy(f => f).Last()) > 0.3f);
         }
 
         [Fact]
@@ -148,48 +154,58 @@ namespace tests
             _player.MuteApp = true;
             _player.VolumeMaster = 20;
             _player.VolumeApp = 40;
-            Assert.True(new MMDeviceEnumerator().GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia).AudioEndpointVolume.Mute);
             Assert.Equal(40, _player.VolumeApp);
+
+            _player.Play(Tone(0.3));
+            Assert.True(WaitFor(() => !_player.IsPlaying));
+            Assert.Equal(0f, Peak(Directory.GetFiles(_folder, "output-*").Single()));
 
             _player.RestoreAudioDeviceState(saved);
             Assert.False(_player.MuteMaster);
             Assert.False(_player.MuteApp);
             Assert.Equal(saved.VolumeMaster, _player.VolumeMaster);
             Assert.Equal(100, _player.VolumeApp);
+            _player.VolumeMaster = 50;
+            _player.VolumeApp = 40;
+            _player.Play(Tone(0.3));
+            Assert.True(WaitFor(() => !_player.IsPlaying));
+            Assert.InRange(Peak(Directory.GetFiles(_folder, "output-*").OrderBy(f => f).Last()), 0.09f, 0.11f); // 0.5 × 0.5 × 0.4
         }
 
         [Fact]
-        public void S3_ApplicationSessionsAreMutedSetSavedAndRestored()
+        public void S3_AnotherApplicationIsLoweredMutedAndRestoredWhilePlaying()
         {
-            var self = Process.GetCurrentProcess().Id;
-            var other = Process.GetProcesses().First(p => p.Id != self).Id;
-            var sessions = MMDeviceEnumerator.Render.AudioSessionManager;
-            sessions.Session(other).Playing = true;
-            sessions.Session(self).Playing = true;
+            var example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+                "../../../../003_hcSoundPlayer/example/bin/Debug/net48/hc_SoundPlayer.example.exe"));
+            var other = Process.Start(new ProcessStartInfo("mono", $"\"{example}\" \"{Tone(4)}\" 0 100")
+                { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.True(WaitFor(() => NAudio.App.ApplicationVolume.EnumerateApplications().Contains(other.Id), 20000));
             Assert.Throws<Exception>(() => ControlAudio.RestoreDeviceStateApplication());
 
-            ControlAudio.VolumeAllApplication(80);
             ControlAudio.SaveDeviceStateApplication();
+            ControlAudio.VolumeAnotherApplication(20);
+            Thread.Sleep(600);
             ControlAudio.MuteAnotherApplication(true);
-            Assert.True(sessions.Session(other).SimpleAudioVolume.Mute);
-            Assert.False(sessions.Session(self).SimpleAudioVolume.Mute);
-            ControlAudio.MuteAllApplication(true);
-            Assert.True(sessions.Session(self).SimpleAudioVolume.Mute);
-
+            Assert.True(ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other.Id).MuteApp);
+            Thread.Sleep(600);
+            ControlAudio.VolumeAnotherApplication(80);
             ControlAudio.SetVolumeAnotherApplicationViaPercent(25);
-            Assert.Equal(60, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other).VolumeApp);
+            Assert.Equal(60, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other.Id).VolumeApp);
             ControlAudio.SetVolumeAnotherApplicationViaPercent(-100);
-            Assert.Equal(100, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other).VolumeApp);
+            Assert.Equal(100, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other.Id).VolumeApp);
             ControlAudio.SetVolumeAnotherApplicationViaPercent(150);
-            Assert.Equal(0, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other).VolumeApp);
-
+            Assert.Equal(0, ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other.Id).VolumeApp);
             ControlAudio.RestoreDeviceStateApplication();
-            var restored = ControlAudio.GetDeviceStateApplication().Single(d => d.ProcessID == other);
-            Assert.Equal(80, restored.VolumeApp);
-            Assert.False(restored.MuteApp);
-            Assert.True(sessions.Session(self).SimpleAudioVolume.Mute);
-            ControlAudio.MuteAllApplication(false);
-            sessions.Session(other).Playing = false;
+            Assert.True(other.WaitForExit(20000));
+
+            // the other's output, a peak each 100 ms: full (0.5), at 20 %, silent, then full again
+            var samples = Samples(Directory.GetFiles(_folder, $"output-{other.Id}-*").Single());
+            var peaks = Enumerable.Range(0, samples.Length / 8820).Select(b => Peak(samples.Skip(b * 8820).Take(8820))).ToList();
+            var lowered = peaks.FindIndex(p => p > 0.09f && p < 0.11f);
+            var muted = peaks.FindIndex(p => p == 0f);
+            Assert.InRange(lowered, 1, muted - 1);
+            Assert.InRange(peaks.Last(), 0.49f, 0.51f);
+            Assert.DoesNotContain(other.Id, NAudio.App.ApplicationVolume.EnumerateApplications());
         }
 
         [Fact]
@@ -210,8 +226,15 @@ namespace tests
             ControlAudio.SetMasterBalanceEqual(false);
             Assert.Equal(30, ControlAudio.GetMasterVolumeRight());
             Assert.Equal(30, ControlAudio.GetMasterVolumeLeft());
-            ControlAudio.SetMasterVolumeLeft(100);
+
+            ControlAudio.SetMasterVolumeLeft(25);
             ControlAudio.SetMasterVolumeRight(100);
+            _player.Play(Tone(0.3), 0, 100);
+            Assert.True(WaitFor(() => !_player.IsPlaying));
+            ControlAudio.SetMasterVolumeLeft(100);
+            var samples = Samples(Directory.GetFiles(_folder, "output-*").Single());
+            Assert.InRange(Peak(samples.Where((_, i) => i % 2 == 0)), 0.12f, 0.13f);
+            Assert.InRange(Peak(samples.Where((_, i) => i % 2 == 1)), 0.49f, 0.51f);
         }
 
         [Fact]
@@ -241,23 +264,25 @@ namespace tests
         }
 
         [Fact]
-        public void S5_RecorderGivesAWavOfWhatWasCaptured()
+        public void S5_RecorderGivesTheInputAtTheMicVolumeAndItsOwnPitch()
         {
-            Environment.SetEnvironmentVariable("HC_SOUND_IN", Tone(2));
+            Environment.SetEnvironmentVariable("HC_SOUND_IN", Tone(2, 22050, 1, 300));
+            InputAudioDevice.SetVolume(40);
             var recorder = new SoundRecorder();
             recorder.Start();
             Thread.Sleep(700);
             recorder.Stop();
+            InputAudioDevice.SetVolume(100);
             Environment.SetEnvironmentVariable("HC_SOUND_IN", null);
 
-            using (var reader = new WaveFileReader(new MemoryStream(recorder.RecBytes)))
-            {
-                Assert.Equal(44100, reader.WaveFormat.SampleRate);
-                Assert.InRange(reader.TotalTime.TotalSeconds, 0.4, 0.8);
-                var bytes = new byte[reader.Length];
-                reader.Read(bytes, 0, bytes.Length);
-                Assert.Contains(bytes, b => b != 0);
-            }
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, recorder.RecBytes);
+            var samples = Samples(file);
+            Assert.InRange(samples.Length / 2 / 44100.0, 0.4, 0.8);
+            Assert.InRange(Peak(samples), 0.19f, 0.21f); // 0.5 × 0.4
+            // 300 Hz: 600 sign changes a second on the left channel
+            var left = Enumerable.Range(0, samples.Length / 2 - 1).Count(i => samples[2 * i] < 0 != samples[2 * i + 2] < 0);
+            Assert.InRange(left / (samples.Length / 2 / 44100.0), 560, 640);
         }
     }
 }

@@ -7,8 +7,9 @@ using hc_SoundPlayer.Device;
 namespace hc_SoundPlayer.example
 {
     /// <summary>
-    /// Plays a sound file (or, with "stream", the same file as a stream) for some seconds at a
-    /// volume, lists the devices with their sessions, changes and restores volumes, and records.
+    /// Plays a sound file (or, with "stream", the same file as a stream) for some seconds (0: once)
+    /// at a volume, lists the devices with their sessions, lowers the other applications' sessions
+    /// and restores them, then records one second into recording-pid.wav in the output folder.
     /// Usage: file [seconds] [volume] [stream]
     /// </summary>
     internal static class Program
@@ -38,22 +39,27 @@ namespace hc_SoundPlayer.example
                 Console.WriteLine($"input {device.Id} {device.Name} volume {device.Volume} mute {device.Mute}");
 
             ControlAudio.VolumeAction = (v, m) => Console.WriteLine($"master changed: {v:P0} mute {m}");
-            ControlAudio.SaveDeviceStateApplication(true);
-            ControlAudio.VolumeAllApplication(30);
-            Console.WriteLine("all apps at 30: " + string.Join(", ", ControlAudio.GetDeviceStateApplication(true).ConvertAll(d => d.ProcessID + "=" + d.VolumeApp)));
-            ControlAudio.RestoreDeviceStateApplication(true);
-            Console.WriteLine("restored: " + string.Join(", ", ControlAudio.GetDeviceStateApplication(true).ConvertAll(d => d.ProcessID + "=" + d.VolumeApp)));
-            ControlAudio.VolumeAction = null;
+            ControlAudio.SaveDeviceStateApplication();
+            ControlAudio.VolumeAnotherApplication(20);
+            Console.WriteLine("other apps at 20: " + string.Join(", ", ControlAudio.GetDeviceStateApplication().ConvertAll(d => d.ProcessID + "=" + d.VolumeApp)));
+            Thread.Sleep(1000);
+            ControlAudio.RestoreDeviceStateApplication();
+            Console.WriteLine("restored: " + string.Join(", ", ControlAudio.GetDeviceStateApplication().ConvertAll(d => d.ProcessID + "=" + d.VolumeApp)));
 
             Thread.Sleep(seconds * 1000);
+            while (player.IsPlaying) Thread.Sleep(100);
             Console.WriteLine($"stopped, playing {SoundPlayer.PlayingInstances}");
             player.RestoreAudioDeviceState();
+            ControlAudio.VolumeAction = null;
 
             var recorder = new SoundRecorder();
             recorder.Start();
             Thread.Sleep(1000);
             recorder.Stop();
-            Console.WriteLine($"recorded {recorder.RecBytes.Length} bytes");
+            var recording = Path.Combine(Environment.GetEnvironmentVariable("HC_SOUND_OUT") ?? Path.Combine(Path.GetTempPath(), "hc_sound"),
+                $"recording-{System.Diagnostics.Process.GetCurrentProcess().Id}.wav");
+            File.WriteAllBytes(recording, recorder.RecBytes);
+            Console.WriteLine($"recorded {recorder.RecBytes.Length} bytes into {recording}");
         }
     }
 }

@@ -1,26 +1,33 @@
 // Stand-in for the Windows Core Audio endpoints and sessions of NAudio.CoreAudioApi (COM on
-// Windows): an in-memory device model of this process with one render and one capture endpoint,
-// each with master volume, mute and two channels, and one audio session per process that plays.
-// Only the members that hc_SoundPlayer calls.
+// Windows): a device model with one render and one capture endpoint, each with master volume, mute
+// and two channels, held in the memory of this process, and one audio session per process that
+// plays, held for every process as a small file in the output folder (HC_SOUND_OUT, else hc_sound
+// in the temp folder). Only the members that hc_SoundPlayer calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 
 namespace NAudio.CoreAudioApi
 {
-    public enum DataFlow { Render, Capture, All }
+    public enum DataFlow { Render, Capture }
 
-    public enum Role { Console, Multimedia, Communications }
+    public enum Role { Multimedia = 1 }
 
     [Flags]
-    public enum DeviceState { Active = 1, Disabled = 2, NotPresent = 4, Unplugged = 8, All = 15 }
+    public enum DeviceState { Active = 1 }
 
     public class MMDeviceEnumerator
     {
-        internal static readonly MMDevice Render = new MMDevice("{0.0.0.00000000}.{render}", "Speakers (stand-in)");
-        internal static readonly MMDevice Capture = new MMDevice("{0.0.1.00000000}.{capture}", "Microphone (stand-in)");
+        internal static readonly MMDevice Render = new MMDevice("{0.0.0.00000000}.{render}", "Speakers (stand-in)", "render");
+        internal static readonly MMDevice Capture = new MMDevice("{0.0.1.00000000}.{capture}", "Microphone (stand-in)", "capture");
+
+        /// <summary>The folder of the output files and the sessions.</summary>
+        internal static string Folder =>
+            Environment.GetEnvironmentVariable("HC_SOUND_OUT") ?? Path.Combine(Path.GetTempPath(), "hc_sound");
 
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) =>
             dataFlow == DataFlow.Capture ? Capture : Render;
@@ -43,7 +50,6 @@ namespace NAudio.CoreAudioApi
 
         internal MMDeviceCollection(List<MMDevice> devices) => _devices = devices;
 
-        public int Count => _devices.Count;
         public MMDevice this[int index] => _devices[index];
         public IEnumerator<MMDevice> GetEnumerator() => _devices.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -51,11 +57,11 @@ namespace NAudio.CoreAudioApi
 
     public class MMDevice
     {
-        internal MMDevice(string id, string friendlyName)
+        internal MMDevice(string id, string friendlyName, string kind)
         {
             ID = id;
             FriendlyName = friendlyName;
-            AudioSessionManager = new AudioSessionManager();
+            AudioSessionManager = new AudioSessionManager(kind);
         }
 
         public string ID { get; }
@@ -139,27 +145,43 @@ namespace NAudio.CoreAudioApi
 
     public class AudioSessionManager
     {
-        private readonly List<AudioSessionControl> _sessions = new List<AudioSessionControl>();
+        private readonly string _kind;
+
+        internal AudioSessionManager(string kind) => _kind = kind;
 
         /// <summary>The volume of this process's session on the endpoint.</summary>
         public SimpleAudioVolume SimpleAudioVolume => Session(Process.GetCurrentProcess().Id).SimpleAudioVolume;
 
-        /// <summary>The sessions of the processes that have played on the endpoint.</summary>
+        /// <summary>The sessions of the running processes that have played on the endpoint; the files of ended ones go.</summary>
         public SessionCollection Sessions
         {
             get
             {
-                lock (_sessions) return new SessionCollection(_sessions.Where(s => s.Playing).ToList());
+                var sessions = new List<AudioSessionControl>();
+                var prefix = "session-" + _kind + "-";
+                if (Directory.Exists(MMDeviceEnumerator.Folder))
+                    foreach (var file in Directory.GetFiles(MMDeviceEnumerator.Folder, prefix + "*"))
+                    {
+                        if (!int.TryParse(Path.GetFileName(file).Substring(prefix.Length), out var pid)) continue;
+                        if (!Running(pid)) File.Delete(file);
+                        else if (Session(pid).Playing) sessions.Add(Session(pid));
+                    }
+                return new SessionCollection(sessions);
             }
         }
 
-        internal AudioSessionControl Session(int processId)
+        internal AudioSessionControl Session(int processId) => new AudioSessionControl((uint)processId,
+            Path.Combine(MMDeviceEnumerator.Folder, "session-" + _kind + "-" + processId));
+
+        private static bool Running(int pid)
         {
-            lock (_sessions)
+            try
             {
-                var session = _sessions.FirstOrDefault(s => s.GetProcessID == processId);
-                if (session == null) _sessions.Add(session = new AudioSessionControl((uint)processId));
-                return session;
+                return !Process.GetProcessById(pid).HasExited;
+            }
+            catch (ArgumentException)
+            {
+                return false;
             }
         }
     }
@@ -174,28 +196,78 @@ namespace NAudio.CoreAudioApi
         public AudioSessionControl this[int index] => _sessions[index];
     }
 
+    /// <summary>One process's session: its file holds "volume mute playing", written whole by a rename.</summary>
     public class AudioSessionControl
     {
-        internal AudioSessionControl(uint processId) => GetProcessID = processId;
+        private readonly string _file;
+
+        internal AudioSessionControl(uint processId, string file)
+        {
+            GetProcessID = processId;
+            _file = file;
+            SimpleAudioVolume = new SimpleAudioVolume(this);
+        }
 
         public uint GetProcessID { get; }
-        public SimpleAudioVolume SimpleAudioVolume { get; } = new SimpleAudioVolume();
-        internal bool Playing { get; set; }
+        public SimpleAudioVolume SimpleAudioVolume { get; }
+
+        internal bool Playing
+        {
+            get => Read().Playing;
+            set
+            {
+                var state = Read();
+                Write(state.Volume, state.Mute, value);
+            }
+        }
+
+        internal (float Volume, bool Mute, bool Playing) Read()
+        {
+            try
+            {
+                var parts = File.ReadAllText(_file).Split(' ');
+                return (float.Parse(parts[0], CultureInfo.InvariantCulture), parts[1] == "1", parts[2] == "1");
+            }
+            catch (Exception e) when (e is IOException || e is FormatException || e is IndexOutOfRangeException)
+            {
+                return (1f, false, false);
+            }
+        }
+
+        internal void Write(float volume, bool mute, bool playing)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(_file));
+            var temp = _file + "." + Guid.NewGuid().ToString("N");
+            File.WriteAllText(temp, string.Format(CultureInfo.InvariantCulture, "{0:R} {1} {2}", volume, mute ? 1 : 0, playing ? 1 : 0));
+            if (File.Exists(_file)) File.Replace(temp, _file, null);
+            else File.Move(temp, _file);
+        }
     }
 
     public class SimpleAudioVolume
     {
-        private float _volume = 1f;
+        private readonly AudioSessionControl _session;
 
-        public bool Mute { get; set; }
+        internal SimpleAudioVolume(AudioSessionControl session) => _session = session;
+
+        public bool Mute
+        {
+            get => _session.Read().Mute;
+            set
+            {
+                var state = _session.Read();
+                _session.Write(state.Volume, value, state.Playing);
+            }
+        }
 
         public float Volume
         {
-            get => _volume;
+            get => _session.Read().Volume;
             set
             {
                 if (value < 0 || value > 1) throw new ArgumentOutOfRangeException(nameof(value));
-                _volume = value;
+                var state = _session.Read();
+                _session.Write(value, state.Mute, state.Playing);
             }
         }
     }

@@ -1,19 +1,20 @@
 // Stand-in for NAudio's DirectSoundOut (dsound.dll on Windows): renders the provider's audio at
-// its own pace, scaled by the render endpoint's master volume and mute and by this process's
-// session, into a WAV file in the folder named by HC_SOUND_OUT (else hc_sound in the temp folder).
+// its own pace, scaled by the render endpoint's master volume, mute and channel levels and by this
+// process's session, into a 16-bit WAV file in the folder named by HC_SOUND_OUT (else hc_sound in
+// the temp folder).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using NAudio.CoreAudioApi;
+using NAudio.Wave.SampleProviders;
 
 namespace NAudio.Wave
 {
     public class DirectSoundDeviceInfo
     {
         public Guid Guid { get; set; }
-        public string Description { get; set; }
         public string ModuleName { get; set; }
     }
 
@@ -24,6 +25,7 @@ namespace NAudio.Wave
 
         private readonly object _lock = new object();
         private IWaveProvider _provider;
+        private string _outputFile;
         private Thread _thread;
         private volatile PlaybackState _state = PlaybackState.Stopped;
 
@@ -34,19 +36,8 @@ namespace NAudio.Wave
 
         public static IEnumerable<DirectSoundDeviceInfo> Devices => new[]
         {
-            new DirectSoundDeviceInfo
-            {
-                Guid = RenderGuid, Description = MMDeviceEnumerator.Render.FriendlyName,
-                ModuleName = MMDeviceEnumerator.Render.ID
-            }
+            new DirectSoundDeviceInfo { Guid = RenderGuid, ModuleName = MMDeviceEnumerator.Render.ID }
         };
-
-        /// <summary>The folder the output files go to.</summary>
-        public static string OutputFolder =>
-            Environment.GetEnvironmentVariable("HC_SOUND_OUT") ?? Path.Combine(Path.GetTempPath(), "hc_sound");
-
-        /// <summary>The file the last playback wrote.</summary>
-        public string OutputFile { get; private set; }
 
         public PlaybackState PlaybackState => _state;
 
@@ -62,8 +53,8 @@ namespace NAudio.Wave
                 var resume = _state == PlaybackState.Paused;
                 _state = PlaybackState.Playing;
                 if (resume) return;
-                Directory.CreateDirectory(OutputFolder);
-                OutputFile = Path.Combine(OutputFolder,
+                Directory.CreateDirectory(MMDeviceEnumerator.Folder);
+                _outputFile = Path.Combine(MMDeviceEnumerator.Folder,
                     $"output-{Process.GetCurrentProcess().Id}-{Interlocked.Increment(ref _fileNumber):D4}.wav");
                 _thread = new Thread(Render) { IsBackground = true };
                 _thread.Start();
@@ -90,11 +81,13 @@ namespace NAudio.Wave
             session.Playing = true;
             try
             {
-                var format = _provider.WaveFormat;
+                var output = new SampleToWaveProvider16(new EndpointSampleProvider(PlainWaveProvider.Samples(_provider),
+                    MMDeviceEnumerator.Render.AudioEndpointVolume, () => session.SimpleAudioVolume.Mute ? 0f : session.SimpleAudioVolume.Volume));
+                var format = output.WaveFormat;
                 var buffer = new byte[Math.Max(format.BlockAlign, format.AverageBytesPerSecond / 10 / format.BlockAlign * format.BlockAlign)];
                 var clock = Stopwatch.StartNew();
                 long written = 0;
-                using (var writer = new WaveFileWriter(OutputFile, format))
+                using (var writer = new WaveFileWriter(_outputFile, format))
                     while (_state != PlaybackState.Stopped)
                     {
                         if (_state == PlaybackState.Paused)
@@ -105,9 +98,8 @@ namespace NAudio.Wave
                             continue;
                         }
 
-                        var read = _provider.Read(buffer, 0, buffer.Length);
+                        var read = output.Read(buffer, 0, buffer.Length);
                         if (read <= 0) break;
-                        Scale(buffer, read, format, session.SimpleAudioVolume);
                         writer.Write(buffer, 0, read);
                         written += read;
                         var ahead = written * 1000 / format.AverageBytesPerSecond - clock.ElapsedMilliseconds;
@@ -122,18 +114,66 @@ namespace NAudio.Wave
             _state = PlaybackState.Stopped;
             PlaybackStopped?.Invoke(this, new StoppedEventArgs(error));
         }
+    }
 
-        private static void Scale(byte[] buffer, int count, WaveFormat format, SimpleAudioVolume app)
+    /// <summary>
+    /// The source as an endpoint passes it on: scaled by the master volume (nothing while muted), by
+    /// each channel's level and by a further gain, all read anew for each block.
+    /// </summary>
+    internal class EndpointSampleProvider : ISampleProvider
+    {
+        private readonly ISampleProvider _source;
+        private readonly AudioEndpointVolume _endpoint;
+        private readonly Func<float> _gain;
+
+        public EndpointSampleProvider(ISampleProvider source, AudioEndpointVolume endpoint, Func<float> gain)
         {
-            var endpoint = MMDeviceEnumerator.Render.AudioEndpointVolume;
-            var gain = endpoint.Mute || app.Mute ? 0f : endpoint.MasterVolumeLevelScalar * app.Volume;
-            if (gain >= 1f) return;
-            if (format.Encoding == WaveFormatEncoding.IeeeFloat)
-                for (var i = 0; i + 4 <= count; i += 4)
-                    BitConverter.GetBytes(BitConverter.ToSingle(buffer, i) * gain).CopyTo(buffer, i);
-            else if (format.BitsPerSample == 16)
-                for (var i = 0; i + 2 <= count; i += 2)
-                    BitConverter.GetBytes((short)(BitConverter.ToInt16(buffer, i) * gain)).CopyTo(buffer, i);
+            _source = source;
+            _endpoint = endpoint;
+            _gain = gain;
+        }
+
+        public WaveFormat WaveFormat => _source.WaveFormat;
+
+        public int Read(float[] buffer, int offset, int count)
+        {
+            var read = _source.Read(buffer, offset, count);
+            var gain = _endpoint.Mute ? 0f : _endpoint.MasterVolumeLevelScalar * _gain();
+            var channels = WaveFormat.Channels;
+            var levels = new float[channels];
+            for (var c = 0; c < channels; c++)
+                levels[c] = gain * (c < _endpoint.Channels.Count ? _endpoint.Channels[c].VolumeLevelScalar : 1f);
+            for (var i = 0; i < read; i++) buffer[offset + i] *= levels[i % channels];
+            return read;
+        }
+    }
+
+    /// <summary>
+    /// The provider's audio as samples: a WAVE_FORMAT_EXTENSIBLE format is read as the plain PCM or
+    /// IEEE float one that its sub-format names, which NAudio.Core's converters take.
+    /// </summary>
+    internal class PlainWaveProvider : IWaveProvider
+    {
+        private readonly IWaveProvider _source;
+
+        private PlainWaveProvider(IWaveProvider source, WaveFormat format)
+        {
+            _source = source;
+            WaveFormat = format;
+        }
+
+        public WaveFormat WaveFormat { get; }
+
+        public int Read(byte[] buffer, int offset, int count) => _source.Read(buffer, offset, count);
+
+        public static ISampleProvider Samples(IWaveProvider source)
+        {
+            var format = source.WaveFormat;
+            if (format.Encoding == WaveFormatEncoding.Extensible && format is WaveFormatExtraData extra)
+                source = new PlainWaveProvider(source, extra.ExtraData[6] == 3
+                    ? WaveFormat.CreateIeeeFloatWaveFormat(format.SampleRate, format.Channels)
+                    : new WaveFormat(format.SampleRate, format.BitsPerSample, format.Channels));
+            return source.ToSampleProvider();
         }
     }
 }

@@ -59,13 +59,11 @@ namespace NAudio.Wave
 
         public AudioFileReader(string fileName)
         {
-            FileName = fileName;
             _reader = Path.GetExtension(fileName).Equals(".mp3", StringComparison.OrdinalIgnoreCase)
                 ? new Mp3FileReader(fileName)
                 : (WaveStream)new WaveFileReader(fileName);
         }
 
-        public string FileName { get; }
         public override WaveFormat WaveFormat => _reader.WaveFormat;
         public override long Length => _reader.Length;
 

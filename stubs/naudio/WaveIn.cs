@@ -1,9 +1,11 @@
 // Stand-in for NAudio's WaveIn (winmm.dll on Windows): captures from the capture endpoint, whose
-// sound is the data of the WAV file named by HC_SOUND_IN, else silence, delivered every 100 ms.
+// sound is the WAV file named by HC_SOUND_IN (converted to the recorder's rate and channels, and
+// scaled by the endpoint's volume and mute), else silence, delivered every 100 ms.
 using System;
 using System.IO;
 using System.Threading;
 using NAudio.CoreAudioApi;
+using NAudio.Wave.SampleProviders;
 
 namespace NAudio.Wave
 {
@@ -38,11 +40,9 @@ namespace NAudio.Wave
             _thread.Start();
         }
 
-        public void StopRecording() => _recording = false;
-
         public void Dispose()
         {
-            StopRecording();
+            _recording = false;
             if (_thread != null && _thread != Thread.CurrentThread) _thread.Join();
         }
 
@@ -52,15 +52,16 @@ namespace NAudio.Wave
             var file = Environment.GetEnvironmentVariable("HC_SOUND_IN");
             try
             {
-                using (var source = File.Exists(file) ? new WaveFileReader(file) : null)
+                using (var reader = File.Exists(file) ? new WaveFileReader(file) : null)
                 {
+                    var source = reader == null ? null : new SampleToWaveProvider16(new EndpointSampleProvider(
+                        Convert(PlainWaveProvider.Samples(reader)), MMDeviceEnumerator.Capture.AudioEndpointVolume, () => 1f));
                     var buffer = new byte[WaveFormat.AverageBytesPerSecond / 10 / WaveFormat.BlockAlign * WaveFormat.BlockAlign];
                     while (_recording)
                     {
                         Thread.Sleep(100);
                         Array.Clear(buffer, 0, buffer.Length);
-                        var read = source?.Read(buffer, 0, buffer.Length) ?? 0;
-                        if (MMDeviceEnumerator.Capture.AudioEndpointVolume.Mute) Array.Clear(buffer, 0, read);
+                        source?.Read(buffer, 0, buffer.Length);
                         DataAvailable?.Invoke(this, new WaveInEventArgs(buffer, buffer.Length));
                     }
                 }
@@ -71,6 +72,16 @@ namespace NAudio.Wave
             }
 
             RecordingStopped?.Invoke(this, new StoppedEventArgs(error));
+        }
+
+        /// <summary>The samples at the recorder's rate and number of channels.</summary>
+        private ISampleProvider Convert(ISampleProvider samples)
+        {
+            if (samples.WaveFormat.SampleRate != WaveFormat.SampleRate)
+                samples = new WdlResamplingSampleProvider(samples, WaveFormat.SampleRate);
+            if (samples.WaveFormat.Channels == 1 && WaveFormat.Channels == 2) return new MonoToStereoSampleProvider(samples);
+            if (samples.WaveFormat.Channels == 2 && WaveFormat.Channels == 1) return new StereoToMonoSampleProvider(samples);
+            return samples;
         }
     }
 }

@@ -11,6 +11,12 @@ using Xunit;
 
 namespace tests
 {
+    /// <summary>The sound tests measure time in the output: they run alone, so no other test holds the timers back.</summary>
+    [CollectionDefinition("sound", DisableParallelization = true)]
+    public class SoundCollection
+    {
+    }
+
     [Collection("sound")]
     public class SoundTests : IDisposable
     {

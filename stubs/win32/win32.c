@@ -635,19 +635,31 @@ static uint32_t pid_of(HANDLE process)
     return (h & PROCESS_TAG) ? (uint32_t)(h & 0xFFFFFFFF) : 0;
 }
 
+/* Seconds since the process started. */
+static double age(uint32_t pid)
+{
+    char buf[512], *p; unsigned long long start = 0; double uptime = 0;
+    FILE *f = fopen("/proc/uptime", "r");
+    if (f) { if (fscanf(f, "%lf", &uptime) != 1) uptime = 0; fclose(f); }
+    if (read_proc(pid, "stat", buf, sizeof buf) > 0 && (p = strrchr(buf, ')')))
+        sscanf(p + 2, "%*c %*d %*d %*d %*d %*d %*u %*u %*u %*u %*u %*u %*u %*d %*d %*d %*d %*d %*d %llu", &start);
+    return uptime - (double)start / sysconf(_SC_CLK_TCK);
+}
+
 /* Right after a start the child still runs its parent's program (same image, same command line)
- * until it has executed its own: that is waited for, up to a second. */
+ * until it has executed its own: that is waited for while the process is less than a second old. */
 BOOL QueryFullProcessImageNameW(HANDLE process, uint32_t flags, uint16_t *buf, uint32_t *size)
 {
     char exe[4096], parent[4096], line[4096], parent_line[4096];
     uint32_t pid = pid_of(process); ssize_t n = 0, len;
     (void)flags;
-    for (int tries = 0; tries < 100; tries++, usleep(10000)) {
+    for (;; usleep(10000)) {
         uint32_t ppid = (uint32_t)parent_pid(pid);
         if ((n = read_proc(pid, "exe", exe, sizeof exe)) <= 0) return 0;
         if (!ppid || read_proc(ppid, "exe", parent, sizeof parent) <= 0 || strcmp(exe, parent)) break;
         len = read_proc(pid, "cmdline", line, sizeof line);
-        if (len != read_proc(ppid, "cmdline", parent_line, sizeof parent_line) || memcmp(line, parent_line, (size_t)len)) break;
+        if (len != read_proc(ppid, "cmdline", parent_line, sizeof parent_line) || memcmp(line, parent_line, (size_t)len)
+            || age(pid) > 1) break;
     }
     if ((uint32_t)n >= *size) return 0;
     *size = (uint32_t)utf16(exe, buf, (int)*size);

@@ -163,8 +163,9 @@ namespace NAudio.CoreAudioApi
                     foreach (var file in Directory.GetFiles(MMDeviceEnumerator.Folder, prefix + "*"))
                     {
                         if (!int.TryParse(Path.GetFileName(file).Substring(prefix.Length), out var pid)) continue;
+                        var session = Session(pid);
                         if (!Running(pid)) File.Delete(file);
-                        else if (Session(pid).Playing) sessions.Add(Session(pid));
+                        else if (session.Playing) sessions.Add(session);
                     }
                 return new SessionCollection(sessions);
             }

@@ -82,7 +82,11 @@ namespace NAudio.Wave
             try
             {
                 var output = new SampleToWaveProvider16(new EndpointSampleProvider(PlainWaveProvider.Samples(_provider),
-                    MMDeviceEnumerator.Render.AudioEndpointVolume, () => session.SimpleAudioVolume.Mute ? 0f : session.SimpleAudioVolume.Volume));
+                    MMDeviceEnumerator.Render.AudioEndpointVolume, () =>
+                    {
+                        var state = session.Read();
+                        return state.Mute ? 0f : state.Volume;
+                    }));
                 var format = output.WaveFormat;
                 var buffer = new byte[Math.Max(format.BlockAlign, format.AverageBytesPerSecond / 10 / format.BlockAlign * format.BlockAlign)];
                 var clock = Stopwatch.StartNew();

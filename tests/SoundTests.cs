@@ -187,6 +187,7 @@ namespace tests
                 { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.True(WaitFor(() => NAudio.App.ApplicationVolume.EnumerateApplications().Contains(other.Id), 20000));
             Assert.Throws<Exception>(() => ControlAudio.RestoreDeviceStateApplication());
+            Thread.Sleep(300); // its first blocks at full level
 
             ControlAudio.SaveDeviceStateApplication();
             ControlAudio.VolumeAnotherApplication(20);

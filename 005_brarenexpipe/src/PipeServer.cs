@@ -132,7 +132,8 @@ namespace brarenex.pipe
 
         public Task ReaderAsync()
         {
-            return Task.Run(() =>
+            // a thread of its own: the loop blocks on the pipe for as long as the connection lives
+            return Task.Factory.StartNew(() =>
 
 
             {
@@ -171,7 +172,7 @@ namespace brarenex.pipe
                         if (!_source.IsCancellationRequested) PipeError?.Invoke(this, "read " + ex.Message);
                     }
                 }
-            }
+            }, TaskCreationOptions.LongRunning
             );
         }
 

@@ -18,15 +18,21 @@ namespace brarenex.pipe
                 ConnectionName = ""
             };
 
-            var ps = new PipeSecurity();
-            ps.AddAccessRule(new
-                PipeAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                               PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance,
-                               AccessControlType.Allow));
+            // only this user may make further instances; this user and the local system (the service) may connect
+            PipeSecurity ps = null;
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+            {
+                ps = new PipeSecurity();
+                ps.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl,
+                                   AccessControlType.Allow));
+                ps.AddAccessRule(new
+                    PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+                                   PipeAccessRights.ReadWrite,
+                                   AccessControlType.Allow));
+            }
 
             _pipeStream = new NamedPipeServerStream(pipeName, PipeDirection.InOut, -1,
-                             PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0,
-                             Environment.OSVersion.Platform == PlatformID.Win32NT ? ps : null);
+                             PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0, ps);
             _source = new CancellationTokenSource();
         }
 
@@ -70,13 +76,17 @@ namespace brarenex.pipe
             {
                     if (!_source.IsCancellationRequested  ) {
                         if (_pipeStream.IsConnected){
-                        if  (MaxPacketsInBuffer >= _bufferCount)
+                        if  (Interlocked.Increment(ref _bufferCount) <= MaxPacketsInBuffer)
                         {
-                            _bufferCount++;
-                           return _pipeStream.WriteAsync(bytes, 0, bytes.Length).ContinueWith(t => _bufferCount--);
+                           return _pipeStream.WriteAsync(bytes, 0, bytes.Length).ContinueWith(t =>
+                           {
+                               Interlocked.Decrement(ref _bufferCount);
+                               t.GetAwaiter().GetResult(); // a failed write fails the returned task
+                           });
                         }
                         else
                         {
+                            Interlocked.Decrement(ref _bufferCount);
                             PipeError?.Invoke(this, "write buffer is full " + _bufferCount);
                             return null;
                         }
@@ -170,6 +180,8 @@ namespace brarenex.pipe
                     catch (Exception ex)
                     {
                         if (!_source.IsCancellationRequested) PipeError?.Invoke(this, "read " + ex.Message);
+                        PipeClosed?.Invoke(this, EventArgs.Empty); // the stream is broken: reading again only fails again
+                        return;
                     }
                 }
             }, TaskCreationOptions.LongRunning

@@ -18,6 +18,7 @@ namespace tests
         public readonly ConcurrentDictionary<string, bool> Registered = new ConcurrentDictionary<string, bool>();
         public readonly ConcurrentDictionary<int, TaskCompletionSource<Packet>> Replies =
             new ConcurrentDictionary<int, TaskCompletionSource<Packet>>();
+        public readonly ConcurrentDictionary<int, int> ReplyCount = new ConcurrentDictionary<int, int>();
         private readonly Process _program;
 
         public AppCtrl2Fixture()
@@ -25,6 +26,7 @@ namespace tests
             var pipeName = "ctrl" + Guid.NewGuid().ToString("N");
             Server = new Server(pipeName);
             Server.ClientRegistered += (s, name) => Registered[name] = true;
+            Server.DataReceived += (s, p) => ReplyCount.AddOrUpdate(p.RequestId, 1, (_, n) => n + 1);
             Server.DataReceived += (s, p) => Replies.GetOrAdd(p.RequestId, _ => new TaskCompletionSource<Packet>()).TrySetResult(p);
             Server.Start();
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
@@ -142,6 +144,16 @@ namespace tests
         [Fact]
         public async Task C4_MonitoringAddWatchesOncePerPathAndRefusesIllegalPaths()
         {
+            // a path whose window never comes is refused once the search and the watch are over
+            var empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "c4" + Guid.NewGuid().ToString("N"))).FullName;
+            var never = new Packet
+            {
+                IdReceiver = "AppWindowMonitor", Command = Command.MonitoringAdd, RequestId = ++_requestId,
+                Data1 = JToken.FromObject(new { Path = Path.Combine(empty, "no-such-program") })
+            };
+            var neverReply = _fixture.Replies.GetOrAdd(never.RequestId, _ => new TaskCompletionSource<Packet>());
+            Assert.True(_fixture.Server.Send(never));
+
             await Handle();
             var added = await Ask("AppWindowMonitor", Command.MonitoringAdd, new { Path = "/usr/bin/xlogo", ClassName = "XLogo" });
             Assert.Equal(Code.S, added.Code);
@@ -152,6 +164,32 @@ namespace tests
             var illegal = await Ask("AppWindowMonitor", Command.MonitoringAdd, new { Path = "xlogo" });
             Assert.Equal(Code.F, illegal.Code);
             Assert.Equal("Illegal path", illegal.Data1);
+            var unreadable = await Ask("AppWindowMonitor", Command.MonitoringAdd, "xlogo");
+            Assert.Equal(Code.F, unreadable.Code);
+
+            // a window that is open already is not watched: a file made beside its program brings no second answer
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "c4" + Guid.NewGuid().ToString("N"))).FullName;
+            var program = Path.Combine(folder, "xlogo");
+            File.Copy("/usr/bin/xlogo", program);
+            var own = Process.Start(program);
+            try
+            {
+                var ownAdded = await Ask("AppWindowMonitor", Command.MonitoringAdd, new { Path = program });
+                Assert.Equal(Code.S, ownAdded.Code);
+                File.WriteAllText(Path.Combine(folder, "new"), "");
+                await Task.Delay(2000);
+                Assert.Equal(1, _fixture.ReplyCount[ownAdded.RequestId]);
+            }
+            finally
+            {
+                own.Kill();
+                Directory.Delete(folder, true);
+            }
+
+            var refused = await neverReply.Task.WithTimeout(90000);
+            Assert.Equal(Code.F, refused.Code);
+            Assert.Equal("Window not found", refused.Data1);
+            Directory.Delete(empty);
         }
     }
 }

@@ -20,6 +20,7 @@ public partial class AppWindowCtrl
     private static List<Subscriber>? _subscriberList;
     private static List<string>? _monitorList;
     private static readonly object Obj;
+    private FolderWatcher? _watcher;
 
     public AppWindowCtrl()
     {
@@ -42,9 +43,11 @@ public partial class AppWindowCtrl
             var className = winCtrl.ClassName;
             var winHandle = winCtrl.WinHandle;
             // Paths are compared ignoring case here, but FindHandleWithTimeOut compares them with
-            // ==, so case must match there.
-            var existed = _subscriberList!.Exists(s =>
-                s.Item3.Equals(path, StringComparison.CurrentCultureIgnoreCase));
+            // ==, so case must match there. The shared list is read and written under Obj.
+            bool existed;
+            lock (Obj)
+                existed = _subscriberList!.Exists(s =>
+                    s.Item3.Equals(path, StringComparison.CurrentCultureIgnoreCase));
             if (!existed)
                 //New Path
                 if (PipeCom.CheckPath(path))
@@ -56,7 +59,7 @@ public partial class AppWindowCtrl
                     {
                         var p = FindWindow(path, title, className, winHandle, out var zOrder);
                         if (p == IntPtr.Zero) return false;
-                        _subscriberList.Add(new Subscriber(path, zOrder, path));
+                        lock (Obj) _subscriberList.Add(new Subscriber(path, zOrder, path));
 
                         Logger.WriteToFile(
                             $">|{title}|{className}|{Path.GetFileNameWithoutExtension(path)}|{winHandle}|{zOrder}|{winHandle}");
@@ -73,8 +76,10 @@ public partial class AppWindowCtrl
                     }
 
                     // The first check runs at once, so a window that is already open is caught
-                    // before any watcher starts.
-                    Logger.WriteToFile($"[Monitoring Window] {ManualEventHandler()}");
+                    // before any watcher starts, and then none starts.
+                    var found = ManualEventHandler();
+                    Logger.WriteToFile($"[Monitoring Window] {found}");
+                    if (found) return;
 
                     if (!Directory.Exists(Path.GetDirectoryName(path)))
                     {
@@ -105,7 +110,7 @@ public partial class AppWindowCtrl
                     Logger.Debug($"✔ start Monitoring Window:true watcher.path：{path}");
 
                     // Waits about 3 s, then up to 5 s more for the event; if no window is found by
-                    // then, the watcher is disposed and Code.S is still sent.
+                    // then, the watcher is disposed and Code.F is sent.
                     Task.Delay(3000).ContinueWith(_ =>
                     {
                         if (me.WaitOne(5000)) return;
@@ -114,8 +119,8 @@ public partial class AppWindowCtrl
                         {
                             Command = Command.MonitoringAdd,
                             RequestId = packet.RequestId,
-                            Code = Code.S,
-                            Data1 = path
+                            Code = Code.F,
+                            Data1 = "Window not found"
                         }, client);
                     });
                 }
@@ -136,6 +141,17 @@ public partial class AppWindowCtrl
                     RequestId = packet.RequestId,
                     Code = Code.F,
                     Data1 = "Aleady exists"
+                }, client);
+        }).ContinueWith(t =>
+        {
+            // a request that cannot be read is answered, not left to end the program
+            if (t.Exception != null)
+                PipeCom.Send(new Packet
+                {
+                    Command = Command.MonitoringAdd,
+                    RequestId = packet.RequestId,
+                    Code = Code.F,
+                    Data1 = t.Exception.GetBaseException().Message
                 }, client);
         });
     }
@@ -244,15 +260,17 @@ public partial class AppWindowCtrl
         // the subscriber list in IsAppCtrl mode resets that start.
         while (date == DateTime.MinValue || (DateTime.Now - date).TotalSeconds <= 60)
         {
+            bool subscribed;
+            lock (Obj) subscribed = _subscriberList!.Exists(s => s.Item3 == winCtrl.Path);
             if (winCtrl.IsAppCtrl)
             {
-                if (_subscriberList!.Exists(s => s.Item3 == winCtrl.Path))
+                if (subscribed)
                     date = DateTime.MinValue;
             }
             else
             {
                 if (winCtrl.WinHandle != 0)
-                    if (_subscriberList!.Exists(s => s.Item3 == winCtrl.Path))
+                    if (subscribed)
                         winCtrl.WinHandle = 0;
             }
 
@@ -321,11 +339,12 @@ public partial class AppWindowCtrl
 
     public void MonitoringWindow()
     {
-        // Watches a fixed folder with an empty handler.
+        // Watches a fixed folder with an empty handler; a later call replaces the watcher.
         var s = @"c:\Windows";
         var dir = new DirectoryInfo(s);
         EventHandler<ControlEventArgs> handlerCreated = (_, _) => { };
-        var watcher = StartMonitoring(s);
+        _watcher?.Dispose();
+        var watcher = _watcher = StartMonitoring(s);
         watcher.SubscribeCreated(handlerCreated);
         Console.WriteLine($"dir:{dir},start:true");
     }

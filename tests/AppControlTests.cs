@@ -73,6 +73,23 @@ namespace tests
         }
 
         [Fact]
+        public async Task StartAgainWithTheSameListAndWaitingForFurtherWindowsKeepTheFirstFound()
+        {
+            var xlogo = App("xlogo", "a");
+            xlogo.StartWaitForWindow = 2000;
+            var found = new ConcurrentBag<IProcessWindowInfo>();
+            _control.Execute.FoundWindowEvent += (s, i) => found.Add(i);
+            var list = new List<IControl> { xlogo };
+
+            Assert.True(await _control.Start(list));
+            Assert.True(await _control.Start(list));
+
+            Assert.Equal(2, found.Count);
+            Assert.All(found, i => Assert.InRange(i.TimeToStart, 0, 1999));
+            Assert.True(WinApi.IsWindow((IntPtr)_control.AppInfoList.Single().Handle));
+        }
+
+        [Fact]
         public async Task A2_ActivateBringsTheGroupToTheFrontAndTheOthersBack()
         {
             var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
@@ -101,7 +118,8 @@ namespace tests
             hide.BackgroundHide = true;
             var close = App("xeyes", "c");
             close.ProgramBackgroundAktive = false;
-            var infos = await Start(App("xlogo", "a"), hide, close);
+            var logo = App("xlogo", "a");
+            var infos = await Start(logo, hide, close);
             var oldProcess = infos[0].ProcessIdViaWindow;
             var oldHandle = infos[0].Handle;
             WindowControl.Close(infos[0].Handle);
@@ -124,6 +142,17 @@ namespace tests
             await _control.Activate("a");
             Assert.NotEqual(hung, _control.AppInfoList.Single(i => i.Name == "xlogo").ProcessIdViaWindow);
             Process.Start("kill", "-KILL " + hung).WaitForExit();
+
+            // gone, but a window of its class is there: that one is taken, none started
+            logo.IsWindowClassEnable = true;
+            logo.ClassName = "XLogo";
+            var gone = _control.AppInfoList.Single(i => i.Name == "xlogo").Handle;
+            WindowControl.Close(gone);
+            Assert.True(WaitFor(() => !WinApi.IsWindow((IntPtr)gone)));
+            var other = Process.Start("/usr/bin/xlogo");
+            Assert.True(WaitFor(() => WindowInfo.GetListAllWindowsHandle().Any(h => ProcessInfo.GetWindowProcessId(h) == other.Id)));
+            await _control.Activate("a");
+            Assert.Equal(other.Id, _control.AppInfoList.Single(i => i.Name == "xlogo").ProcessIdViaWindow);
         }
 
         [Fact]
@@ -141,8 +170,21 @@ namespace tests
         [Fact]
         public async Task A5_MonitoringReportsAMinimiseAndTheFrontWindow()
         {
+            var errors = new ConcurrentBag<string>();
+            Logger.ErrorLog += (s, m) => errors.Add(m);
+            var late = new ControlMonitoring(); // started before it has a list: it waits for one
+            late.Start();
+            Thread.Sleep(300);
+            Assert.Empty(errors);
+
             var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
-            var window = new ControlWindowMonitoring(_control.AppInfoList);
+            var lateLists = new BlockingCollection<List<IProcessWindowInfo>>();
+            late.AppInfoListChanged += (s, e) => lateLists.Add(e.AppInfoList);
+            late.Start(_control.AppInfoList);
+            Assert.True(lateLists.TryTake(out _, 5000));
+            late.Stop();
+            // names may repeat: here one entry twice
+            var window = new ControlWindowMonitoring(_control.AppInfoList.Concat(new[] { infos[0] }).ToList());
             var lists = new BlockingCollection<List<IProcessWindowInfo>>();
             var only = new BlockingCollection<List<IProcessWindowInfo>>();
             _control.Monitoring.AppInfoListChanged += (s, e) => lists.Add(e.AppInfoList);

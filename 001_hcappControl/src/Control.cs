@@ -82,7 +82,8 @@ namespace hc_appControl
             // AppInfoList still holds their handles.
             await Stop();
 
-            AppControlList?.Clear();
+            // The list of a previous start is emptied, unless it is the one given again.
+            if (AppControlList != appControlList) AppControlList?.Clear();
             AppControlList = appControlList;
 
             // Clearing in place keeps the shared reference held by Execute and Monitoring valid.
@@ -514,8 +515,7 @@ namespace hc_appControl
 
         private bool IsTitleOrClassNameEnabled(IControl control)
         {
-            // These strings are used only for the log line. The result depends only on the two
-            // flags.
+            // These strings are used only for the log line. A flag counts only with its text set.
             string titleresult = "Titel nicht aktiviert";
             bool titleTargetFound = false;
             if (control.IsWindowTitleEnable)
@@ -535,7 +535,7 @@ namespace hc_appControl
             {
                 classnameresult = "ClassName ist aktiviert";
                 classnameTargetFound = true;
-                if (string.IsNullOrEmpty(control.Title))
+                if (string.IsNullOrEmpty(control.ClassName))
                 {
                     classnameresult = classnameresult + " aber kein Text";
                     classnameTargetFound = false;

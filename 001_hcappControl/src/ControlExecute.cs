@@ -54,9 +54,8 @@ namespace hc_appControl
                 if (control.ProgramStart == ProgramStart.BackgroundActive) taskList.Add(Execute(control));
                 if (executeSerial && taskList.Count > 0)
                 {
-                    // In serial mode this blocks the calling thread until the task just added
-                    // finishes, so it is awaited synchronously rather than asynchronously.
-                    taskList.Last().Wait();
+                    // In serial mode the task just added is awaited before the next control starts.
+                    await taskList.Last();
                 }
             }
             // With an empty list, or when every control is skipped, this completes at once and the
@@ -72,7 +71,7 @@ namespace hc_appControl
         {
             // Cancel only affects a token source that already exists; before any Execute call it
             // does nothing.
-            if (AppInfoList.Count == 0 && _executeSource == null) return;
+            if ((AppInfoList == null || AppInfoList.Count == 0) && _executeSource == null) return;
             _executeSource?.Cancel();
         }
 
@@ -90,10 +89,15 @@ namespace hc_appControl
                 executeInfo = await Task.Run(
                     () =>
                     {
-                        SetHandleFindStrategy(control);
                         // _executeModeFunc is a field shared by all starts, so in parallel mode
-                        // another task can replace it between these two lines.
-                        return _executeModeFunc(control);
+                        // it is set and taken under the lock, before another start replaces it.
+                        Func<IControl, IProcessWindowInfo> executeModeFunc;
+                        lock (this)
+                        {
+                            SetHandleFindStrategy(control);
+                            executeModeFunc = _executeModeFunc;
+                        }
+                        return executeModeFunc(control);
                     }, _executeSource.Token);
             }
             catch (Exception e)
@@ -115,8 +119,6 @@ namespace hc_appControl
                 return false;
             }
 
-            // For the Process strategy the event and list update already ran inside the delegate,
-            // so they run twice for one window.
             FoundWindowEvent?.Invoke(this, executeInfo);
             UpdateAppInfoList(executeInfo);
             Logger.Write(
@@ -187,8 +189,6 @@ namespace hc_appControl
 
 
                         executeInfo.TimeToStart = (int) procExecTimer.ElapsedMilliseconds;
-                        FoundWindowEvent?.Invoke(this, executeInfo);
-                        UpdateAppInfoList(executeInfo);
                         Logger.Write("SearchWindowAfterExecute " + control.Name + "> Add to Info List (StartWaitForWindow = 0) | gefunden nach " + procExecTimer.ElapsedMilliseconds + " ms");
                         return executeInfo;
                     };
@@ -246,8 +246,9 @@ namespace hc_appControl
 
                     appInfo.Name = control.Name;
                     // ProcessId is the started process, which can differ from ProcessIdViaWindow
-                    // when a launcher opens a window in another process.
-                    appInfo.ProcessId = process.Id;
+                    // when a launcher opens a window in another process; a start handed on to a
+                    // running process has none, and then it is the window's.
+                    appInfo.ProcessId = process?.Id ?? appInfo.ProcessIdViaWindow;
                     appInfo.ProcessExist = true;
                     appInfo.WindowExist = true;
                     appInfo.TimeToStart = (int) procExecTimer.ElapsedMilliseconds;
@@ -260,8 +261,9 @@ namespace hc_appControl
                         return appInfo;
                     }
 
-                    // In wait mode accepted handles go into the base snapshot, so after a reset
-                    // they are not found again.
+                    // In wait mode accepted handles go into the checkpoint and the base snapshot,
+                    // so neither a later round nor a reset finds them again.
+                    handleCheckPoint.Add(winHandle);
                     startupListOfHandles.Add(winHandle);
 
                     // Window are Found and waiting for increase window count

@@ -59,7 +59,7 @@ namespace hc_appControl
         {
             return !string.IsNullOrEmpty(ctr.PathProgramViaWindow)
                 ? ctr.PathProgramViaWindow.ToLower()
-                : ctr.Path;
+                : ctr.Path?.ToLower();
         }
 
         internal static string GetFilterViaTitleAndClassName(IControl ctr)

@@ -106,8 +106,9 @@ namespace hc_appControl
         /// </summary>
         public async Task GetActiveAppInfo()
         {
-            // Each run creates a new source, so Start and Stop always act on the most recent loop.
-            _monitoringSource = new CancellationTokenSource();
+            // Each run creates a new source, so Start and Stop always act on the most recent loop;
+            // the loop keeps its own, so a loop stopped before a new Start still ends.
+            var source = _monitoringSource = new CancellationTokenSource();
             var existChanges = false;
 
             await Task.Run(() =>
@@ -117,7 +118,7 @@ namespace hc_appControl
                 var oldFirstAppName = "";
                 while (true)
                 {
-                    if (_monitoringSource.Token.IsCancellationRequested)
+                    if (source.Token.IsCancellationRequested)
                     {
                         Logger.Write("GetActiveAppInfo > Benutzer Abbruch");
                         return;
@@ -128,9 +129,9 @@ namespace hc_appControl
                     lock (this)
                     {
 
-                        // An empty list, or a list where no entry has a window handle yet, is
-                        // polled again after the interval without comparing anything.
-                        if (AppList.Count <= 0 || AppList.All((s => s.Handle == 0)))
+                        // No list, an empty list, or a list where no entry has a window handle
+                        // yet, is polled again after the interval without comparing anything.
+                        if (AppList == null || AppList.Count <= 0 || AppList.All((s => s.Handle == 0)))
                         {
                             Thread.Sleep(MonitoringSleepInLoop);
                             continue;
@@ -231,14 +232,14 @@ namespace hc_appControl
                         existChanges = false;
                     }
                 }
-            }, _monitoringSource.Token);
+            }, source.Token);
         }
         /// <summary>
-        /// Packs the state into one number. ShowState goes in the tens and the flags add 1, 2, 4
-        /// and 8. For example, ShowState 3 that is active and exists gives (10+3)*10+2+4 = 136.
+        /// Packs the state into one number. ShowState goes in the hundreds and the flags add 1, 2, 4
+        /// and 8. For example, ShowState 3 that is active and exists gives (10+3)*100+2+4 = 1306.
         /// </summary>
         public int SpezialHash(IProcessWindowInfo winInfo) =>
-            (10 + (int)winInfo.ShowState) * 10
+            (10 + (int)winInfo.ShowState) * 100
             + (winInfo.IsHide ? 1 : 0)
             + (winInfo.WindowExist ? 2 : 0)
             + (winInfo.IsActive ? 4 : 0)

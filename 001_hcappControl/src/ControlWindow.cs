@@ -185,6 +185,7 @@ namespace hc_appControl
                     }, (IntPtr)winInfo.Handle);
                 });
 
+                thr.IsBackground = true; // a window that never answers keeps no process from ending
                 thr.Start();
                 var ix = 0;
                 // Checks every 100 ms, 31 times, so about 3.1 seconds pass before the window is

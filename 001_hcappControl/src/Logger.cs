@@ -54,9 +54,9 @@ namespace hc_appControl
 
             try
             {
-                // Opens in append mode. A write error is reported through ErrorLog and the size
-                // check still runs.
-                var sw = new StreamWriter(mLogfile, true);
+                // Opens in append mode. A write error is reported through ErrorLog, the file is
+                // closed all the same and the size check still runs.
+                using var sw = new StreamWriter(mLogfile, true);
                 sw.WriteLine($"{DateTime.Now.ToString(CultureInfo.InvariantCulture)}: {txt.Trim()}");
                 sw.Flush();
                 sw.Close();

@@ -7,10 +7,10 @@ namespace hc_appControl.Control_WindowAndProgram {
     public class WindowHook : IDisposable {
         private const uint WINEVENT_SKIPOWNPROCESS = 2;
         /// <summary>
-        /// Held in a static field so the delegate passed to SetWinEventHook stays reachable while
-        /// native hooks can still call it.
+        /// Held in a field of each hook so the delegate passed to SetWinEventHook stays reachable while
+        /// its native hooks can still call it.
         /// </summary>
-        private static WinApi.WinEventDelegate _procDelegate; // prevent delegate be garbage collected...
+        private WinApi.WinEventDelegate _procDelegate; // prevent delegate be garbage collected...
         private readonly List<WinHookSetting> _winHookSettingList;
         private readonly List<IntPtr> _hookHandleList;
         private bool _foregroundIsInit;
@@ -261,7 +261,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             // unhooks the same handles again.
             ClearHookHandleList();
             _winHookSettingList.Clear();
-            // Clears the static delegate only after unhooking, so no native callback can arrive
+            // Clears the delegate only after unhooking, so no native callback can arrive
             // after the delegate is gone.
             _procDelegate      = null;
             _foregroundIsInit  = false;

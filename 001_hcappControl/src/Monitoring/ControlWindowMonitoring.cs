@@ -126,8 +126,8 @@ namespace hc_appControl.Monitoring
         public async Task GetActiveAppInfo()
         {
             // A new token source is created for every run, so Stop only affects the loop that is
-            // currently running.
-            _monitoringSource = new CancellationTokenSource();
+            // currently running; the loop keeps its own, so a loop stopped before a new Start still ends.
+            var source = _monitoringSource = new CancellationTokenSource();
             await Task.Run(() =>
             {
                 var monApiAppListOld = "";
@@ -135,7 +135,7 @@ namespace hc_appControl.Monitoring
 
                 while (true)
                 {
-                    if (_monitoringSource.Token.IsCancellationRequested)
+                    if (source.Token.IsCancellationRequested)
                     {
                         Logger.Write("GetActiveAppInfo > Benutzer Abbruch");
                         return;
@@ -143,17 +143,17 @@ namespace hc_appControl.Monitoring
 
                     lock (this)
                     {
-                        // With no entries, or no entry holding a handle, the loop waits without
-                        // scanning windows or raising events.
-                        if (AppList.Count <= 0 || AppList.All(s => s.Handle == 0) )
+                        // With no list, no entries, or no entry holding a handle, the loop waits
+                        // without scanning windows or raising events.
+                        if (AppList == null || AppList.Count <= 0 || AppList.All(s => s.Handle == 0) )
                         {
                             Thread.Sleep(MonitoringSleepInLoop);
                             continue;
                         }
 
-                        // letzten Stand der Überwachung für Änderungen zwischenspeichern
-                        var hashAppInfoTempList = AppList.ToDictionary(p => p.Name,
-                            cx => new Changes { HashCode = cx.GetHashCode(), Handle = cx.Handle, ExistChanges = false });
+                        // letzten Stand der Überwachung für Änderungen zwischenspeichern, je Eintrag (Namen können doppelt sein)
+                        var hashAppInfoTempList = AppList.Select(cx => new KeyValuePair<IProcessWindowInfo, Changes>(cx,
+                            new Changes { HashCode = cx.GetHashCode(), Handle = cx.Handle, ExistChanges = false })).ToList();
 
                         // Aktuelle offene Fenster mit der Klasse holen
                         var currentWindowsStandard = WindowInfo.GetListAllWindowsHandle3().ToArray();                        
@@ -181,7 +181,7 @@ namespace hc_appControl.Monitoring
                             appInfo.IsActive = hwndInList.Key == curentHandle;
 
                             // ist eine Änderung vorhanden?
-                            var hashValue = hashAppInfoTempList.FirstOrDefault(ss => ss.Key == appInfo.Name);
+                            var hashValue = hashAppInfoTempList.FirstOrDefault(ss => ss.Key == appInfo);
                             // Changes is a class, so setting ExistChanges here updates the entry
                             // stored in the dictionary.
                             if (appInfo.GetHashCode() != hashValue.Value.HashCode)
@@ -218,7 +218,7 @@ namespace hc_appControl.Monitoring
 
                         // Entries whose hash changed in this pass; an order change alone marks
                         // none of them.
-                        var wList = monApiAppList.Where(item => hashAppInfoTempList.Any(i => i.Key == item.Name && i.Value.ExistChanges)).ToList();
+                        var wList = monApiAppList.Where(item => hashAppInfoTempList.Any(i => i.Key == item && i.Value.ExistChanges)).ToList();
                         // If only the front entry changed, receivers get the full sorted list
                         // instead of an empty one.
                         if (wList.Count == 0)
@@ -233,7 +233,7 @@ namespace hc_appControl.Monitoring
                         isChange = false;
                     }
                 }
-            }, _monitoringSource.Token);
+            }, source.Token);
 
 
         }

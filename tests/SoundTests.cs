@@ -98,20 +98,33 @@ namespace tests
         [Fact]
         public void PlaytimeLongerThanTheSoundReplaysItUntilThen()
         {
-            _player.Play(Tone(0.4), 1);
-            Thread.Sleep(1000);
             // stopped for good: no replay has started another output file for 300 ms
-            Assert.True(WaitFor(() =>
+            bool Ended() => WaitFor(() =>
             {
                 var files = Directory.GetFiles(_folder, "output-*").Length;
                 Thread.Sleep(300);
                 return !_player.IsPlaying && files == Directory.GetFiles(_folder, "output-*").Length;
-            }));
+            });
+            _player.Play(Tone(0.4), 1);
+            Thread.Sleep(1000);
+            Assert.True(Ended());
 
             var outputs = Outputs();
             Assert.True(outputs.Length >= 3, string.Join(",", outputs));
             Assert.InRange(outputs.Sum(), 0.9, 2.0);
             Assert.False(_player.IsPlaying);
+
+            // a file played while another plays stops that one and replays itself in the same way
+            var first = outputs.Length;
+            _player.Play(Tone(2));
+            Thread.Sleep(300);
+            Assert.StartsWith("Stop and Play", _player.Play(Tone(0.4), 1));
+            Assert.True(_player.IsPlaying);
+            Thread.Sleep(1000);
+            Assert.True(Ended());
+            outputs = Outputs();
+            Assert.True(outputs.Length >= first + 4, string.Join(",", outputs));
+            Assert.InRange(outputs.Skip(first + 1).Sum(), 0.9, 2.0);
         }
 
         [Fact]
@@ -127,12 +140,16 @@ namespace tests
             Assert.True(WaitFor(() => !_player.IsPlaying));
             Assert.StartsWith("Play", _player.Play(Mp3));
             Assert.True(WaitFor(() => !_player.IsPlaying));
+            // played in its own format: mono 22.05 kHz lasts as long as it is
+            Assert.StartsWith("Play", _player.Play(File.OpenRead(Tone(0.4, 22050, 1))));
+            Assert.True(WaitFor(() => !_player.IsPlaying));
 
             var outputs = Outputs();
-            Assert.Equal(3, outputs.Length);
+            Assert.Equal(4, outputs.Length);
             Assert.InRange(outputs[1], 0.4, 0.7);
             Assert.InRange(outputs[2], 0.4, 0.7);
-            Assert.True(Peak(Directory.GetFiles(_folder, "output-*").OrderBy(f => f).Last()) > 0.3f);
+            Assert.InRange(outputs[3], 0.35, 0.45);
+            Assert.True(Peak(Directory.GetFiles(_folder, "output-*").OrderBy(f => f).ElementAt(2)) > 0.3f);
         }
 
         [Fact]
@@ -253,7 +270,10 @@ namespace tests
             var output = DeviceCtrl.GetOutputDevices().Single();
             Assert.True(output.IsDefault);
             Assert.Contains(output.AppStateList, a => a.ProcessId == Process.GetCurrentProcess().Id && a.Volume == 100);
-            Assert.Equal("Microphone (stand-in)", DeviceCtrl.GetInputDevices().Single().Name);
+            var microphone = DeviceCtrl.GetInputDevices().Single();
+            Assert.Equal("Microphone (stand-in)", microphone.Name);
+            Assert.True(microphone.IsDefault);
+            Assert.Empty(microphone.AppStateList); // what plays is no session of the microphone
 
             bool? muted = null;
             InputAudioDevice.VolumeAction = (v, m) => muted = m;
@@ -263,6 +283,7 @@ namespace tests
             var input = InputAudioDevice.GetDeviceList().Single();
             Assert.Equal(35, input.Volume);
             Assert.True(input.Mute);
+            Assert.Empty(input.AppStateList);
             Assert.True(muted);
             InputAudioDevice.SetMute(false);
             InputAudioDevice.SetVolume(100);

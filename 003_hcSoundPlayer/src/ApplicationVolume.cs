@@ -5,24 +5,25 @@ using NAudio.CoreAudioApi;
 namespace NAudio.App
 {
     /// <summary>
-    /// Volume and mute per application, through the audio sessions of a render device: the default
-    /// one, or the one at deviceIndex among the active render devices. Volumes are percent, 0-100.
+    /// Volume and mute per application, through the audio sessions of a render (or, where asked, a
+    /// capture) device: the default one, or the one at deviceIndex among the active devices of that
+    /// flow. Volumes are percent, 0-100.
     /// </summary>
     public static class ApplicationVolume
     {
-        public static IEnumerable<int> EnumerateApplications(int deviceIndex = -1)
+        public static IEnumerable<int> EnumerateApplications(int deviceIndex = -1, DataFlow flow = DataFlow.Render)
         {
-            return Sessions(deviceIndex).Select(s => (int)s.GetProcessID).ToList();
+            return Sessions(deviceIndex, null, flow).Select(s => (int)s.GetProcessID).ToList();
         }
 
-        public static float? GetApplicationVolume(int pid, int deviceIndex = -1)
+        public static float? GetApplicationVolume(int pid, int deviceIndex = -1, DataFlow flow = DataFlow.Render)
         {
-            return Sessions(deviceIndex, pid).FirstOrDefault()?.SimpleAudioVolume.Volume * 100;
+            return Sessions(deviceIndex, pid, flow).FirstOrDefault()?.SimpleAudioVolume.Volume * 100;
         }
 
-        public static bool? GetApplicationMute(int pid, int deviceIndex = -1)
+        public static bool? GetApplicationMute(int pid, int deviceIndex = -1, DataFlow flow = DataFlow.Render)
         {
-            return Sessions(deviceIndex, pid).FirstOrDefault()?.SimpleAudioVolume.Mute;
+            return Sessions(deviceIndex, pid, flow).FirstOrDefault()?.SimpleAudioVolume.Mute;
         }
 
         public static void SetApplicationVolume(int pid, float level)
@@ -37,12 +38,12 @@ namespace NAudio.App
                 session.SimpleAudioVolume.Mute = mute;
         }
 
-        private static IEnumerable<AudioSessionControl> Sessions(int deviceIndex, int? pid = null)
+        private static IEnumerable<AudioSessionControl> Sessions(int deviceIndex, int? pid = null, DataFlow flow = DataFlow.Render)
         {
             var enumerator = new MMDeviceEnumerator();
             var device = deviceIndex > -1
-                ? enumerator.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)[deviceIndex]
-                : enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+                ? enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active)[deviceIndex]
+                : enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
             var sessions = device.AudioSessionManager.Sessions;
             for (var i = 0; i < sessions.Count; i++)
                 if (pid == null || sessions[i].GetProcessID == pid)

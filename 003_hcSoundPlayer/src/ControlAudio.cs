@@ -76,7 +76,7 @@ namespace hc_SoundPlayer
         {
             // Runs on whatever thread the endpoint notification arrives on, so callers that touch
             // UI must marshal themselves.
-            VolumeAction.Invoke(data.MasterVolume, data.Muted);
+            VolumeAction?.Invoke(data.MasterVolume, data.Muted);
         }
 
         /// <summary>
@@ -156,9 +156,9 @@ namespace hc_SoundPlayer
         /// </summary>
         public static void SetMasterVolumeLeft(int volume)
         {
-            var deviceEnum = new MMDeviceEnumerator();
+            using var deviceEnum = new MMDeviceEnumerator();
 
-            var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             defaultdevice.AudioEndpointVolume.Channels[0].VolumeLevelScalar =
                 volume / (float) 100;
@@ -169,9 +169,9 @@ namespace hc_SoundPlayer
         /// </summary>
         public static void SetMasterVolumeRight(int volume)
         {
-            var deviceEnum = new MMDeviceEnumerator();
+            using var deviceEnum = new MMDeviceEnumerator();
 
-            var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             defaultdevice.AudioEndpointVolume.Channels[1].VolumeLevelScalar =
                 volume / (float) 100;
@@ -183,9 +183,9 @@ namespace hc_SoundPlayer
         /// </summary>
         public static void SetMasterBalanceEqual(bool highLevel = true)
         {
-            var deviceEnum = new MMDeviceEnumerator();
+            using var deviceEnum = new MMDeviceEnumerator();
 
-            var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             var leftChannel = defaultdevice.AudioEndpointVolume.Channels[0].VolumeLevelScalar;
             var rightChannel = defaultdevice.AudioEndpointVolume.Channels[1].VolumeLevelScalar;
@@ -206,18 +206,18 @@ namespace hc_SoundPlayer
         /// </summary>
         public static int GetMasterVolumeLeft()
         {
-            var deviceEnum = new MMDeviceEnumerator();
+            using var deviceEnum = new MMDeviceEnumerator();
 
-            var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             return (int) (defaultdevice.AudioEndpointVolume.Channels[0].VolumeLevelScalar * 100);
         }
 
         public static int GetMasterVolumeRight()
         {
-            var deviceEnum = new MMDeviceEnumerator();
+            using var deviceEnum = new MMDeviceEnumerator();
 
-            var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
+            using var defaultdevice = deviceEnum.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
 
             return (int) (defaultdevice.AudioEndpointVolume.Channels[1].VolumeLevelScalar * 100);
         }

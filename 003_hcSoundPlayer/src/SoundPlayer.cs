@@ -102,13 +102,13 @@ namespace hc_SoundPlayer
                 if (buffer.SequenceEqual(new byte[8] { 0x57, 0x41, 0x56, 0x45, 0x66, 0x6D, 0x74, 0x20 }))
                 { 
                     //RiffHeader = 57, 41, 56, 45, 66, 6D, 74, 20
-                    wave = new RawSourceWaveStream(new WaveFileReader(soundStream), new WaveFormat());
+                    wave = new WaveFileReader(soundStream); // played in its own format
 
                     return StartPlay(SelectedDevice, playtime, volume);
                 }
                 else
                 {
-                    wave = new RawSourceWaveStream(new Mp3FileReader(soundStream), new WaveFormat());
+                    wave = new Mp3FileReader(soundStream);
 
                     return StartPlay(SelectedDevice, playtime, volume);
                 }
@@ -146,10 +146,12 @@ namespace hc_SoundPlayer
                 !File.Exists(soundfile))
                 return "no Soundfile (String Empty)";
 
-            _fileReader = new AudioFileReader(soundfile);
-            wave = _fileReader;
-
-            return StartPlay(SelectedDevice, playtime, volume);
+            wave = new AudioFileReader(soundfile);
+            var result = StartPlay(SelectedDevice, playtime, volume);
+            // StartPlay has stopped what played before, with its reader and file: now this play's are kept
+            _fileReader = (AudioFileReader)wave;
+            pathSoundFile = soundfile;
+            return result;
         } 
 
         #region Replay
@@ -158,7 +160,7 @@ namespace hc_SoundPlayer
         /// </summary>
         private string ReplayFile()
         {
-            wave = new AudioFileReader(pathSoundFile);
+            wave = _fileReader = new AudioFileReader(pathSoundFile);
 
             return StartPlay(SelectedDevice, 0, 0);
         }
@@ -184,13 +186,13 @@ namespace hc_SoundPlayer
                 if (buffer.SequenceEqual(new byte[8] { 0x57, 0x41, 0x56, 0x45, 0x66, 0x6D, 0x74, 0x20 }))
                 {
                     //RiffHeader = 57, 41, 56, 45, 66, 6D, 74, 20
-                    wave = new RawSourceWaveStream(new WaveFileReader(soundStream), new WaveFormat());
+                    wave = new WaveFileReader(soundStream); // played in its own format
 
                     return StartPlay(SelectedDevice, 0, 0);
                 }
                 else
                 {
-                    wave = new RawSourceWaveStream(new Mp3FileReader(soundStream), new WaveFormat());
+                    wave = new Mp3FileReader(soundStream);
 
                     return StartPlay(SelectedDevice, 0, 0);
                 }
@@ -208,12 +210,17 @@ namespace hc_SoundPlayer
         /// </summary>
         public void Stop()
         {
-            // Clearing restart first keeps StopIntern from starting the sound again.
-            restart = false;
-            StopIntern();
+            // Clearing restart first keeps StopIntern from starting the sound again. The timer's
+            // thread and the playback thread stop one at a time.
+            lock (_stopLock)
+            {
+                restart = false;
+                StopIntern();
+            }
         }
 
         private bool restart;
+        private readonly object _stopLock = new object();
 
         public void Pause()
         {
@@ -286,14 +293,17 @@ namespace hc_SoundPlayer
 
         private void OutputDevice_PlaybackStopped(object sender, StoppedEventArgs e)
         {
-            StopIntern();
-
-            // The copied stream is kept open while a replay is pending, because ReplayStream reads
-            // it again.
-            if (!restart && soundStream != null)
+            lock (_stopLock)
             {
-                soundStream.Flush();
-                soundStream.Close();
+                StopIntern();
+
+                // The copied stream is kept open while a replay is pending, because ReplayStream reads
+                // it again.
+                if (!restart && soundStream != null)
+                {
+                    soundStream.Flush();
+                    soundStream.Close();
+                }
             }
 
             OnProgress(new ProgressEventArgs(this));

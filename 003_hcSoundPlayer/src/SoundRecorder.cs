@@ -13,13 +13,11 @@ namespace hc_SoundPlayer
         public byte[] RecBytes { get; private set; }
 
         /// <summary>
-        /// Must follow Start, since waveStream is null until then. The bytes are taken before the
-        /// writer is disposed.
+        /// Must follow Start, since waveStream is null until then. The bytes are taken once the
+        /// source has stopped and the writer is disposed, so the last buffers are in them.
         /// </summary>
         public void Stop()
         {
-            RecBytes = waveStream.ToArray();
-
             if (waveSource != null)
             {
                 waveSource.Dispose();
@@ -31,6 +29,8 @@ namespace hc_SoundPlayer
                 waveFileWriter.Dispose();
                 waveFileWriter = null;
             }
+
+            RecBytes = waveStream.ToArray();
         }
 
         public void Start()

@@ -20,8 +20,11 @@ namespace NAudio.CoreAudioApi
     [Flags]
     public enum DeviceState { Active = 1 }
 
-    public class MMDeviceEnumerator
+    public class MMDeviceEnumerator : IDisposable
     {
+        /// <summary>Nothing to release: the devices are in memory.</summary>
+        public void Dispose() { }
+
         internal static readonly MMDevice Render = new MMDevice("{0.0.0.00000000}.{render}", "Speakers (stand-in)", "render");
         internal static readonly MMDevice Capture = new MMDevice("{0.0.1.00000000}.{capture}", "Microphone (stand-in)", "capture");
 
@@ -55,8 +58,11 @@ namespace NAudio.CoreAudioApi
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class MMDevice
+    public class MMDevice : IDisposable
     {
+        /// <summary>Nothing to release: the device is in memory, and the same for every caller.</summary>
+        public void Dispose() { }
+
         internal MMDevice(string id, string friendlyName, string kind)
         {
             ID = id;

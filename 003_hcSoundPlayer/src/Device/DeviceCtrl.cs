@@ -37,8 +37,7 @@ namespace hc_SoundPlayer.Device
         }
 
         /// <summary>
-        /// The default flag and the app list are based on render devices even though capture
-        /// devices are listed here.
+        /// The default flag and the app list are those of the capture devices listed here.
         /// </summary>
         public static List<OutputDevice> GetInputDevices()
         {
@@ -52,30 +51,37 @@ namespace hc_SoundPlayer.Device
                                            {
                                                Name = s.FriendlyName,
                                                Id = devid,
-                                               IsDefault = devid == GetDefaultAudioDeviceIndex(devEnum),
+                                               IsDefault = devid == InputAudioDevice.GetDefaultAudioDeviceIndex(),
                                                Mute = s.AudioEndpointVolume.Mute,
                                                Volume = (int)(s.AudioEndpointVolume.MasterVolumeLevelScalar * 100),
-                                               AppStateList = GetDeviceStateApp(devid)
+                                               AppStateList = GetDeviceStateApp(devid, DataFlow.Capture)
                                            }).ToList();
             return list;
         }
 
-        internal static List<AppState> GetDeviceStateApp(int id)
+        internal static List<AppState> GetDeviceStateApp(int id, DataFlow flow = DataFlow.Render)
         {
             var list = new List<AppState>();
 
             foreach (var procId
-                in ApplicationVolume.EnumerateApplications(id))
+                in ApplicationVolume.EnumerateApplications(id, flow))
             {
                 // Only the first session per process id is kept.
                 if (!list.Any(s => s.ProcessId == procId)) 
+                try
+                {
                  list.Add(new AppState()
                  {
                      ProcessId = procId,
                      Name = System.Diagnostics.Process.GetProcessById(procId).ProcessName,
-                     Volume =  (int) ApplicationVolume.GetApplicationVolume(procId, id).Value,
-                     Mute = ApplicationVolume.GetApplicationMute(procId, id).Value
+                     Volume =  (int) ApplicationVolume.GetApplicationVolume(procId, id, flow).Value,
+                     Mute = ApplicationVolume.GetApplicationMute(procId, id, flow).Value
                  });
+                }
+                catch (Exception e) when (e is ArgumentException || e is InvalidOperationException)
+                {
+                    // the process, and with it its session, has ended since the sessions were listed
+                }
             }
             return list;
         }

@@ -36,10 +36,10 @@ namespace hc_SoundPlayer.Device
             {
                 Name = s.FriendlyName,
                 Id = i,
-                IsDefault = i == DeviceCtrl.GetDefaultAudioDeviceIndex(devEnum),
+                IsDefault = i == GetDefaultAudioDeviceIndex(),
                 Mute = s.AudioEndpointVolume.Mute,
                 Volume = (int)(s.AudioEndpointVolume.MasterVolumeLevelScalar * 100f),
-                AppStateList = DeviceCtrl.GetDeviceStateApp(i++)
+                AppStateList = DeviceCtrl.GetDeviceStateApp(i++, DataFlow.Capture)
             }).ToList();
         }
 
@@ -57,23 +57,27 @@ namespace hc_SoundPlayer.Device
 
         public static int GetVolume(int selectedDevice = -1)
         {
-            return (int)(SetAudioInputDevice(selectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar * 100f);
+            using var device = SetAudioInputDevice(selectedDevice);
+            return (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100f);
         }
 
         public static void SetVolume(int volume, int selectedDevice = -1)
         {
             // Expects 0 to 100; 75 gives a scalar of 0.75.
-            SetAudioInputDevice(selectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar = volume / 100f;
+            using var device = SetAudioInputDevice(selectedDevice);
+            device.AudioEndpointVolume.MasterVolumeLevelScalar = volume / 100f;
         }
 
         public static bool GetMute(int selectedDevice = -1)
         {
-            return SetAudioInputDevice(selectedDevice).AudioEndpointVolume.Mute;
+            using var device = SetAudioInputDevice(selectedDevice);
+            return device.AudioEndpointVolume.Mute;
         }
 
         public static void SetMute(bool mute, int selectedDevice = -1)
         {
-            SetAudioInputDevice(selectedDevice).AudioEndpointVolume.Mute = mute;
+            using var device = SetAudioInputDevice(selectedDevice);
+            device.AudioEndpointVolume.Mute = mute;
         }
 
 
@@ -82,7 +86,7 @@ namespace hc_SoundPlayer.Device
         /// </param>
         private static MMDevice SetAudioInputDevice(int index = -1)
         {
-            var enumerator = new MMDeviceEnumerator();
+            using var enumerator = new MMDeviceEnumerator();
             // Any negative index selects the default microphone; an index past the active list
             // throws.
             return index > -1
@@ -120,7 +124,7 @@ namespace hc_SoundPlayer.Device
         {
             // Invoked on the notification thread, not the caller's; MasterVolume is the 0.0 to 1.0
             // scalar, not a percentage.
-            VolumeAction.Invoke(data.MasterVolume, data.Muted);
+            VolumeAction?.Invoke(data.MasterVolume, data.Muted);
         }
     }
 }

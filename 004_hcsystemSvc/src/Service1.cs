@@ -31,6 +31,7 @@ namespace hc_systemSvc
             catch (Exception e)
             {
                 Logger.WriteToFile(e.Message);
+                throw; // the service control manager is told that the start failed
             }
         }
 
@@ -58,10 +59,9 @@ namespace hc_systemSvc
                 case SessionChangeReason.SessionLock:
                 case SessionChangeReason.SessionUnlock:
                 case SessionChangeReason.SessionRemoteControl:
+                default: // a reason Windows adds later (session create, terminate) is only logged
                     Logger.WriteToFile("OnSessionChange: " + changeDescription.SessionId + changeDescription.Reason);
                     break;
-                default:
-                    throw new ArgumentOutOfRangeException();
             }
         }
 

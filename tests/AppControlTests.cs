@@ -224,9 +224,38 @@ namespace tests
                 Assert.True(WaitFor(() => WinApi.GetForegroundWindow() != (IntPtr)infos[0].Handle));
                 WinApi.SetForegroundWindow(infos[0].Handle);
                 Assert.True(WaitFor(() => events.TryTake(out var e, 100) && e.EventType == EventConstants.Foreground && e.Handle == (IntPtr)infos[0].Handle));
+                // another hook made and gone leaves this one working
+                new WindowHook().Dispose();
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                GC.Collect();
                 WindowControl.Close(infos[0].Handle);
                 Assert.True(WaitFor(() => events.TryTake(out var e, 100) && e.EventType == EventConstants.Destroy && !e.WindowProperty.WindowExist));
             }
+        }
+
+        private sealed class UiContext : SynchronizationContext
+        {
+            public readonly BlockingCollection<Action> Queue = new BlockingCollection<Action>();
+            public override void Post(SendOrPostCallback d, object state) => Queue.Add(() => d(state));
+        }
+
+        [Fact]
+        public void SerialStartOnAThreadWithItsOwnContextEnds()
+        {
+            _control.Execute.LoadAppsSerial = true;
+            var done = false;
+            var ui = new Thread(() =>
+            {
+                var context = new UiContext();
+                SynchronizationContext.SetSynchronizationContext(context);
+                var start = _control.Execute.Execute(new List<IControl> { App("xlogo", "a"), App("xclock", "b") });
+                while (!start.IsCompleted)
+                    if (context.Queue.TryTake(out var work, 50)) work();
+                done = start.Result;
+            }) { IsBackground = true };
+            ui.Start();
+            Assert.True(ui.Join(30000) && done);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A1_StartFindsEachNewWindow()
+        public async Task StartFindsEachNewWindow()
         {
             var found = new ConcurrentBag<string>();
             _control.Execute.FoundWindowEvent += (s, i) => found.Add(i.Name);
@@ -90,7 +90,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A2_ActivateBringsTheGroupToTheFrontAndTheOthersBack()
+        public async Task ActivateBringsTheGroupToTheFrontAndTheOthersBack()
         {
             var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
             var steps = new List<ActivateComplete>();
@@ -156,7 +156,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A3_A4_ActiveAppToBackgroundThenStopClosesEveryWindow()
+        public async Task ActiveAppToBackgroundThenStopClosesEveryWindow()
         {
             var infos = await Start(App("xlogo", "a"), App("xclock", "a"));
 
@@ -168,7 +168,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A5_MonitoringReportsAMinimiseAndTheFrontWindow()
+        public async Task MonitoringReportsAMinimiseAndTheFrontWindow()
         {
             var errors = new ConcurrentBag<string>();
             Logger.ErrorLog += (s, m) => errors.Add(m);
@@ -209,7 +209,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A6_WindowHookReportsMinimiseForegroundAndDestroy()
+        public async Task WindowHookReportsMinimiseForegroundAndDestroy()
         {
             var infos = await Start(App("xlogo", "a"), App("xclock", "b"));
             var events = new BlockingCollection<WindowHookEventArgs>();
@@ -259,7 +259,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task A8_ProcessInfoFollowsWindowToProcessToPath()
+        public async Task ProcessInfoFollowsWindowToProcessToPath()
         {
             var info = (await Start(App("xlogo", "a")))[0];
 
@@ -303,7 +303,7 @@ namespace tests
         }
 
         [Fact]
-        public void A7_LoggerRaisesItsEventsAndRotatesItsFile()
+        public void LoggerRaisesItsEventsAndRotatesItsFile()
         {
             var messages = new ConcurrentBag<string>();
             Logger.Log += (s, m) => messages.Add(m);

@@ -73,13 +73,13 @@ namespace tests
         }
 
         [Fact]
-        public void C1_TheProgramConnectsItsThreeHandlers()
+        public void TheProgramConnectsItsThreeHandlers()
         {
             Assert.Equal(new[] { "AppProcessCtrl", "AppWindowCtrl", "AppWindowMonitor" }, _fixture.Registered.Keys.OrderBy(k => k));
         }
 
         [Fact]
-        public async Task C2_ProcessRequestsFindTheProcessByWindowPathOrId()
+        public async Task ProcessRequestsFindTheProcessByWindowPathOrId()
         {
             var handle = await Handle();
             var byWindow = await Ask("AppProcessCtrl", Command.GetProcessInfo, new { WinHandleCtrl = handle });
@@ -108,7 +108,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task C3_WindowRequestsFindMoveHideAndDescribeTheWindow()
+        public async Task WindowRequestsFindMoveHideAndDescribeTheWindow()
         {
             var handle = await Handle();
             // the search for a window that is not there goes on for about 60 s: it holds no later request
@@ -142,7 +142,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task C4_MonitoringAddWatchesOncePerPathAndRefusesIllegalPaths()
+        public async Task MonitoringAddWatchesOncePerPathAndRefusesIllegalPaths()
         {
             // a path whose window never comes is refused once the search and the watch are over
             var empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "c4" + Guid.NewGuid().ToString("N"))).FullName;

@@ -30,7 +30,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task P1_ClientSendsRequestToAnotherClientAndGetsTheReply()
+        public async Task ClientSendsRequestToAnotherClientAndGetsTheReply()
         {
             var a = await Connect("a");
             var b = await Connect("b");
@@ -52,7 +52,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task P2_BroadcastOfAnUnconnectedClientReachesTheMonitor()
+        public async Task BroadcastOfAnUnconnectedClientReachesTheMonitor()
         {
             var received = new TaskCompletionSource<Packet>();
             _server.DataReceived += (s, p) => received.TrySetResult(p);

@@ -43,7 +43,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task V1_ServiceUnderMonoServiceStartsItsPipeAndLogsPauseContinueAndStop()
+        public async Task ServiceUnderMonoServiceStartsItsPipeAndLogsPauseContinueAndStop()
         {
             var folder = Path.GetDirectoryName(typeof(Service1).Assembly.Location);
             var log = Path.Combine(folder, "hc_systemSvc-LogFile.txt");
@@ -64,7 +64,7 @@ namespace tests
         }
 
         [Fact]
-        public async Task V2_LicenceRequestBringsTheLicenceStateToTheMonitor()
+        public async Task LicenceRequestBringsTheLicenceStateToTheMonitor()
         {
             var monitor = new TaskCompletionSource<Packet>();
             _server.DataReceived += (s, p) => monitor.TrySetResult(p);

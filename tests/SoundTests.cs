@@ -79,7 +79,7 @@ namespace tests
         }
 
         [Fact]
-        public void S1_PlaysAWavFileForThePlaytimeAtTheVolume()
+        public void PlaysAWavFileForThePlaytimeAtTheVolume()
         {
             var progress = 0;
             _player.Progress += (s, e) => progress++;
@@ -167,7 +167,7 @@ namespace tests
         }
 
         [Fact]
-        public void S2_DeviceLevelsAreSetAndRestored()
+        public void DeviceLevelsAreSetAndRestored()
         {
             Assert.Equal(new[] { "Speakers (stand-in)" }, _player.GetOutputDevices());
             Assert.Equal(0, _player.SelectedDevice);
@@ -196,7 +196,7 @@ namespace tests
         }
 
         [Fact]
-        public void S3_AnotherApplicationIsLoweredMutedAndRestoredWhilePlaying()
+        public void AnotherApplicationIsLoweredMutedAndRestoredWhilePlaying()
         {
             var example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
                 "../../../../003_hcSoundPlayer/example/bin/Debug/net48/hc_SoundPlayer.example.exe"));
@@ -233,7 +233,7 @@ namespace tests
         }
 
         [Fact]
-        public void S3_MasterBalanceAndVolumeNotification()
+        public void MasterBalanceAndVolumeNotification()
         {
             float? notified = null;
             ControlAudio.VolumeAction = (volume, mute) => notified = volume;
@@ -262,7 +262,7 @@ namespace tests
         }
 
         [Fact]
-        public void S4_DeviceListsHoldTheSessionsAndTheInputLevels()
+        public void DeviceListsHoldTheSessionsAndTheInputLevels()
         {
             _player.Play(Tone(0.3));
             Assert.True(WaitFor(() => !_player.IsPlaying));
@@ -292,7 +292,7 @@ namespace tests
         }
 
         [Fact]
-        public void S5_RecorderGivesTheInputAtTheMicVolumeAndItsOwnPitch()
+        public void RecorderGivesTheInputAtTheMicVolumeAndItsOwnPitch()
         {
             Environment.SetEnvironmentVariable("HC_SOUND_IN", Tone(2, 22050, 1, 300));
             InputAudioDevice.SetVolume(40);

@@ -420,7 +420,7 @@ namespace hc_appControl
         {
             // Candidates are sorted by start time, newest first. With several matches the newest
             // main window is returned.
-            var result = ProcessInfo.GetProcessIdFromProgramPath2(control.Path)
+            var result = ProcessInfo.GetProcessesFromProgramPath(control.Path)
                 .Where(proc => handleList.Any(s => s == proc.MainWindowHandle))
                 .OrderByDescending(proc => proc.StartTime);
 

@@ -153,7 +153,7 @@ namespace hc_appControl
 
 
 
-                        var winOrderList = WindowInfo.GetListAllWindowsHandle3().ToArray();
+                        var winOrderList = WindowInfo.GetListAllWindowsHandleAndZOrder().ToArray();
                         var handleActive = WinApi.GetForegroundWindow();
 
 

@@ -144,7 +144,7 @@ public class AppProcessCtrl
 
     /// <summary>
     /// With a known pid, tries the path match, then the pid among the path matches, then the window
-    /// handle; otherwise, or if all of those miss, it falls back to the path match with can3 false.
+    /// handle; otherwise, or if all of those miss, it falls back to the path match with onlyIfSingle false.
     /// </summary>
     public Process? FindProcess(ProcessCtrlM processCtrl)
     {
@@ -163,6 +163,6 @@ public class AppProcessCtrl
         }
 
 
-        return _processInfo!.FindProcessWithPath(processCtrl.ProcessPath, out _,can3: false);
+        return _processInfo!.FindProcessWithPath(processCtrl.ProcessPath, out _,onlyIfSingle: false);
     }
 }

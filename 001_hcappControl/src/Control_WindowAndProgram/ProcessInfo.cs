@@ -28,7 +28,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             return result.ToList();
         }
 
-        public static List<Process> GetProcessIdFromProgramPath2(string path) {
+        public static List<Process> GetProcessesFromProgramPath(string path) {
             var processes = Process.GetProcesses();
             var result = new List<Process>();
             foreach (var process in processes) {
@@ -104,13 +104,13 @@ namespace hc_appControl.Control_WindowAndProgram {
         }
 
         /// <summary>
-        /// The processes running the program at path, newest first. With can3 a process is returned
-        /// only when it is the one such process; without, the newest.
+        /// The processes running the program at path, newest first. With onlyIfSingle a process is
+        /// returned only when it is the one such process; without, the newest.
         /// </summary>
-        public Process FindProcessWithPath(string path, out List<Process> processes, bool can3) {
-            processes = GetProcessIdFromProgramPath2(ControlHelper.PathCorrection(path ?? ""))
+        public Process FindProcessWithPath(string path, out List<Process> processes, bool onlyIfSingle) {
+            processes = GetProcessesFromProgramPath(ControlHelper.PathCorrection(path ?? ""))
                 .OrderByDescending(p => p.StartTime).ToList();
-            return can3 ? (processes.Count == 1 ? processes[0] : null) : processes.FirstOrDefault();
+            return onlyIfSingle ? (processes.Count == 1 ? processes[0] : null) : processes.FirstOrDefault();
         }
 
         /// <summary>The window's process, program and rectangle; pid stays 0 when it is no window.</summary>
@@ -130,7 +130,7 @@ namespace hc_appControl.Control_WindowAndProgram {
 
         /// <summary>Each top-level window with its place in the Z order, 0 at the top; visibleOnly leaves out hidden ones.</summary>
         public Dictionary<IntPtr, int> GetWindowHandleAndZOrder(bool visibleOnly) {
-            return WindowInfo.GetListAllWindowsHandle3().Where(w => !visibleOnly || WinApi.IsWindowVisible(w.Key))
+            return WindowInfo.GetListAllWindowsHandleAndZOrder().Where(w => !visibleOnly || WinApi.IsWindowVisible(w.Key))
                 .ToDictionary(w => w.Key, w => w.Value);
         }
 

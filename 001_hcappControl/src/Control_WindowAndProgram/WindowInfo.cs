@@ -18,7 +18,7 @@ namespace hc_appControl.Control_WindowAndProgram {
         }
 
         /// <summary>Each top-level window with its place in the Z order, 0 at the top.</summary>
-        public static IEnumerable<KeyValuePair<IntPtr, int>> GetListAllWindowsHandle3() {
+        public static IEnumerable<KeyValuePair<IntPtr, int>> GetListAllWindowsHandleAndZOrder() {
             var zOrder = 0;
             foreach (var handle in GetListAllWindowsHandle())
                 yield return new KeyValuePair<IntPtr, int>(handle, zOrder++);

@@ -156,7 +156,7 @@ namespace hc_appControl.Monitoring
                             new Changes { HashCode = cx.GetHashCode(), Handle = cx.Handle, ExistChanges = false })).ToList();
 
                         // Aktuelle offene Fenster mit der Klasse holen
-                        var currentWindowsStandard = WindowInfo.GetListAllWindowsHandle3().ToArray();                        
+                        var currentWindowsStandard = WindowInfo.GetListAllWindowsHandleAndZOrder().ToArray();                        
                         var curentHandle = WinApi.GetForegroundWindow();
                         foreach (var appInfo in AppList.Where(ex => ex.WindowExist))
                         {

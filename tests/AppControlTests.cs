@@ -299,7 +299,7 @@ namespace tests
             Assert.Equal(0, infos[0].Handle);
             Assert.Equal(0, infos[1].Handle);
             Assert.Equal("XLogo", infos[2].ClassName);
-            Assert.Equal((IntPtr)infos[2].Handle, ControlHelper.FoundHandleInListVia_ClassName_Handle(title));
+            Assert.Equal((IntPtr)infos[2].Handle, ControlHelper.FoundHandleInListVia_ClassName_Title(title));
         }
 
         [Fact]
@@ -329,14 +329,14 @@ namespace tests
         {
             var window = new ProcessWindowInfo { Title = "Editor", ClassName = "Notepad" };
             var control = new ProcessWindowControl { IsWindowTitleEnable = true, Title = "Edi*" };
-            Assert.True(ControlHelper.Exist_ClassName_Handle(control, window));
+            Assert.True(ControlHelper.Exist_ClassName_Title(control, window));
             control.Title = "E*";
-            Assert.False(ControlHelper.Exist_ClassName_Handle(control, window));
+            Assert.False(ControlHelper.Exist_ClassName_Title(control, window));
             control.Title = "Editor";
             control.IsWindowClassEnable = true;
             control.ClassName = "Other";
-            Assert.False(ControlHelper.Exist_ClassName_Handle(control, window));
-            Assert.True(ControlHelper.Exist_ClassName_Handle(new ProcessWindowControl(), window));
+            Assert.False(ControlHelper.Exist_ClassName_Title(control, window));
+            Assert.True(ControlHelper.Exist_ClassName_Title(new ProcessWindowControl(), window));
 
             Assert.False(ControlHelper.ExistDuplicate(new IControl[] { App("xlogo", "a"), App("xclock", "a") }));
             Assert.Equal("EditorOther", ControlHelper.GetFilterViaTitleAndClassName(control));

@@ -400,7 +400,7 @@ namespace hc_appControl
 
             if (IsTitleOrClassNameEnabled(control))
             {
-                var handle = ControlHelper.FoundHandleInListVia_ClassName_Handle(control, handleList);
+                var handle = ControlHelper.FoundHandleInListVia_ClassName_Title(control, handleList);
                 if (handle != IntPtr.Zero)
                 {
                     ///stop stopwatch

@@ -303,7 +303,7 @@ namespace hc_appControl
         {
             // The window is rejected on a title or class mismatch, on a regex mismatch of its
             // Filter, on zero size, on the title "false", or when it is hidden.
-            if (!ControlHelper.Exist_ClassName_Handle(control, appInfo)) return true;
+            if (!ControlHelper.Exist_ClassName_Title(control, appInfo)) return true;
             if (!string.IsNullOrEmpty(control.Filter))
             {
                 if (!Regex.IsMatch(appInfo.Filter, control.Filter)) return true;

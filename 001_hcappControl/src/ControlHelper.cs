@@ -192,7 +192,7 @@ namespace hc_appControl
         /// </summary>
 
 
-        public static bool Exist_ClassName_Handle(IControl control, IWindow appInfo)
+        public static bool Exist_ClassName_Title(IControl control, IWindow appInfo)
         {
             string titleStr = null, classNameStr = null;
             if (control.IsWindowTitleEnable)
@@ -220,7 +220,7 @@ namespace hc_appControl
             return false; // Case 5
         }
 
-        public static IntPtr FoundHandleInListVia_ClassName_Handle(IControl control, List<IntPtr> handleList = null)
+        public static IntPtr FoundHandleInListVia_ClassName_Title(IControl control, List<IntPtr> handleList = null)
         {
             string titleStr = null, classNameStr = null;
             if (control.IsWindowTitleEnable)

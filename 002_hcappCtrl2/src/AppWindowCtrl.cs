@@ -19,7 +19,7 @@ public partial class AppWindowCtrl
     private readonly ProcessInfo? _processInfo;
     private static List<Subscriber>? _subscriberList;
     private static List<string>? _monitorList;
-    private static readonly object Obj;
+    private static readonly object SubscriberLock;
     private FolderWatcher? _watcher;
 
     public AppWindowCtrl()
@@ -33,7 +33,7 @@ public partial class AppWindowCtrl
     /// Handles a monitoring request: replies "Aleady exists" for a known path, "Illegal path" when
     /// CheckPath fails, or watches the folder until a matching window appears.
     /// </summary>
-    internal async void CommandA(Packet packet, Client client)
+    internal async void CommandAction(Packet packet, Client client)
     {
         await Task.Run(() =>
         {
@@ -43,9 +43,9 @@ public partial class AppWindowCtrl
             var className = winCtrl.ClassName;
             var winHandle = winCtrl.WinHandle;
             // Paths are compared ignoring case here, but FindHandleWithTimeOut compares them with
-            // ==, so case must match there. The shared list is read and written under Obj.
+            // ==, so case must match there. The shared list is read and written under SubscriberLock.
             bool existed;
-            lock (Obj)
+            lock (SubscriberLock)
                 existed = _subscriberList!.Exists(s =>
                     s.Item3.Equals(path, StringComparison.CurrentCultureIgnoreCase));
             if (!existed)
@@ -59,7 +59,7 @@ public partial class AppWindowCtrl
                     {
                         var p = FindWindow(path, title, className, winHandle, out var zOrder);
                         if (p == IntPtr.Zero) return false;
-                        lock (Obj) _subscriberList.Add(new Subscriber(path, zOrder, path));
+                        lock (SubscriberLock) _subscriberList.Add(new Subscriber(path, zOrder, path));
 
                         Logger.WriteToFile(
                             $">|{title}|{className}|{Path.GetFileNameWithoutExtension(path)}|{winHandle}|{zOrder}|{winHandle}");
@@ -261,7 +261,7 @@ public partial class AppWindowCtrl
         while (date == DateTime.MinValue || (DateTime.Now - date).TotalSeconds <= 60)
         {
             bool subscribed;
-            lock (Obj) subscribed = _subscriberList!.Exists(s => s.Item3 == winCtrl.Path);
+            lock (SubscriberLock) subscribed = _subscriberList!.Exists(s => s.Item3 == winCtrl.Path);
             if (winCtrl.IsAppCtrl)
             {
                 if (subscribed)
@@ -352,6 +352,6 @@ public partial class AppWindowCtrl
 
     static AppWindowCtrl()
     {
-        Obj = new object();
+        SubscriberLock = new object();
     }
 }

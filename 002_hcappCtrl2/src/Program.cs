@@ -19,7 +19,7 @@ internal static class Program
         {
             new PipeCom("AppProcessCtrl", processCtrl.CommandFunc),
             new PipeCom("AppWindowCtrl", windowCtrl.CommandFunc),
-            new PipeCom("AppWindowMonitor", null) { CommandAction = windowCtrl.CommandA }
+            new PipeCom("AppWindowMonitor", null) { CommandAction = windowCtrl.CommandAction }
         };
         foreach (var pipe in pipes) pipe.Start();
         Logger.Write($"hc_appCtrl2 on pipe {brarenex.pipe.Client.DefaultPipeName}: {string.Join(", ", Array.ConvertAll(pipes, p => p.Name))}");

@@ -248,7 +248,7 @@ namespace hc_SoundPlayer
 
             try
             {
-                MMDevice device = SetAudioOutputDevice(index);
+                MMDevice device = GetAudioOutputDevice(index);
 
                 // While the lock is set, starting playback leaves mute and volume alone.
                 if (!Lock_Control_MuteAndVolume)
@@ -350,14 +350,14 @@ namespace hc_SoundPlayer
             {
                 // Each read asks the device, so the field only holds the last value read or
                 // written.
-                _muteMaster = SetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.Mute;
+                _muteMaster = GetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.Mute;
                 return _muteMaster;
             }
             set
             {
                 _muteMaster = value;
 
-                SetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.Mute = _muteMaster;
+                GetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.Mute = _muteMaster;
             }
         }
 
@@ -365,13 +365,13 @@ namespace hc_SoundPlayer
         {
             get
             {
-                _muteApp = SetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Mute;
+                _muteApp = GetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Mute;
                 return _muteApp;
             }
             set
             {
                 _muteApp = value;
-                SetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Mute = _muteApp;
+                GetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Mute = _muteApp;
             }
         }
 
@@ -380,14 +380,14 @@ namespace hc_SoundPlayer
             get
             {
                 _volumeMaster =
-                    (int)(SetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar * 100);
+                    (int)(GetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar * 100);
 
                 return _volumeMaster;
             }
             set
             {
                 _volumeMaster = value;
-                SetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar =
+                GetAudioOutputDevice(SelectedDevice).AudioEndpointVolume.MasterVolumeLevelScalar =
                     (float)_volumeMaster / 100;
             }
         }
@@ -401,7 +401,7 @@ namespace hc_SoundPlayer
             get
             {
                 _volumeApp =
-                    (int)(SetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Volume * 100);
+                    (int)(GetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Volume * 100);
 
                 return _volumeApp;
 
@@ -409,13 +409,13 @@ namespace hc_SoundPlayer
             set
             {
                 _volumeApp = value;
-                SetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Volume =
+                GetAudioOutputDevice(SelectedDevice).AudioSessionManager.SimpleAudioVolume.Volume =
                     (float)_volumeApp / 100;
             }
         }
 
         /// <summary>
-        /// -1 makes SetAudioOutputDevice use the system default endpoint.
+        /// -1 makes GetAudioOutputDevice use the system default endpoint.
         /// </summary>
         public int SelectedDevice { get; set; } = -1;
 
@@ -492,9 +492,9 @@ namespace hc_SoundPlayer
         #region Player 
 
         /// <summary>
-        /// Despite the name it only looks up the device; an index beyond the active list throws.
+        /// An index beyond the active list throws.
         /// </summary>
-        private MMDevice SetAudioOutputDevice(int index = -1)
+        private MMDevice GetAudioOutputDevice(int index = -1)
         {
             if (index > -1)
             {

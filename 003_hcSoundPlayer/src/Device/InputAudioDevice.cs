@@ -57,26 +57,26 @@ namespace hc_SoundPlayer.Device
 
         public static int GetVolume(int selectedDevice = -1)
         {
-            using var device = SetAudioInputDevice(selectedDevice);
+            using var device = GetAudioInputDevice(selectedDevice);
             return (int)(device.AudioEndpointVolume.MasterVolumeLevelScalar * 100f);
         }
 
         public static void SetVolume(int volume, int selectedDevice = -1)
         {
             // Expects 0 to 100; 75 gives a scalar of 0.75.
-            using var device = SetAudioInputDevice(selectedDevice);
+            using var device = GetAudioInputDevice(selectedDevice);
             device.AudioEndpointVolume.MasterVolumeLevelScalar = volume / 100f;
         }
 
         public static bool GetMute(int selectedDevice = -1)
         {
-            using var device = SetAudioInputDevice(selectedDevice);
+            using var device = GetAudioInputDevice(selectedDevice);
             return device.AudioEndpointVolume.Mute;
         }
 
         public static void SetMute(bool mute, int selectedDevice = -1)
         {
-            using var device = SetAudioInputDevice(selectedDevice);
+            using var device = GetAudioInputDevice(selectedDevice);
             device.AudioEndpointVolume.Mute = mute;
         }
 
@@ -84,7 +84,7 @@ namespace hc_SoundPlayer.Device
         /// <param name="index">
         ///     -1 default device
         /// </param>
-        private static MMDevice SetAudioInputDevice(int index = -1)
+        private static MMDevice GetAudioInputDevice(int index = -1)
         {
             using var enumerator = new MMDeviceEnumerator();
             // Any negative index selects the default microphone; an index past the active list

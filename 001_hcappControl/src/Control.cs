@@ -328,12 +328,12 @@ namespace hc_appControl
             // true either way.
             if (await Task.Run(() =>    //Ein Docking ist absicht mit einem neuen Thread, da Window.SetForeGroundWindow block
             {
-                var execTread = new Thread(() => Window.SetForeGroundWindow(control, winInfo.Handle));
-                execTread.Start();
+                var execThread = new Thread(() => Window.SetForeGroundWindow(control, winInfo.Handle));
+                execThread.Start();
                 for (int j = 0; j <= 30; j++)
                 {
                     Thread.Sleep(100);
-                    if (execTread.ThreadState == System.Threading.ThreadState.Stopped)
+                    if (execThread.ThreadState == System.Threading.ThreadState.Stopped)
                         return false;
                 }
 
@@ -420,25 +420,24 @@ namespace hc_appControl
         {
             // Candidates are sorted by start time, newest first. With several matches the newest
             // main window is returned.
-            var result = ProcessInfo.GetProcessesFromProgramPath(control.Path)
+            var processes = ProcessInfo.GetProcessesFromProgramPath(control.Path)
                 .Where(proc => handleList.Any(s => s == proc.MainWindowHandle))
-                .OrderByDescending(proc => proc.StartTime);
-
-            var proceses = result.ToList();
-            if (proceses.Count == 1)
+                .OrderByDescending(proc => proc.StartTime)
+                .ToList();
+            if (processes.Count == 1)
             {
                 Logger.Write("ExistProcessMainWindow > one processes found");
-                return proceses[0].MainWindowHandle;
+                return processes[0].MainWindowHandle;
             }
 
-            if (proceses.Count == 0)
+            if (processes.Count == 0)
             {
                 Logger.Write("ExistProcessMainWindow > no processes found");
                 return IntPtr.Zero;
             }
 
             Logger.Write("ExistProcessMainWindow > more processes found ");
-            return proceses[0].MainWindowHandle;
+            return processes[0].MainWindowHandle;
         }
 
         private void UpdateAppInfoList(IControl control, IProcessWindowInfo winInfo, IntPtr handle)

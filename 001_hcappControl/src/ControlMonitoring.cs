@@ -131,7 +131,7 @@ namespace hc_appControl
 
                         // No list, an empty list, or a list where no entry has a window handle
                         // yet, is polled again after the interval without comparing anything.
-                        if (AppList == null || AppList.Count <= 0 || AppList.All((s => s.Handle == 0)))
+                        if (AppList == null || AppList.Count <= 0 || AppList.All(s => s.Handle == 0))
                         {
                             Thread.Sleep(MonitoringSleepInLoop);
                             continue;
@@ -140,7 +140,7 @@ namespace hc_appControl
                         // Snapshot of the values before this pass, kept so that changes can be
                         // found after the entries are updated in place.
                         var appInfoListOld = AppList
-                            .Select((o => new
+                            .Select(o => new
                             {
                                 o.Name,
                                 o.ShowState,
@@ -148,7 +148,7 @@ namespace hc_appControl
                                 o.IsActive,
                                 o.Handle,
                                 o.WindowExist
-                            }))
+                            })
                             .ToList();
 
 
@@ -160,18 +160,18 @@ namespace hc_appControl
                         // Only entries with an existing window are refreshed. ZOrder is reset to
                         // -1 so that a window missing from the enumeration sorts before the found
                         // ones.
-                        foreach (var appInfo in AppList.Where((@as => @as.WindowExist)))
+                        foreach (var appInfo in AppList.Where(info => info.WindowExist))
                         {
                             appInfo.ZOrder = -1;
-                            var order = winOrderList.FirstOrDefault((ss => (int)ss.Key == appInfo.Handle));
+                            var order = winOrderList.FirstOrDefault(ss => (int)ss.Key == appInfo.Handle);
                             // A Key of zero means FirstOrDefault found nothing, so the handle is
                             // no longer in the window list.
                             if (order.Key != IntPtr.Zero)
                             {
                                 appInfo.ZOrder = order.Value;
                                 ControlHelper.SetPropertyWindowInfo(appInfo);
-                                var item = appInfoListOld.FirstOrDefault((ss => ss.Name == appInfo.Name));
-                                appInfo.IsActive = (IntPtr)order.Key == handleActive;
+                                var item = appInfoListOld.FirstOrDefault(ss => ss.Name == appInfo.Name);
+                                appInfo.IsActive = order.Key == handleActive;
 
                                 // If the entry has no snapshot, item is null and this comparison
                                 // counts as a change, so the later branches never dereference
@@ -191,7 +191,7 @@ namespace hc_appControl
                                     existChanges = true;
                                     Logger.Write("ControlMonitoring > IsActive is changed > " + appInfo.PathProgramViaWindow);
                                 }
-                                else if ((int)appInfo.ShowState != (int)item.ShowState)//winInfo.IsHung und !WindowExist wird hier ueberhaupt nicht berücksichtigt da nur ein Reset mit min
+                                else if (appInfo.ShowState != item.ShowState)//winInfo.IsHung und !WindowExist wird hier ueberhaupt nicht berücksichtigt da nur ein Reset mit min
                                 {
                                     existChanges = true;
 
@@ -204,13 +204,13 @@ namespace hc_appControl
                             }
                         }
 
-                        // Entries whose window exists, or whose state is 0 or maximised, come
+                        // Entries whose window exists, or whose state is unchanged or maximised, come
                         // first, then lower ZOrder. For example, existing windows with ZOrder 3
                         // and 1 sort as 1 and then 3, after any -1 entries.
                         var appInfoList = AppList
-                            .OrderByDescending((s => s.WindowExist || (int)s.ShowState == 0 ||
-                                                     s.ShowState == ShowFlag.Maximized))
-                            .ThenBy((s => s.ZOrder))
+                            .OrderByDescending(s => s.WindowExist || s.ShowState == ShowFlag.Unchanged ||
+                                                   s.ShowState == ShowFlag.Maximized)
+                            .ThenBy(s => s.ZOrder)
                             .ToList();
                         // First throws when the list is empty. The earlier check on AppList.Count
                         // prevents that.

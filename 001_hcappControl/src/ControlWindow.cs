@@ -74,7 +74,7 @@ namespace hc_appControl
                     continue;
                 }
                 
-                var winInfo = appInfoList.FirstOrDefault((ss => ss.Name == aControl.Name && ss.WindowExist));
+                var winInfo = appInfoList.FirstOrDefault(ss => ss.Name == aControl.Name && ss.WindowExist);
                 if (winInfo == null)
                     continue;
                 // Waits up to 5000 ms for a response, so this loop can block for several seconds

@@ -49,14 +49,13 @@ namespace hc_appControl
 
         public static void WriteToFile(string txt)
         {
-            string mLogfile;
-             mLogfile = Path.Combine(LogFileDirectory ?? "",AppName + "-LogFile.txt");
+            var logFile = Path.Combine(LogFileDirectory ?? "",AppName + "-LogFile.txt");
 
             try
             {
                 // Opens in append mode. A write error is reported through ErrorLog, the file is
                 // closed all the same and the size check still runs.
-                using var sw = new StreamWriter(mLogfile, true);
+                using var sw = new StreamWriter(logFile, true);
                 sw.WriteLine($"{DateTime.Now.ToString(CultureInfo.InvariantCulture)}: {txt.Trim()}");
                 sw.Flush();
                 sw.Close();
@@ -66,22 +65,21 @@ namespace hc_appControl
                 WriteError("WriteToFile", e);
             }
 
-            var f = new FileInfo(mLogfile);
+            var f = new FileInfo(logFile);
             if (!f.Exists)
                 return;
-            var fileSize = f.Length;
-            if (fileSize <= LogFileSize * 1024 * 1024)
+            if (f.Length <= LogFileSize * 1024 * 1024)
                 return;
             try
             {
                 // The file is rotated by overwriting the one backup and deleting the current log,
                 // so at most two log files exist.
-                File.Copy(mLogfile,Path.Combine(LogFileDirectory ?? "", AppName + "-LogFile-Backup.txt"), true);
-                File.Delete(mLogfile);
+                File.Copy(logFile,Path.Combine(LogFileDirectory ?? "", AppName + "-LogFile-Backup.txt"), true);
+                File.Delete(logFile);
             }
-            catch (Exception h)
+            catch (Exception e)
             {
-                WriteError("WriteToFile-Backup", h);
+                WriteError("WriteToFile-Backup", e);
             }
         }
 

@@ -41,18 +41,18 @@ public class AppProcessCtrl
                     // owns it, the reply carries pid 0.
                     if (processCtrl.WinHandleCtrl != 0)
                     {
-                        var process1 = _processInfo!.FindProcessWithWindowHandle(processCtrl.WinHandleCtrl, out _);
-                        if (process1 is not null)
+                        var process = _processInfo!.FindProcessWithWindowHandle(processCtrl.WinHandleCtrl, out _);
+                        if (process is not null)
                         {
-                            Logger.Debug($"console transfer window. pid: {processCtrl.ProcessId} -> {process1.Id}");
-                            processId = process1.Id;
+                            Logger.Debug($"console transfer window. pid: {processCtrl.ProcessId} -> {process.Id}");
+                            processId = process.Id;
                         }
                     }
                     else
                     {
-                        var process1 = FindProcess(processCtrl);
-                        if (process1 is not null)
-                            processId = process1.Id;
+                        var process = FindProcess(processCtrl);
+                        if (process is not null)
+                            processId = process.Id;
                     }
 
                     // The reply echoes the request's path, parameters and name, so a caller can
@@ -74,8 +74,7 @@ public class AppProcessCtrl
                 {
                     // Deferred Select: each process is read only when the packet data is
                     // enumerated, not here.
-                    var data = Process.GetProcesses().Select(GetProcessInfoM);
-                    packetData.Data = data;
+                    packetData.Data = Process.GetProcesses().Select(GetProcessInfoM);
                     break;
                 }
             default:
@@ -96,7 +95,7 @@ public class AppProcessCtrl
         string title;
         string processName;
         var exitCode = 0;
-        var date1 = DateTime.MinValue;
+        var startTime = DateTime.MinValue;
         // ReSharper disable once EmptyGeneralCatchClause
         try
         {
@@ -118,7 +117,7 @@ public class AppProcessCtrl
 
         try
         {
-            date1 = process.StartTime;
+            startTime = process.StartTime;
         }
         catch (Exception)
         {
@@ -137,7 +136,7 @@ public class AppProcessCtrl
         {
             ProcessName = processName,
             MainWindowTitle = title,
-            StartTime = date1,
+            StartTime = startTime,
             ExitCode = exitCode
         };
     }
@@ -148,18 +147,18 @@ public class AppProcessCtrl
     /// </summary>
     public Process? FindProcess(ProcessCtrlM processCtrl)
     {
-        Process? r;
+        Process? process;
         if (processCtrl.ProcessId != 0)
         {
-            r = _processInfo!.FindProcessWithPath(processCtrl.ProcessPath, out var processes, true);
-            if (r is not null)
-                return r;
-            r = processes.Find(i => i.Id == processCtrl.ProcessId);
-            if (r is not null)
-                return r;
-            r = _processInfo.FindProcessWithWindowHandle(processCtrl.WinHandleCtrl, out _);
-            if (r is not null)
-                return r;
+            process = _processInfo!.FindProcessWithPath(processCtrl.ProcessPath, out var processes, true);
+            if (process is not null)
+                return process;
+            process = processes.Find(i => i.Id == processCtrl.ProcessId);
+            if (process is not null)
+                return process;
+            process = _processInfo.FindProcessWithWindowHandle(processCtrl.WinHandleCtrl, out _);
+            if (process is not null)
+                return process;
         }
 
 

@@ -19,7 +19,7 @@ public partial class AppWindowCtrl
     private readonly ProcessInfo? _processInfo;
     private static List<Subscriber>? _subscriberList;
     private static List<string>? _monitorList;
-    private static readonly object SubscriberLock;
+    private static readonly object SubscriberLock = new();
     private FolderWatcher? _watcher;
 
     public AppWindowCtrl()
@@ -170,8 +170,7 @@ public partial class AppWindowCtrl
                 }
             case Command.GetWindowInfo:
                 // Data1 holds the handle as a 32-bit int.
-                var inf = GetWindowInfo((IntPtr)await packet.Data1Async<int>(), true);
-                packetData.Data = inf;
+                packetData.Data = GetWindowInfo((IntPtr)await packet.Data1Async<int>(), true);
                 break;
             case Command.GetWindowHandle:
                 {
@@ -187,7 +186,7 @@ public partial class AppWindowCtrl
                     winCtrl = await packet.Data1Async<WindowCtrlM>();
                     var handle = FindWindow(winCtrl.Path, winCtrl.Title, winCtrl.ClassName, winCtrl.WinHandle, out _);
                     if (handle != IntPtr.Zero)
-                        WinAPI.ShowWindow(handle, (int)packet.Data2 == 1 ? WinAPI.SW_HIDE : WinAPI.SW_SHOW);
+                        WinAPI.ShowWindow(handle, packet.Data2 == 1 ? WinAPI.SW_HIDE : WinAPI.SW_SHOW);
                     break;
                 }
             default:
@@ -253,7 +252,7 @@ public partial class AppWindowCtrl
 
     private IntPtr FindHandleWithTimeOut(WindowCtrlM winCtrl, out int zOrder)
     {
-        var r = (IntPtr)0;
+        var r = IntPtr.Zero;
         var win = winCtrl.WinHandle;
         var date = DateTime.MinValue;
         // Polls once a second; the 60 s limit counts from the first miss, and finding the path in
@@ -319,8 +318,7 @@ public partial class AppWindowCtrl
         }
 
         var winCtrl = new WindowCtrlM((IntPtr)winHandle,path, title, className);
-        var r = FindHandleWithTimeOut(winCtrl, out zOrder);
-        return r;
+        return FindHandleWithTimeOut(winCtrl, out zOrder);
     }
 
     public IntPtr FindWindow(string? title, string className, int winHandle = 0)
@@ -333,8 +331,7 @@ public partial class AppWindowCtrl
         }
 
         var winCtrl = new WindowCtrlM((IntPtr)winHandle, string.Empty, title,className);
-        var r = FindHandleWithTimeOut(winCtrl, out _);
-        return r;
+        return FindHandleWithTimeOut(winCtrl, out _);
     }
 
     public void MonitoringWindow()
@@ -349,9 +346,4 @@ public partial class AppWindowCtrl
         Console.WriteLine($"dir:{dir},start:true");
     }
 
-
-    static AppWindowCtrl()
-    {
-        SubscriberLock = new object();
-    }
 }

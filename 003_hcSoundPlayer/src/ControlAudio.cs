@@ -292,7 +292,7 @@ namespace hc_SoundPlayer
         /// </summary>
         public static void SetVolumeAnotherApplicationViaPercent(int volumePercent)
         {
-            var listDev = GetDeviceStateApplication().ToList();
+            var listDev = GetDeviceStateApplication();
 
             foreach (var dev in listDev)
             {

@@ -258,7 +258,7 @@ namespace hc_SoundPlayer
 
                 // Matches the DirectSound device to the core audio endpoint by id; with no match
                 // the default Guid is used.
-                var deviceguid = DirectSoundOut.Devices.FirstOrDefault(s => s.ModuleName.ToString().Equals(device.ID)).Guid;
+                var deviceguid = DirectSoundOut.Devices.FirstOrDefault(s => s.ModuleName.Equals(device.ID)).Guid;
 
                 outputDevice = new DirectSoundOut(deviceguid);
 

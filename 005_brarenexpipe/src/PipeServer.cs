@@ -5,6 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
+using brarenex.pipe.Utility;
 
 namespace brarenex.pipe
 {
@@ -153,9 +154,8 @@ namespace brarenex.pipe
                     try
                     {
                         {
-                            var headerbytes = new byte[11];
-                            var la = ReadFully(headerbytes);
-                            if (la == 0)
+                            var headerbytes = new byte[PacketSerializer.HeaderLength];
+                            if (ReadFully(headerbytes) == 0)
                             {
                                 PipeClosed?.Invoke(this, EventArgs.Empty);
                                 return;

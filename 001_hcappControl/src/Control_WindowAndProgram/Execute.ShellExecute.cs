@@ -34,8 +34,7 @@ namespace hc_appControl.Control_WindowAndProgram {
                 startInfo.WindowStyle = ProcessWindowStyle.Minimized;
             }
 
-            var process = Process.Start(startInfo);
-            return process;
+            return Process.Start(startInfo);
         }
 
         /// <summary>
@@ -63,8 +62,7 @@ namespace hc_appControl.Control_WindowAndProgram {
                 startInfo.WindowStyle = ProcessWindowStyle.Minimized;
             }
 
-            var process = Process.Start(startInfo);
-            return process;
+            return Process.Start(startInfo);
         }
     }
 }

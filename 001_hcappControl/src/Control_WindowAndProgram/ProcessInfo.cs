@@ -25,7 +25,7 @@ namespace hc_appControl.Control_WindowAndProgram {
                 }
             }
 
-            return result.ToList();
+            return result;
         }
 
         public static List<Process> GetProcessesFromProgramPath(string path) {

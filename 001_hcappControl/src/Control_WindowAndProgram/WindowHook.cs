@@ -246,7 +246,6 @@ namespace hc_appControl.Control_WindowAndProgram {
             getWindowProperty.Position        = pos;
             getWindowProperty.IsHide = isIconHide;
             getWindowProperty.IsForeground = isForeground;
-            getWindowProperty.IsHide = isIconHide;
             getWindowProperty.WindowExist     = winExist;
 
             WindowHookEvent?.Invoke(this, new((EventConstants) winEvent, getWindowProperty));

@@ -168,7 +168,7 @@ namespace hc_appControl.Monitoring
                             var hwndInList = currentWindowsStandard.FirstOrDefault(ss => (int)ss.Key == appInfo.Handle);
                             // FirstOrDefault returns a pair with a zero key when no window matches
                             // the handle.
-                            if (hwndInList.Key==(IntPtr)0)
+                            if (hwndInList.Key == IntPtr.Zero)
                             {
                                 ControlHelper.CopyValueIWindow(appInfo, null);
                                 continue;

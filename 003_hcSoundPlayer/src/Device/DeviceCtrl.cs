@@ -21,7 +21,7 @@ namespace hc_SoundPlayer.Device
             var devEnum = new MMDeviceEnumerator();
             var ctr = 0;
 
-            var list = (from MMDevice s in devEnum.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
+            return (from MMDevice s in devEnum.EnumerateAudioEndPoints(DataFlow.Render, DeviceState.Active)
                                        let devid = ctr++
                                        select
                                            new OutputDevice
@@ -33,7 +33,6 @@ namespace hc_SoundPlayer.Device
                                                Volume = (int)(s.AudioEndpointVolume.MasterVolumeLevelScalar * 100),
                                                AppStateList = GetDeviceStateApp(devid)
                                            }).ToList();
-            return list;
         }
 
         /// <summary>
@@ -44,7 +43,7 @@ namespace hc_SoundPlayer.Device
             var devEnum = new MMDeviceEnumerator();
             var ctr = 0;
 
-            var list = (from MMDevice s in devEnum.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
+            return (from MMDevice s in devEnum.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active)
                                        let devid = ctr++
                                        select
                                            new OutputDevice
@@ -56,7 +55,6 @@ namespace hc_SoundPlayer.Device
                                                Volume = (int)(s.AudioEndpointVolume.MasterVolumeLevelScalar * 100),
                                                AppStateList = GetDeviceStateApp(devid, DataFlow.Capture)
                                            }).ToList();
-            return list;
         }
 
         internal static List<AppState> GetDeviceStateApp(int id, DataFlow flow = DataFlow.Render)

@@ -157,7 +157,7 @@ namespace hc_appControl.Monitoring
 
                         // Aktuelle offene Fenster mit der Klasse holen
                         var currentWindowsStandard = WindowInfo.GetListAllWindowsHandleAndZOrder().ToArray();                        
-                        var curentHandle = WinApi.GetForegroundWindow();
+                        var currentHandle = WinApi.GetForegroundWindow();
                         foreach (var appInfo in AppList.Where(ex => ex.WindowExist))
                         {
                             // -1 marks an entry whose window is no longer in the current window
@@ -178,7 +178,7 @@ namespace hc_appControl.Monitoring
                             ControlHelper.SetPropertyWindowInfo(appInfo);
 
                             // Aktiv Status anhand aktuellen Handle ermitteln
-                            appInfo.IsActive = hwndInList.Key == curentHandle;
+                            appInfo.IsActive = hwndInList.Key == currentHandle;
 
                             // ist eine Änderung vorhanden?
                             var hashValue = hashAppInfoTempList.FirstOrDefault(ss => ss.Key == appInfo);

@@ -30,7 +30,7 @@ namespace tests
             Server.DataReceived += (s, p) => Replies.GetOrAdd(p.RequestId, _ => new TaskCompletionSource<Packet>()).TrySetResult(p);
             Server.Start();
             var exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../002_hcappCtrl2/bin/Debug/net48/hc_appCtrl2.exe"));
+                "../../../../hc_appCtrl2/bin/Debug/net48/hc_appCtrl2.exe"));
             _program = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\" {pipeName}") { UseShellExecute = false });
         }
 

@@ -199,7 +199,7 @@ namespace tests
         public void AnotherApplicationIsLoweredMutedAndRestoredWhilePlaying()
         {
             var example = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../003_hcSoundPlayer/example/bin/Debug/net48/hc_SoundPlayer.example.exe"));
+                "../../../../hc_SoundPlayer/example/bin/Debug/net48/hc_SoundPlayer.example.exe"));
             var other = Process.Start(new ProcessStartInfo("mono", $"\"{example}\" \"{Tone(4)}\" 0 100")
                 { UseShellExecute = false, RedirectStandardOutput = true });
             Assert.True(WaitFor(() => NAudio.App.ApplicationVolume.EnumerateApplications().Contains(other.Id), 20000));

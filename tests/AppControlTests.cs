@@ -265,15 +265,15 @@ namespace tests
 
             Assert.Equal(info.ProcessId, ProcessInfo.GetWindowProcessId((IntPtr)info.Handle));
             Assert.Contains(info.ProcessId, ProcessInfo.GetProcessIdFromProgramPath("/usr/bin/xlogo"));
-            Assert.Equal("/usr/bin/xlogo", ProcessInfo.GetExecutablePathAboveApi(info.ProcessId));
+            Assert.Equal("/usr/bin/xlogo", ProcessInfo.GetExecutablePathViaApi(info.ProcessId));
             Assert.Equal(Process.GetCurrentProcess().Id, ProcessInfo.GetParentProcessId(info.ProcessId));
-            Assert.Equal(string.Empty, ProcessInfo.GetExecutablePathAboveApi(int.MaxValue));
+            Assert.Equal(string.Empty, ProcessInfo.GetExecutablePathViaApi(int.MaxValue));
 
             var shell = Execute.ShellExecute("/usr/bin/xeyes", "");
             var app = Execute.AppExecute("/bin/sh", "-c true");
             Assert.True(app.WaitForExit(5000));
             Assert.Equal(0, app.ExitCode);
-            Assert.Equal("/usr/bin/xeyes", ProcessInfo.GetExecutablePathAboveApi(shell.Id));
+            Assert.Equal("/usr/bin/xeyes", ProcessInfo.GetExecutablePathViaApi(shell.Id));
             shell.Kill();
             Assert.Throws<FileNotFoundException>(() => Execute.ShellExecute("/no/such/program", ""));
         }

@@ -418,7 +418,7 @@ namespace hc_appControl
             // with the real executable path of the started process.
             if (!File.Exists(control.Path))
             {
-                control.Path = ControlHelper.PathCorrection(ProcessInfo.GetExecutablePathAboveApi(proc.Id));
+                control.Path = ControlHelper.PathCorrection(ProcessInfo.GetExecutablePathViaApi(proc.Id));
             }
 
             // The process is added to ChildProcessTracker.

@@ -18,7 +18,7 @@ namespace hc_appControl
             var proc = Execute.ShellExecute(control.Path, control.Arguments, control.WorkingDir);
             if (!File.Exists(control.Path))
             {
-                control.Path = PathCorrection(ProcessInfo.GetExecutablePathAboveApi(proc.Id));
+                control.Path = PathCorrection(ProcessInfo.GetExecutablePathViaApi(proc.Id));
             }
 
             return proc.Id;
@@ -146,7 +146,7 @@ namespace hc_appControl
                 program.ProcessName = proc.ProcessName;
                 program.SessionId = proc.SessionId;
                 program.PathProgramViaWindow =
-                    PathCorrection(ProcessInfo.GetExecutablePathAboveApi(program.ProcessIdViaWindow));
+                    PathCorrection(ProcessInfo.GetExecutablePathViaApi(program.ProcessIdViaWindow));
 
                 return program;
             }

@@ -25,7 +25,7 @@ public partial class AppWindowCtrl
                 (string.IsNullOrEmpty(title) || WindowInfo.Title(handle) == title) &&
                 (string.IsNullOrEmpty(className) || WindowInfo.ClassName(handle) == className) &&
                 (string.IsNullOrEmpty(path) || string.Equals(path,
-                    ProcessInfo.GetExecutablePathAboveApi(ProcessInfo.GetWindowProcessId(handle)),
+                    ProcessInfo.GetExecutablePathViaApi(ProcessInfo.GetWindowProcessId(handle)),
                     StringComparison.OrdinalIgnoreCase)));
     }
 

@@ -20,7 +20,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             foreach (var process in processes) {
                 // An exact, case-sensitive string match; processes that cannot be opened yield an
                 // empty path and never match unless path is empty.
-                if (GetExecutablePathAboveApi(process.Id) == path) {
+                if (GetExecutablePathViaApi(process.Id) == path) {
                     result.Add(process.Id);
                 }
             }
@@ -34,7 +34,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             foreach (var process in processes) {
                 // Only the queried path is normalized; the argument must already be in
                 // PathCorrection form to match.
-                if (ControlHelper.PathCorrection(GetExecutablePathAboveApi(process.Id)) == path) {
+                if (ControlHelper.PathCorrection(GetExecutablePathViaApi(process.Id)) == path) {
                     result.Add(process);
                 }
             }
@@ -42,7 +42,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             return result;
         }
 
-        public static string GetExecutablePathAboveApi(int pid) {
+        public static string GetExecutablePathViaApi(int pid) {
             var sb = new StringBuilder(1024);
             // QueryLimitedInformation is the minimal right needed for image name queries and
             // succeeds on more elevated processes than full query access.
@@ -121,7 +121,7 @@ namespace hc_appControl.Control_WindowAndProgram {
             top = left = height = width = 0;
             if (!WinApi.IsWindow(handle) || !WinApi.GetWindowRect(handle, out var rect)) return;
             pid = (IntPtr) GetWindowProcessId(handle);
-            path = GetExecutablePathAboveApi(pid.ToInt32());
+            path = GetExecutablePathViaApi(pid.ToInt32());
             top = rect.Top;
             left = rect.Left;
             height = rect.Bottom - rect.Top;

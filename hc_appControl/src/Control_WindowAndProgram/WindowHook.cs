@@ -107,9 +107,7 @@ namespace hc_appControl.Control_WindowAndProgram {
                 }
             }
 
-            var hWinEventHookToForeground = WinApi.SetWinEventHook((uint) startEvent, (uint) stopEvent, IntPtr.Zero, _procDelegate, (uint) processId, 0, dwFlags);
-
-            _hookHandleList.Add(hWinEventHookToForeground);
+            _hookHandleList.Add(WinApi.SetWinEventHook((uint) startEvent, (uint) stopEvent, IntPtr.Zero, _procDelegate, (uint) processId, 0, dwFlags));
         }
 
 
@@ -215,12 +213,7 @@ namespace hc_appControl.Control_WindowAndProgram {
                                           uint     winEvent,
                                           bool     winExist,
                                           bool     isForeground) {
-            string     text;
-            ShowFlag     showFlag;
-            System.Windows.Size        size;
-            System.Windows.Point  pos;
-            bool isIconHide;
-            WindowInfo.State(handle, out text, out showFlag, out size, out pos, out isIconHide);
+            WindowInfo.State(handle, out _, out var showFlag, out var size, out var pos, out var isIconHide);
             var getWindowProperty = WindowPropertyList.FirstOrDefault(i => i.Handle == handle);
             if (getWindowProperty == null) {
                 getWindowProperty = new() { Handle = handle, ShowFlag = ShowFlag.Unchanged };

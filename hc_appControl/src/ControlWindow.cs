@@ -87,15 +87,15 @@ namespace hc_appControl
                     // Alte Instanzen kann es hier eigentlich nicht mehr geben da die fenster direkt nach der Selektion geschlossen wurden.
                     
                     WindowControl.Close((IntPtr)winInfo.Handle);
-                    var zusatz = "";
-                    var zusatz2 = "";
+                    var hungInfo = "";
+                    var backgroundInfo = "";
                     if (isHung)
-                        zusatz = " Fenster reagiert nicht (isHung) ";
+                        hungInfo = " Fenster reagiert nicht (isHung) ";
 
                     if (!aControl.ProgramBackgroundAktive)
-                        zusatz2 = " nicht im Hintergrund Aktive ";
+                        backgroundInfo = " nicht im Hintergrund Aktive ";
 
-                    Logger.Write("Close" + zusatz + zusatz2 + " > Name: " + aControl.Name +
+                    Logger.Write("Close" + hungInfo + backgroundInfo + " > Name: " + aControl.Name +
                                  " | Pfad: " + aControl.Path + " | Handle: " + winInfo.Handle);
 
                 }
@@ -140,15 +140,15 @@ namespace hc_appControl
 
                 // Alte Instanzen kann es hier eigentlich nicht mehr geben da die fenster direkt nach der Selektion geschlossen wurden.
                 WindowControl.Close((IntPtr)winInfo.Handle);
-                var zusatz = "";
-                var zusatz2 = "";
+                var hungInfo = "";
+                var backgroundInfo = "";
                 if (isHung)
-                    zusatz = " Fenster reagiert nicht (isHung) ";
+                    hungInfo = " Fenster reagiert nicht (isHung) ";
 
                 if (!appControl.ProgramBackgroundAktive)
-                    zusatz2 = " nicht im Hintergrund Aktive ";
+                    backgroundInfo = " nicht im Hintergrund Aktive ";
 
-                Logger.Write("Close" + zusatz + zusatz2 + " > Name: " + appControl.Name +
+                Logger.Write("Close" + hungInfo + backgroundInfo + " > Name: " + appControl.Name +
                              " | Pfad: " + appControl.Path + " | Handle: " + winInfo.Handle);
                 return false;
 

@@ -252,7 +252,7 @@ public partial class AppWindowCtrl
 
     private IntPtr FindHandleWithTimeOut(WindowCtrlM winCtrl, out int zOrder)
     {
-        var r = IntPtr.Zero;
+        var handle = IntPtr.Zero;
         var win = winCtrl.WinHandle;
         var date = DateTime.MinValue;
         // Polls once a second; the 60 s limit counts from the first miss, and finding the path in
@@ -273,13 +273,13 @@ public partial class AppWindowCtrl
                         winCtrl.WinHandle = 0;
             }
 
-            r = FindHandle(winCtrl.Path, winCtrl.Title, winCtrl.ClassName, winCtrl.WinHandle, false);
-            if (r != IntPtr.Zero)
+            handle = FindHandle(winCtrl.Path, winCtrl.Title, winCtrl.ClassName, winCtrl.WinHandle, false);
+            if (handle != IntPtr.Zero)
             {
                 // A handle without a z-order ends the search, and zOrder is then -1.
-                if (SearchWindow(r).Item2 is not { } zOrder1) break;
-                zOrder = zOrder1;
-                return r;
+                if (SearchWindow(handle).Item2 is not { } foundZOrder) break;
+                zOrder = foundZOrder;
+                return handle;
             }
 
             if (date == DateTime.MinValue)
@@ -293,7 +293,7 @@ public partial class AppWindowCtrl
         }
 
         zOrder = -1;
-        return r;
+        return handle;
     }
 
     public IntPtr FindWindow(string path, string? title,string className, int winHandle, out int zOrder)
@@ -309,10 +309,10 @@ public partial class AppWindowCtrl
         {
             // GetZOrder returns -1 when the handle is not a current window, which leads to a
             // search by path, title and class.
-            var zOrder1 = _processInfo!.GetZOrder(winHandle);
-            if (zOrder1 != -1)
+            var currentZOrder = _processInfo!.GetZOrder(winHandle);
+            if (currentZOrder != -1)
             {
-                zOrder = zOrder1;
+                zOrder = currentZOrder;
                 return (IntPtr)winHandle;
             }
         }
@@ -325,8 +325,8 @@ public partial class AppWindowCtrl
     {
         if (winHandle != 0)
         {
-            var r1 = _processInfo!.GetZOrder(winHandle);
-            if (r1 != -1)
+            var currentZOrder = _processInfo!.GetZOrder(winHandle);
+            if (currentZOrder != -1)
                 return (IntPtr)winHandle;
         }
 
